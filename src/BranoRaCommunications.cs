@@ -7,7 +7,7 @@ using System.Net.Sockets;
 
 namespace BranoRa
 {
-    public class BranoRaValue
+    public class BranoRaValue : BranoRaItem
     {
         private double sample;
 

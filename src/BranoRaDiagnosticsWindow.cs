@@ -363,6 +363,9 @@ namespace BranoRa
             this.Controls.Add(this.closeButton);
             this.Controls.Add(this.textBox);
             this.Name = "BranoRaDiagnosticsWindow";
+            // Set before the handle exists: changing it later recreates the handle, and under Mono
+            // that leaves the window without one while other threads already Invoke on it.
+            this.ShowInTaskbar = false;
             this.Text = "BranoRa Diagnostics";
             this.ResumeLayout(false);
             this.PerformLayout();

@@ -11,6 +11,9 @@ namespace BranoRa
         public BranoRaStreamTimeoutException() : base() { }
     }
 
+    public delegate void BranoRaStreamDataReceivedEventHandler(object sender, byte[] data, int offset, int size);
+    public delegate void BranoRaStreamDataSentEventHandler(object sender, byte[] data, int size);
+
     // Abstract: base class for serial port and socket stream code
     public abstract class BranoRaStream : IEquatable<BranoRaStream>
     {

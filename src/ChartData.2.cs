@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using ZedGraph;
 using System.Drawing;
 using System.Threading;
-using HidData;
 
 namespace BranoRa
 {

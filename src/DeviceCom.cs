@@ -4,6 +4,11 @@ using System.IO;
 namespace BranoRa
 {
     /// <summary>
+    /// Called for each block of samples as a download goes; the exception is null for a good block.
+    /// </summary>
+    public delegate void DeviceDownloadCallbackDelegate(DeviceCom device, DeviceSensorData block, Exception e);
+
+    /// <summary>
     /// Base for device transports. Subclasses do the protocol work and report results through the
     /// two completion events.
     /// </summary>

@@ -227,7 +227,7 @@ namespace BranoRa
 
                     // sample_size is the bit total across all channels, turned into bytes below.
                     // The last signed 16-bit channel carries the event and missing-sample codes.
-                    foreach (DeviceSensorInfoChannel c in sensor_info.SensorInfo[sensor_data.Port].Channels)
+                    foreach (DeviceSensorChannelInfo c in sensor_info.SensorInfo[sensor_data.Port].Channels)
                     {
                         sample_size += c.Bits;
                         if (c.Bits == 16 && c.Signed)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using System.IO;
-using GenLogging;
-using HIDReadWriteWrapper;
 namespace BranoRa {
 
     /// <summary>

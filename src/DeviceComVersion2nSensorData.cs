@@ -177,7 +177,7 @@ namespace BranoRa
                     int channel_index = 0;
                     // Each record is the sum of all channel widths; the 16-bit signed channel
                     // carries event and missing-sample codes as well as readings.
-                    foreach (DeviceSensorInfoChannel channel in SensorInfo.SensorInfo[sensor_data.Port].Channels)
+                    foreach (DeviceSensorChannelInfo channel in SensorInfo.SensorInfo[sensor_data.Port].Channels)
                     {
                         num_bytes += channel.Bits;
                         if ((channel.Bits == 16) && channel.Signed) alarm_index = channel_index;

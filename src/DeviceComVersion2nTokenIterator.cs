@@ -1,7 +1,5 @@
-using GenLogging;
 using System.Management;
 
-using HIDReadWriteWrapper;
 
 namespace BranoRa {
     /// <summary>

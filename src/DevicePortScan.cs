@@ -80,7 +80,7 @@ namespace BranoRa
             BranoRaExit.AddCallback(Shutdown);
             DevicePortRangesToScanDatabase.Instance.DevicePortRangesUpdated += Instance_DevicePortRangesUpdated;
 
-            foreach (var range in DevicePortRangesToScanDatabase.Instance)
+            foreach (DevicePortRange range in DevicePortRangesToScanDatabase.Instance)
                 _status.Add(new DevicePortRangeStatus(range));
 
             _poll_thread = new Thread(StartPollThread);
@@ -105,7 +105,7 @@ namespace BranoRa
                     }
                 }
                 _status = new List<DevicePortRangeStatus>();
-                foreach (var range in DevicePortRangesToScanDatabase.Instance)
+                foreach (DevicePortRange range in DevicePortRangesToScanDatabase.Instance)
                     _status.Add(new DevicePortRangeStatus(range));
             }
         }
@@ -184,7 +184,7 @@ namespace BranoRa
 
                     int index = 0;
                     double min_seconds = 3;
-                    foreach (var range in DevicePortRangesToScanDatabase.Instance)
+                    foreach (DevicePortRange range in DevicePortRangesToScanDatabase.Instance)
                     {
                         bool can_scan = Convert.ToBoolean(1);
                         DevicePortRangeStatus status = null;

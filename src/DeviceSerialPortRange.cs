@@ -15,7 +15,7 @@ namespace BranoRa
         private int _end;
 
         public DeviceSerialPortRange(string start_address, string end_address)
-            : base(ConnectionType.Serial, start_address, end_address)
+            : base(DevicePort.ConnectionType.Serial, start_address, end_address)
         {
             // Both ends are parsed here so a malformed address fails at construction rather than
             // during a scan.
@@ -24,7 +24,7 @@ namespace BranoRa
         }
 
         public DeviceSerialPortRange(DeviceSerialPort start, DeviceSerialPort end)
-            : base(ConnectionType.Serial, start.Address, end.Address)
+            : base(DevicePort.ConnectionType.Serial, start.Address, end.Address)
         {
             _start = DeviceSerialPort.AddressToNumber(start.Address);
             _end = DeviceSerialPort.AddressToNumber(end.Address);
@@ -76,6 +76,6 @@ namespace BranoRa
             return false;
         }
 
-        public override double SecondsToWait { get { return Properties.Settings.Default.DeviceSerialPortScanThreadWait; } }
+        public override double SecondsToWait { get { return global::BranoRa.Properties.Settings.Default.DeviceSerialPortScanThreadWait; } }
     }
 }

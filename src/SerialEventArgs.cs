@@ -33,6 +33,8 @@ namespace BranoRa
         }
     }
 
+    public delegate void SerialErrorReceivedEventHandler(object sender, SerialErrorReceivedEventArgs e);
+
     public class SerialErrorReceivedEventArgs : EventArgs
     {
         private SerialError _serial_error;

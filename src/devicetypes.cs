@@ -1271,4 +1271,42 @@ namespace BranoRa
       return _sensor_info.Count();
     }
   }
+
+  public enum DeviceChannelType
+  {
+    DEVICE_CHANNEL_TYPE_UNKNOWN,
+    DEVICE_CHANNEL_TYPE_NONE,
+    DEVICE_CHANNEL_TYPE_TEMPERATURE,
+    DEVICE_CHANNEL_TYPE_HUMIDITY,
+    DEVICE_CHANNEL_TYPE_PRESSURE
+  }
+
+  /// <summary>
+  /// Channel type names of older saved files; DeviceChannelTypeConvert maps them to DeviceChannelType.
+  /// </summary>
+  public enum ObsoleteChannelType
+  {
+    BRANORA_CHANNEL_TYPE_UNKNOWN,
+    BRANORA_CHANNEL_TYPE_NONE,
+    BRANORA_CHANNEL_TYPE_TEMPERATURE,
+    BRANORA_CHANNEL_TYPE_HUMIDITY,
+    BRANORA_CHANNEL_TYPE_PRESSURE
+  }
+
+  public enum DeviceType
+  {
+    Unknown,
+    TV1,
+    TV2a
+  }
+
+  /// <summary>
+  /// Which alarm limit a current reading is beyond, if any.
+  /// </summary>
+  public enum AlarmLimit
+  {
+    NEITHER,
+    LOW,
+    HIGH
+  }
 }
