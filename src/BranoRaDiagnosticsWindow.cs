@@ -171,7 +171,7 @@ namespace BranoRa
                         Instance.textBox.Lines = file_subset;
                     }
 
-                    Instance.textBox.AppendText(DateTime.Now.ToString() + ": " + text + Environment.NewLine);
+                    LogTextBox.Append(Instance.textBox, DateTime.Now.ToString() + ": " + text + Environment.NewLine);
                 }
                 catch (Exception e)
                 {

@@ -175,7 +175,7 @@ namespace BranoRa
                 textbox.BeginInvoke(d, new object[] { textbox, s });
             }
             else if (!textbox.IsDisposed)
-                textbox.AppendText(s);
+                LogTextBox.Append(textbox, s);
         }
 
         // Public methods to add text

@@ -192,7 +192,7 @@ namespace BranoRa
                 if (!textbox.IsDisposed)
                     lock (this)
                     {
-                        textbox.AppendText(s);
+                        LogTextBox.Append(textbox, s);
                     }
             }
         }

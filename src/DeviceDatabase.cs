@@ -416,13 +416,6 @@ namespace BranoRa
             int next_id = 1;
             string SECTIONNAME = "DeviceDatabase";
             string config_fn = GetRoamingConfigFilename();
-            if (File.Exists(config_fn))
-            {
-                // The current-version file is deleted before loading, so the section is always
-                // rebuilt from an older version's file or started empty.
-                File.Delete(config_fn);
-            }
-            config_fn = GetRoamingConfigFilename();
             try
             {
                 // To view mapped settings, use any of the overloaded
@@ -488,7 +481,7 @@ namespace BranoRa
                             dd = new DeviceDatabaseConfigurationSection();
                             dd.SectionInformation.AllowExeDefinition = ConfigurationAllowExeDefinition.MachineToLocalUser;
                             dd.SectionInformation.AllowOverride = true;
-                            dd.SectionInformation.Type = "BranoRa.DeviceDatabaseConfigurationSection, " + "BranoRa 6.0";
+                            dd.SectionInformation.Type = "BranoRa.DeviceDatabaseConfigurationSection, " + "BranoRa_Reader";
                             config.Sections.Add(SECTIONNAME, dd);
                             config.Save(ConfigurationSaveMode.Modified);
                             ConfigurationManager.RefreshSection(SECTIONNAME);

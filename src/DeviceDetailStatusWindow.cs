@@ -64,8 +64,6 @@ namespace BranoRa
                 return;
             lock (event_log.SynchronizingObject)
                 eventLogTextBox.Lines = event_log.Entries.ToArray();
-            eventLogTextBox.SelectionStart = eventLogTextBox.TextLength;
-            eventLogTextBox.ScrollToCaret();
         }
 
         private void DeviceDetailStatusWindow_FormClosed(object sender, FormClosedEventArgs e)

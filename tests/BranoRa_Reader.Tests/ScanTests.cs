@@ -1,0 +1,107 @@
+using System.Linq;
+using LoggerStandIn;
+using Xunit;
+
+namespace BranoRa.Tests
+{
+    /// <summary>
+    /// Finding loggers, choosing the ranges to scan and keeping devices (jobs 2, 3 and 4).
+    /// </summary>
+    public class ScanTests
+    {
+        public class ReloadProbe : System.MarshalByRefObject
+        {
+            public string NameOf(string serial)
+            {
+                DeviceDatabase.Instantiate();
+                DeviceData data = DeviceDatabase.Instance.Devices.Cast<DeviceData>().FirstOrDefault(d => d.SerialNumber == serial);
+                return data == null ? "(missing)" : data.Name;
+            }
+
+            public string[] Ranges()
+            {
+                DevicePortRangesToScanDatabase.Instantiate();
+                return DevicePortRangesToScanDatabase.Instance.Cast<DevicePortRange>().Select(r => r.Connection + " " + r.StartAddress).ToArray();
+            }
+        }
+
+        static DeviceLinkHandle Link(string address)
+        {
+            return DeviceLinkDatabase.Instance.Get(new DeviceIPv4Port(address));
+        }
+
+        [Fact]
+        public void ScanFindsTheLoggerOnceAndRemovingTheRangeDropsIt()
+        {
+            TestProgram.Start();
+            Logger logger = Logger.Create(new[] { "TH", "TH" }, 2, 60);
+            logger.SerialNumber = "0000007001";
+            using (TestProgram.StartLogger(logger))
+            {
+                DevicePortRangesToScanDatabase.Instance.Clear();
+                DevicePortRangesToScanDatabase.Instance.Add(new DeviceIPPortRange("127.0.0.1"));
+                try
+                {
+                    Assert.True(TestProgram.WaitFor(() => Link("127.0.0.1") != null, 30));
+                    DeviceData data = DeviceDatabase.Instance.Devices.Cast<DeviceData>().Single(d => d.SerialNumber == "0000007001");
+                    Assert.Null(data.Name);
+                    Assert.Equal(DeviceType.TV2a, data.Type);
+                    Assert.Equal(data.ID, Link("127.0.0.1").DeviceData.ID);
+
+                    // Another pass of the scanner leaves the linked port alone.
+                    int requests = logger.Requests;
+                    DevicePortRangesToScanDatabase.Instance.Add(new DeviceIPPortRange("127.0.0.2"));
+                    System.Threading.Thread.Sleep(5000);
+                    Assert.Equal(requests, logger.Requests);
+                }
+                finally
+                {
+                    DevicePortRangesToScanDatabase.Instance.Clear();
+                }
+                Assert.True(TestProgram.WaitFor(() => Link("127.0.0.1") == null, 15));
+            }
+        }
+
+        [Fact]
+        public void RangeWithNoLoggerLeavesNoLink()
+        {
+            TestProgram.Start();
+            DevicePortRangesToScanDatabase.Instance.Clear();
+            DevicePortRangesToScanDatabase.Instance.Add(new DeviceIPPortRange("127.0.0.3"));
+            try
+            {
+                System.Threading.Thread.Sleep(6000);
+                Assert.Null(Link("127.0.0.3"));
+            }
+            finally
+            {
+                DevicePortRangesToScanDatabase.Instance.Clear();
+            }
+        }
+
+        [Fact]
+        public void NamedDeviceAndRangesSurviveAReload()
+        {
+            TestProgram.Start();
+            DeviceInfo info = new DeviceInfo { DeviceType = DeviceType.TV2a, SerialNumber = "0000007002", FirmwareVersion = "5.0.12" };
+            DeviceData data = DeviceDatabase.Instance.Get(info) ?? DeviceDatabase.Instance.Add(info, new DeviceIPv4Port("127.0.0.9"));
+            data.Name = "Freezer 7002";
+
+            DevicePortRangesToScanDatabase.Instance.Clear();
+            DevicePortRangesToScanDatabase.Instance.Add(new DeviceIPPortRange("127.0.1.*"));
+            DevicePortRangesToScanDatabase.Instance.Add(new DeviceSerialPortRange("COM3", "COM4"));
+            try
+            {
+                Assert.Equal("Freezer 7002", TestProgram.InFreshDomain<ReloadProbe, string>(p => p.NameOf("0000007002")));
+                Assert.Equal(new[] { "IP 127.0.1.*", "Serial COM3" }, TestProgram.InFreshDomain<ReloadProbe, string[]>(p => p.Ranges()));
+
+                DeviceDatabase.Instance.Remove(data.ID);
+                Assert.Equal("(missing)", TestProgram.InFreshDomain<ReloadProbe, string>(p => p.NameOf("0000007002")));
+            }
+            finally
+            {
+                DevicePortRangesToScanDatabase.Instance.Clear();
+            }
+        }
+    }
+}
