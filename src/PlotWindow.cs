@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using ZedGraph;
+using Label = System.Windows.Forms.Label;
 
 namespace BranoRa
 {
@@ -15,6 +16,7 @@ namespace BranoRa
         private MenuStrip menuStrip;
         private ToolStripMenuItem fileMenu;
         private ToolStripMenuItem exitMenuItem;
+        private ToolStripMenuItem devicesMenu;
         private ToolStripMenuItem toolsMenu;
         private ToolStripMenuItem diagnosticsMenuItem;
         private StatusStrip statusStrip;
@@ -91,11 +93,186 @@ namespace BranoRa
             BranoRaDiagnosticsWindow.Show();
         }
 
+        /// <summary>
+        /// Lists the ranges dialog, then each known device, marked when it is connected, with what
+        /// can be done with it.
+        /// </summary>
+        private void devicesMenu_DropDownOpening(object sender, EventArgs e)
+        {
+            while (devicesMenu.DropDownItems.Count > 2)
+                devicesMenu.DropDownItems.RemoveAt(2);
+            foreach (DeviceData data in DeviceDatabase.Instance.Devices)
+            {
+                int id = data.ID;
+                bool connected = DeviceLinkDatabase.Instance.Get(id) != null;
+                string name = data.Name ?? ("Unnamed " + data.SerialNumber);
+                ToolStripMenuItem item = new ToolStripMenuItem(name + (connected ? " (connected)" : ""));
+                item.DropDownItems.Add(data.Name == null ? "&Name..." : "Re&name...", null, delegate { NameDevice(id); });
+                item.DropDownItems.Add("Re&move", null, delegate { RemoveDevice(id); });
+                item.DropDownItems.Add("&Communications Window", null, delegate { DeviceDatabase.Instance.Get(id).DebugFormVisible = true; });
+                item.DropDownItems.Add(new ToolStripSeparator());
+                item.DropDownItems.Add("Download &All Data", null, delegate { DownloadAll(id); });
+                item.DropDownItems.Add("Download &Time Range...", null, delegate { DownloadRange(id); });
+                item.DropDownItems.Add("A&bort Downloads", null, delegate { BranoRaDownloadActionList.Instance.AbortDownloads(id, chart, false); });
+                item.DropDownItems.Add(new ToolStripSeparator());
+                item.DropDownItems.Add("Device &Information", null, delegate { ShowDeviceInformation(id); });
+                item.DropDownItems.Add("Alarm &Settings", null, delegate { new AlarmSettings(id).Show(this); });
+                item.DropDownItems.Add("Reboot to &Bootloader...", null, delegate { RebootToBootloader(id); });
+                foreach (ToolStripItem action in item.DropDownItems)
+                    if (action.Text.StartsWith("Download") || action.Text.StartsWith("Device") || action.Text.StartsWith("Alarm") || action.Text.StartsWith("Reboot"))
+                        action.Enabled = connected;
+                devicesMenu.DropDownItems.Add(item);
+            }
+            if (DeviceDatabase.Instance.Devices.Count == 0)
+                devicesMenu.DropDownItems.Add(new ToolStripMenuItem("(no devices found)") { Enabled = false });
+        }
+
+        private void NameDevice(int id)
+        {
+            DeviceData data = DeviceDatabase.Instance.Get(id);
+            string name = AskText("Name Device", "Name of the logger with serial number " + data.SerialNumber + ":", data.Name ?? "");
+            if (!string.IsNullOrEmpty(name))
+                data.Name = name;
+        }
+
+        private void RemoveDevice(int id)
+        {
+            if (MessageBox.Show(this, "Remove " + DeviceDatabase.Instance.DeviceName(id) + " from the known devices?", "Remove Device",
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                DeviceDatabase.Instance.Remove(id);
+        }
+
+        private void DownloadAll(int id)
+        {
+            BranoRaDownloadAction action = new BranoRaDownloadAction(id, chart);
+            action.DownloadDeviceInfo = true;
+            action.DownloadSensorInfoList = true;
+            action.DownloadAllData = true;
+            action.BeginExecute(new BranoRaDownloadAction.CompleteCallbackDelegate(DownloadComplete));
+        }
+
+        /// <summary>
+        /// Downloads the samples between two times, from one port or all, as a small dialog asks.
+        /// </summary>
+        private void DownloadRange(int id)
+        {
+            using (Form dialog = new Form())
+            {
+                DateTimePicker from = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd HH:mm", Value = DateTime.Now.AddDays(-1), Location = new Point(90, 12), Width = 180 };
+                DateTimePicker to = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd HH:mm", Value = DateTime.Now, Location = new Point(90, 42), Width = 180 };
+                ComboBox port = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(90, 72), Width = 180 };
+                port.Items.Add("All sensors");
+                for (int p = 1; p <= 8; p++)
+                    port.Items.Add("Sensor " + p);
+                port.SelectedIndex = 0;
+                dialog.Controls.AddRange(new Control[] {
+                    new Label { Text = "From:", Location = new Point(12, 15), Width = 70 }, from,
+                    new Label { Text = "To:", Location = new Point(12, 45), Width = 70 }, to,
+                    new Label { Text = "Sensor:", Location = new Point(12, 75), Width = 70 }, port });
+                if (AskDialog(dialog, "Download Time Range", 110) != DialogResult.OK)
+                    return;
+                BranoRaDownloadAction action = new BranoRaDownloadAction(id, chart);
+                action.DownloadDeviceInfo = true;
+                action.DownloadSensorInfoList = true;
+                action.DownloadData = true;
+                action.SelectedStart = from.Value;
+                action.SelectedLast = to.Value;
+                action.Port = port.SelectedIndex - 1;
+                action.BeginExecute(new BranoRaDownloadAction.CompleteCallbackDelegate(DownloadComplete));
+            }
+        }
+
+        private void ShowDeviceInformation(int id)
+        {
+            BranoRaDownloadAction action = new BranoRaDownloadAction(id, null);
+            action.DownloadDeviceInfo = true;
+            action.DownloadSensorInfoList = true;
+            action.DownloadCurrent = true;
+            action.DownloadDebugInfo = true;
+            action.BeginExecute(new BranoRaDownloadAction.CompleteCallbackDelegate(DownloadComplete));
+        }
+
+        private void RebootToBootloader(int id)
+        {
+            if (MessageBox.Show(this, "Reboot " + DeviceDatabase.Instance.DeviceName(id) + " to its bootloader?", "Reboot to Bootloader",
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+                return;
+            BranoRaDownloadAction action = new BranoRaDownloadAction(id, null);
+            action.RebootToBootloader = true;
+            action.BeginExecute(new BranoRaDownloadAction.CompleteCallbackDelegate(DownloadComplete));
+        }
+
+        /// <summary>
+        /// The end of an action, on the download thread: an error is shown; device information is
+        /// shown in a text window; else the status line tells that it is done.
+        /// </summary>
+        private void DownloadComplete(BranoRaDownloadAction action, Exception e)
+        {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new BranoRaDownloadAction.CompleteCallbackDelegate(DownloadComplete), action, e);
+                return;
+            }
+            string name = action.DeviceName;
+            if (e != null)
+            {
+                debug("Error with " + name + ": " + e.Message);
+                MessageBox.Show(this, e.Message, "Error with " + name, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            else if (action.DownloadDebugInfo)
+            {
+                string text = action.DeviceInfo + Environment.NewLine + action.SensorInfoList + Environment.NewLine
+                    + action.Current + Environment.NewLine + action.DebugInfo;
+                Form window = new Form { Text = "Device Information - " + name, ClientSize = new Size(600, 500) };
+                window.Controls.Add(new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill,
+                    Font = new Font(FontFamily.GenericMonospace, 9), Text = text.Replace("\r\n", "\n").Replace("\n", Environment.NewLine) });
+                window.Show(this);
+            }
+            else if (action.RebootToBootloader)
+                debug(name + " is rebooting to its bootloader.");
+            else
+                debug("Download from " + name + " complete.");
+        }
+
+        /// <summary>
+        /// Shows dialog with OK and Cancel below its controls, which end at height.
+        /// </summary>
+        private DialogResult AskDialog(Form dialog, string caption, int height)
+        {
+            Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(110, height) };
+            Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(195, height) };
+            dialog.Controls.Add(ok);
+            dialog.Controls.Add(cancel);
+            dialog.AcceptButton = ok;
+            dialog.CancelButton = cancel;
+            dialog.Text = caption;
+            dialog.ClientSize = new Size(290, height + 35);
+            dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+            dialog.MaximizeBox = dialog.MinimizeBox = dialog.ShowInTaskbar = false;
+            dialog.StartPosition = FormStartPosition.CenterParent;
+            return dialog.ShowDialog(this);
+        }
+
+        /// <summary>
+        /// Asks for one line of text; null when cancelled.
+        /// </summary>
+        private string AskText(string caption, string prompt, string value)
+        {
+            using (Form dialog = new Form())
+            {
+                TextBox text = new TextBox { Text = value, Location = new Point(12, 35), Width = 265 };
+                dialog.Controls.Add(new Label { Text = prompt, Location = new Point(12, 10), Width = 265 });
+                dialog.Controls.Add(text);
+                return AskDialog(dialog, caption, 70) == DialogResult.OK ? text.Text.Trim() : null;
+            }
+        }
+
         private void InitializeComponent()
         {
             this.menuStrip = new System.Windows.Forms.MenuStrip();
             this.fileMenu = new System.Windows.Forms.ToolStripMenuItem();
             this.exitMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.devicesMenu = new System.Windows.Forms.ToolStripMenuItem();
             this.toolsMenu = new System.Windows.Forms.ToolStripMenuItem();
             this.diagnosticsMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.statusStrip = new System.Windows.Forms.StatusStrip();
@@ -106,7 +283,7 @@ namespace BranoRa
             //
             // menuStrip
             //
-            this.menuStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { this.fileMenu, this.toolsMenu });
+            this.menuStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { this.fileMenu, this.devicesMenu, this.toolsMenu });
             this.menuStrip.Name = "menuStrip";
             this.menuStrip.Text = "menuStrip";
             //
@@ -118,6 +295,14 @@ namespace BranoRa
             this.exitMenuItem.Name = "exitMenuItem";
             this.exitMenuItem.Text = "E&xit";
             this.exitMenuItem.Click += new System.EventHandler(this.exitMenuItem_Click);
+            //
+            // devicesMenu: filled each time it opens
+            //
+            this.devicesMenu.DropDownItems.Add("&Ranges to Scan...", null, delegate { new DevicePortRangesDialog().ShowDialog(this); });
+            this.devicesMenu.DropDownItems.Add(new System.Windows.Forms.ToolStripSeparator());
+            this.devicesMenu.Name = "devicesMenu";
+            this.devicesMenu.Text = "&Devices";
+            this.devicesMenu.DropDownOpening += new System.EventHandler(this.devicesMenu_DropDownOpening);
             //
             // toolsMenu
             //

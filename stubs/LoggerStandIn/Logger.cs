@@ -38,7 +38,7 @@ namespace LoggerStandIn
         {
             Type = type;
             Current = current;
-            if (type == 'T') { Units = "C"; MinMeasurement = -40; MaxMeasurement = 85; LowLimit = 2; HighLimit = 30; }
+            if (type == 'T') { Units = "C"; MinMeasurement = -40; MaxMeasurement = 85; LowLimit = 2; HighLimit = 24; }
             else if (type == 'H') { Units = "%"; MinMeasurement = 0; MaxMeasurement = 100; LowLimit = 10; HighLimit = 90; }
             else { Units = "inHg"; MinMeasurement = 20; MaxMeasurement = 35; LowLimit = 25; HighLimit = 32; }
         }
@@ -148,7 +148,8 @@ namespace LoggerStandIn
         /// <summary>
         /// A logger with the given ports (each a string of channel types, e.g. "TH"; "" for a port
         /// with no sensor), whose log holds the given hours of samples up to now: a slow daily
-        /// swing around each channel's current reading, with any alarm events it causes.
+        /// swing around each channel's current reading, with any alarm events it causes, and a test
+        /// half way through.
         /// </summary>
         public static Logger Create(string[] ports, double history_hours, int store_period)
         {
@@ -170,6 +171,11 @@ namespace LoggerStandIn
                 {
                     double phase = 2 * Math.PI * i * store_period / 86400.0 + p;
                     port.Store(port.Channels.Select(c => Math.Round(c.Current + (c.Type == 'T' ? 3 : 5) * Math.Sin(phase), 2)).ToArray());
+                    if (i == samples / 2)
+                    {
+                        port.AddEvent(LoggerPort.TestStart);
+                        port.AddEvent(LoggerPort.TestEnd);
+                    }
                 }
                 logger.Ports.Add(port);
             }
