@@ -313,7 +313,7 @@ namespace BranoRa
                             block_data.Items.Add(new BranoRaAlarmStart(last_sample_time.AddSeconds(-sensor_info.SensorInfo[sensor_data.Port].StorePeriod), 1));
                         }
 
-                        if (code[error_index] == -BranoRaAlarmEnd.channel0)
+                        if (code[error_index] == BranoRaAlarmEnd.channel0)
                         {
                             get_next_sample = true;
                             block_data.Items.Add(new BranoRaAlarmEnd(last_sample_time.AddSeconds(-sensor_info.SensorInfo[sensor_data.Port].StorePeriod), 0));

@@ -63,7 +63,7 @@ namespace LoggerStandIn
 
     /// <summary>
     /// A sensor port and its log. A record is one code per channel: a sample, or an event whose
-    /// code stands in the first channel (the logger's alarm channel).
+    /// code stands in the last channel (the logger's alarm channel).
     /// </summary>
     public class LoggerPort
     {
@@ -84,11 +84,12 @@ namespace LoggerStandIn
         public int RelaySeconds = 30;
         private char[] _alarm_state;
 
-        public int NumSamples { get { return Records.Count(r => !IsEvent(r[0])); } }
+        public int NumSamples { get { return Records.Count(r => !IsEvent(r)); } }
         public DateTime Last { get { return Start.AddSeconds((long)StorePeriod * (NumSamples - 1)); } }
 
-        public static bool IsEvent(short code)
+        public static bool IsEvent(short[] record)
         {
+            short code = record[record.Length - 1];
             return code == TestStart || code == TestEnd || code == SensorChange || AlarmStart.Contains(code) || AlarmEnd.Contains(code);
         }
 
@@ -118,7 +119,7 @@ namespace LoggerStandIn
         public void AddEvent(short code)
         {
             short[] record = new short[Channels.Count];
-            record[0] = code;
+            record[record.Length - 1] = code;
             Records.Add(record);
         }
     }
@@ -344,7 +345,8 @@ namespace LoggerStandIn
         /// <summary>
         /// "dPPMMDDYYhhmmssNNNNNN": the records of NNNNNN samples of port PP from the given time,
         /// with the events logged between them, then a checksum byte, as many zeros as a record
-        /// has bytes, and a newline. Samples past the end of the log go out as missing samples.
+        /// has bytes, and a newline. The events after a block's last sample start the next block.
+        /// Samples past the end of the log go out as missing samples.
         /// </summary>
         byte[] SampleData(string request)
         {
@@ -358,17 +360,17 @@ namespace LoggerStandIn
             int sample = -1, sent = 0;
             foreach (short[] record in port.Records)
             {
-                bool is_event = LoggerPort.IsEvent(record[0]);
+                bool is_event = LoggerPort.IsEvent(record);
                 if (!is_event) sample++;
                 if (sample < first - 1 || (sample == first - 1 && !is_event)) continue;
-                if (!is_event && sent == count) break;
+                if (sent == count) break;
                 if (!is_event) sent++;
                 foreach (short code in record) { data.WriteByte((byte)(code >> 8)); data.WriteByte((byte)code); }
             }
             for (; sent < count; sent++)
             {
-                data.WriteByte(unchecked((byte)(LoggerPort.NoSample >> 8))); data.WriteByte(unchecked((byte)LoggerPort.NoSample));
                 for (int i = 1; i < port.Channels.Count; i++) { data.WriteByte(0); data.WriteByte(0); }
+                data.WriteByte(unchecked((byte)(LoggerPort.NoSample >> 8))); data.WriteByte(unchecked((byte)LoggerPort.NoSample));
             }
             byte checksum = (byte)data.ToArray().Sum(b => (int)b);
             if (CorruptNextChecksums > 0) { CorruptNextChecksums--; checksum++; }

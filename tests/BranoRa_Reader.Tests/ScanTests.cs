@@ -36,9 +36,8 @@ namespace BranoRa.Tests
             TestProgram.Start();
             Logger logger = Logger.Create(new[] { "TH", "TH" }, 2, 60);
             logger.SerialNumber = "0000007001";
-            using (TestProgram.StartLogger(logger))
+            using (TestProgram.StartLogger(logger, "127.0.0.1"))
             {
-                DevicePortRangesToScanDatabase.Instance.Clear();
                 DevicePortRangesToScanDatabase.Instance.Add(new DeviceIPPortRange("127.0.0.1"));
                 try
                 {
@@ -56,7 +55,8 @@ namespace BranoRa.Tests
                 }
                 finally
                 {
-                    DevicePortRangesToScanDatabase.Instance.Clear();
+                    DevicePortRangesToScanDatabase.Instance.Remove(new DeviceIPPortRange("127.0.0.1"));
+                    DevicePortRangesToScanDatabase.Instance.Remove(new DeviceIPPortRange("127.0.0.2"));
                 }
                 Assert.True(TestProgram.WaitFor(() => Link("127.0.0.1") == null, 15));
             }
@@ -66,7 +66,6 @@ namespace BranoRa.Tests
         public void RangeWithNoLoggerLeavesNoLink()
         {
             TestProgram.Start();
-            DevicePortRangesToScanDatabase.Instance.Clear();
             DevicePortRangesToScanDatabase.Instance.Add(new DeviceIPPortRange("127.0.0.3"));
             try
             {
@@ -75,7 +74,7 @@ namespace BranoRa.Tests
             }
             finally
             {
-                DevicePortRangesToScanDatabase.Instance.Clear();
+                DevicePortRangesToScanDatabase.Instance.Remove(new DeviceIPPortRange("127.0.0.3"));
             }
         }
 
@@ -87,20 +86,22 @@ namespace BranoRa.Tests
             DeviceData data = DeviceDatabase.Instance.Get(info) ?? DeviceDatabase.Instance.Add(info, new DeviceIPv4Port("127.0.0.9"));
             data.Name = "Freezer 7002";
 
-            DevicePortRangesToScanDatabase.Instance.Clear();
             DevicePortRangesToScanDatabase.Instance.Add(new DeviceIPPortRange("127.0.1.*"));
             DevicePortRangesToScanDatabase.Instance.Add(new DeviceSerialPortRange("COM3", "COM4"));
             try
             {
                 Assert.Equal("Freezer 7002", TestProgram.InFreshDomain<ReloadProbe, string>(p => p.NameOf("0000007002")));
-                Assert.Equal(new[] { "IP 127.0.1.*", "Serial COM3" }, TestProgram.InFreshDomain<ReloadProbe, string[]>(p => p.Ranges()));
+                string[] ranges = TestProgram.InFreshDomain<ReloadProbe, string[]>(p => p.Ranges());
+                Assert.Contains("IP 127.0.1.*", ranges);
+                Assert.Contains("Serial COM3", ranges);
 
                 DeviceDatabase.Instance.Remove(data.ID);
                 Assert.Equal("(missing)", TestProgram.InFreshDomain<ReloadProbe, string>(p => p.NameOf("0000007002")));
             }
             finally
             {
-                DevicePortRangesToScanDatabase.Instance.Clear();
+                DevicePortRangesToScanDatabase.Instance.Remove(new DeviceIPPortRange("127.0.1.*"));
+                DevicePortRangesToScanDatabase.Instance.Remove(new DeviceSerialPortRange("COM3", "COM4"));
             }
         }
     }

@@ -42,13 +42,51 @@ namespace BranoRa.Tests
             return condition();
         }
 
-        /// <summary>A stand-in logger listening on 127.0.0.1, which the program is pointed at.</summary>
-        public static LoggerServer StartLogger(Logger logger)
+        private static int logger_port;
+        private static LoggerServer linked_server;
+        private static int linked_id;
+        private static Logger linked_logger;
+
+        /// <summary>
+        /// A stand-in logger listening on the given loopback address. All of them share one port,
+        /// which the program's DeviceIPv4ClientPort setting points at.
+        /// </summary>
+        public static LoggerServer StartLogger(Logger logger, string address)
         {
             LoggerServer server = new LoggerServer(logger);
-            server.Listen(IPAddress.Loopback, 0);
-            Properties.Settings.Default["DeviceIPv4ClientPort"] = server.Port;
+            server.Listen(IPAddress.Parse(address), logger_port);
+            if (logger_port == 0)
+            {
+                logger_port = server.Port;
+                Properties.Settings.Default["DeviceIPv4ClientPort"] = logger_port;
+            }
             return server;
+        }
+
+        /// <summary>
+        /// A two-port logger at 127.0.0.5, found by the program's scanner and named "Test Logger";
+        /// the same one for the whole run. Returns its device id.
+        /// </summary>
+        public static int LinkedLogger(out Logger logger)
+        {
+            Start();
+            lock (sync)
+            {
+                if (linked_server == null)
+                {
+                    Logger created = Logger.Create(new[] { "TH", "TH" }, 30, 60);
+                    linked_server = StartLogger(created, "127.0.0.5");
+                    linked_logger = created;
+                    DevicePortRangesToScanDatabase.Instance.Add(new DeviceIPPortRange("127.0.0.5"));
+                    if (!WaitFor(() => DeviceLinkDatabase.Instance.Get(new DeviceIPv4Port("127.0.0.5")) != null, 30))
+                        throw new Exception("The scanner did not find the logger at 127.0.0.5");
+                    DeviceData data = DeviceLinkDatabase.Instance.Get(new DeviceIPv4Port("127.0.0.5")).DeviceData;
+                    data.Name = "Test Logger";
+                    linked_id = data.ID;
+                }
+                logger = linked_logger;
+                return linked_id;
+            }
         }
 
         /// <summary>Runs probe in a new application domain, which reads the saved files anew.</summary>
