@@ -83,5 +83,124 @@ namespace BranoRa.Tests
                 Assert.Equal(expected, curve.Labels.Select(l => l.Name + " " + (long)l.X).ToArray());
             }
         }
+
+        [Fact]
+        public void DownloadOfATimeRangeFromOnePortTakesOnlyThoseSamples()
+        {
+            Logger logger;
+            int id = TestProgram.LinkedLogger(out logger);
+            LoggerPort port = logger.Ports[1];
+            ChartData chart = NewChart();
+            BranoRaDownloadAction action = Action(id, chart);
+            action.DownloadData = true;
+            action.Port = 1;
+            action.SelectedStart = port.Start.AddSeconds(100 * 60 - 30);   // rounded up to sample 100
+            action.SelectedLast = port.Start.AddSeconds(200 * 60 + 30);    // rounded down to sample 200
+            action.Execute();
+            Assert.Null(action.Exception);
+
+            Assert.Equal(new[] { "Test Logger Sensor 2 [Temperature]", "Test Logger Sensor 2 [Humidity]" }, chart.Curves.Select(c => c.Name).ToArray());
+            double[] values = chart.Curves[1].Cast<BranoRaItem>().OfType<BranoRaValue>().Select(v => v.Value).ToArray();
+            List<Tuple<DateTime, double[]>> samples = Samples(port);
+            Assert.Equal(101, values.Length);
+            Assert.Equal(samples[100].Item1, chart.Curves[1].Start);
+            for (int i = 0; i < values.Length; i++)
+                Assert.Equal(samples[100 + i].Item2[1], values[i], 2);
+        }
+
+        [Fact]
+        public void DeviceInformationAlarmSettingsAndRebootComeFromTheLogger()
+        {
+            Logger logger;
+            int id = TestProgram.LinkedLogger(out logger);
+            lock (logger.Sync)
+            {
+                logger.Ports[0].Channels[0].Current = 31.5;
+                logger.Ports[1].Channels[1].Current = 55.25;
+            }
+            BranoRaDownloadAction action = Action(id, null);
+            action.DownloadCurrent = true;
+            action.DownloadDebugInfo = true;
+            action.DownloadAlarmInfo = true;
+            action.Execute();
+            Assert.Null(action.Exception);
+
+            Assert.Equal(logger.SerialNumber, action.DeviceInfo.SerialNumber);
+            Assert.Equal(DeviceType.TV2a, action.DeviceInfo.DeviceType);
+            Assert.Equal(2, action.DeviceInfo.NumPorts);
+            Assert.Equal(60, action.SensorInfoList[1].StorePeriod);
+            Assert.Equal(DeviceChannelType.DEVICE_CHANNEL_TYPE_HUMIDITY, action.SensorInfoList[1].Channels[1].ChannelType);
+            Assert.Equal(logger.Ports[1].Start, action.SensorInfoList[1].StartTime);
+
+            Assert.Equal(31.5, action.Current.GetValue(0, 0).Value, 3);
+            Assert.Equal(AlarmLimit.HIGH, action.Current.GetValue(0, 0).Alarm);
+            Assert.Equal(55.25, action.Current.GetValue(1, 1).Value, 3);
+            Assert.Equal(AlarmLimit.NEITHER, action.Current.GetValue(1, 1).Alarm);
+            Assert.Equal(DeviceCurrent.BatteryState.GOOD, action.Current.Battery);
+            Assert.Contains("Requests", action.DebugInfo.Info);
+
+            Assert.True(action.AlarmInfo.Known);
+            DeviceAlarmInfo.ChannelData limits = action.AlarmInfo.SensorDataList[0].ChannelDataList[0];
+            Assert.Equal(DeviceChannelType.DEVICE_CHANNEL_TYPE_TEMPERATURE, limits.ChannelType);
+            Assert.Equal(logger.Ports[0].Channels[0].LowLimit, limits.MinLimit, 3);
+            Assert.Equal(logger.Ports[0].Channels[0].HighLimit, limits.MaxLimit, 3);
+
+            int reboots = logger.Reboots;
+            BranoRaDownloadAction reboot = new BranoRaDownloadAction(id, null);
+            reboot.RebootToBootloader = true;
+            reboot.Execute();
+            Assert.Null(reboot.Exception);
+            Assert.Equal(reboots + 1, logger.Reboots);
+        }
+
+        static DeviceCom Connect()
+        {
+            return DeviceComFactory.GetDeviceCom(new BranoRaIPPortStream(new DeviceIPv4Port("127.0.0.5"), null));
+        }
+
+        [Fact]
+        public void RenamedSensorComesBackInTheSensorInfo()
+        {
+            Logger logger;
+            TestProgram.LinkedLogger(out logger);
+            Connect().UpdateSensorInfo('2', "Cold room shelf");
+            Assert.Equal("Cold room shelf", logger.Ports[1].Name);
+            Assert.Equal("Cold room shelf", Connect().DownloadSensorInfo()[1].SensorName);
+
+            Connect().UpdateSensorInfo('2', "");
+            Assert.Null(logger.Ports[1].Name);
+            Assert.Equal("", Connect().DownloadSensorInfo()[1].SensorName);
+        }
+
+        [Fact]
+        public void BadChecksumIsRequestedAgainAndSamplesPastTheLogAreMissing()
+        {
+            Logger logger;
+            TestProgram.LinkedLogger(out logger);
+            LoggerPort port = logger.Ports[0];
+            DeviceCom com = Connect();
+            DeviceInfo info = com.DownloadDeviceInfo();
+            DeviceSensorInfoList sensors = com.DownloadSensorInfo();
+            int requests = logger.Requests;
+
+            // Two corrupt replies: the block is asked for again and arrives whole.
+            logger.CorruptNextChecksums = 2;
+            DeviceSensorData data = com.DownloadData(null, 0, port.Start.AddSeconds(60 * 10), 20, info, sensors);
+            Assert.Equal(3, logger.Requests - requests);
+            Assert.Equal(20, data.Items.OfType<BranoRaSample>().Count());
+            Assert.DoesNotContain(data.Items, item => item is BranoRaChecksumMismatch);
+            Assert.Equal(Samples(port)[10].Item2[0], data.Items.OfType<BranoRaSample>().First()[0].Value, 2);
+
+            // Samples asked for past the end of the log come as missing samples.
+            int stored = port.NumSamples;
+            data = com.DownloadData(null, 0, port.Start.AddSeconds(60L * (stored - 2)), 5, info, sensors);
+            Assert.InRange(data.Items.OfType<BranoRaMissingSample>().Count(), 2, 3);
+
+            // A checksum that stays wrong ends the download with the mismatch noted.
+            logger.CorruptNextChecksums = 10;
+            data = com.DownloadData(null, 0, port.Start, 10, info, sensors);
+            logger.CorruptNextChecksums = 0;
+            Assert.Contains(data.Items, item => item is BranoRaChecksumMismatch);
+        }
     }
 }
