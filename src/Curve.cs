@@ -386,13 +386,12 @@ namespace BranoRa
 
             // write misc variables
             writer.WriteStartElement("ActiveColor");
-                // Color.ToString gives text such as "Color [Red]", and that text is not a name
-                // Color.FromName recognises on load.
-                writer.WriteString(_active_color.ToString());
+                // The colour's name, such as "Red", which Color.FromName reads back on load.
+                writer.WriteString(_active_color.Name);
             writer.WriteEndElement();   // ActiveColor
 
             writer.WriteStartElement("MissingColor");
-                writer.WriteString(_missing_color.ToString());
+                writer.WriteString(_missing_color.Name);
             writer.WriteEndElement();   // MissingColor
 
             writer.WriteStartElement("DeviceID");

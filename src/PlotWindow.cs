@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
 using ZedGraph;
 using Label = System.Windows.Forms.Label;
+using Timer = System.Windows.Forms.Timer;
 
 namespace BranoRa
 {
@@ -16,6 +19,11 @@ namespace BranoRa
         private MenuStrip menuStrip;
         private ToolStripMenuItem fileMenu;
         private ToolStripMenuItem exitMenuItem;
+        private ToolStripMenuItem viewMenu;
+        private ToolStripMenuItem celsiusMenuItem;
+        private ToolStripMenuItem fahrenheitMenuItem;
+        private ToolStripMenuItem legendMenuItem;
+        private Timer titleTimer;
         private ToolStripMenuItem devicesMenu;
         private ToolStripMenuItem toolsMenu;
         private ToolStripMenuItem diagnosticsMenuItem;
@@ -29,8 +37,14 @@ namespace BranoRa
             chart = new ChartData("BranoRa", 0, menuStrip.Height, ClientSize.Width,
                 ClientSize.Height - menuStrip.Height - statusStrip.Height, true, LegendPos.Bottom, SystemColors.Control);
             chart.AddToControlCollection(Controls);
+            chart.GraphContextMenu += new ChartData.GraphContextMenuHandler(chart_GraphContextMenu);
 
             Debug.SetHandles(this);
+
+            // The title shows the file and whether the chart has unsaved changes.
+            titleTimer = new Timer { Interval = 500 };
+            titleTimer.Tick += delegate { UpdateTitle(); };
+            titleTimer.Start();
         }
 
         /// <summary>
@@ -76,6 +90,163 @@ namespace BranoRa
             if (chart != null)
                 chart.SetSize(0, menuStrip.Height, ClientSize.Width,
                     Math.Max(0, ClientSize.Height - menuStrip.Height - statusStrip.Height));
+        }
+
+        private void UpdateTitle()
+        {
+            string text = "BranoRa Reader - " + (chart.Filename == null ? "Untitled" : System.IO.Path.GetFileName(chart.Filename)) + (chart.Modified ? " *" : "");
+            if (Text != text)
+                Text = text;
+        }
+
+        /// <summary>
+        /// Unsaved changes are saved, dropped or kept open as the user chooses.
+        /// </summary>
+        private bool AskToSave()
+        {
+            if (!chart.Modified || chart.CurveCount == 0)
+                return true;
+            DialogResult answer = MessageBox.Show(this, "Save the changes to the chart?", "BranoRa Reader", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+            if (answer == DialogResult.Yes)
+                return Save(chart.Filename);
+            return answer == DialogResult.No;
+        }
+
+        private void PlotWindow_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            if (e.CloseReason == CloseReason.UserClosing && !AskToSave())
+                e.Cancel = true;
+        }
+
+        private void openMenuItem_Click(object sender, EventArgs e)
+        {
+            if (!AskToSave())
+                return;
+            using (OpenFileDialog dialog = new OpenFileDialog { Filter = "BranoRa chart (*.txv)|*.txv" })
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK)
+                    return;
+                string user, key;
+                UserInfo.Instance.GetUserInfo(out user, out key);
+                while (chart.CurveCount > 0)
+                    chart.RemoveCurve(0);
+                List<string> warnings;
+                try
+                {
+                    warnings = txv.read(chart, dialog.FileName, user, key);
+                }
+                catch (Exception ex)
+                {
+                    warnings = new List<string> { "The file could not be read: " + ex.Message };
+                }
+                if (warnings.Count > 0)
+                    MessageBox.Show(this, string.Join(Environment.NewLine, warnings), "Opening " + System.IO.Path.GetFileName(dialog.FileName), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                chart.Modified = false;
+                UpdateTitle();
+            }
+        }
+
+        /// <summary>
+        /// Saves the chart, signed by the signed-in user if someone is; asks for a file name when
+        /// filename is null. Returns false when nothing was saved.
+        /// </summary>
+        private bool Save(string filename)
+        {
+            if (filename == null)
+                using (SaveFileDialog dialog = new SaveFileDialog { Filter = "BranoRa chart (*.txv)|*.txv", DefaultExt = "txv" })
+                {
+                    if (dialog.ShowDialog(this) != DialogResult.OK)
+                        return false;
+                    filename = dialog.FileName;
+                }
+            string user, key;
+            UserInfo.Instance.GetUserInfo(out user, out key);
+            try
+            {
+                if (user.Length > 0)
+                    txv.write(chart, filename, user, key);
+                else
+                    txv.write(chart, filename);
+                chart.Modified = false;
+                UpdateTitle();
+                debug("Saved " + filename);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, "Save failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
+            }
+        }
+
+        private void signInMenuItem_Click(object sender, EventArgs e)
+        {
+            using (Form dialog = new Form())
+            {
+                TextBox user = new TextBox { Location = new Point(90, 12), Width = 185 };
+                TextBox key = new TextBox { Location = new Point(90, 42), Width = 185, UseSystemPasswordChar = true };
+                dialog.Controls.AddRange(new Control[] {
+                    new Label { Text = "User name:", Location = new Point(12, 15), Width = 75 }, user,
+                    new Label { Text = "Key:", Location = new Point(12, 45), Width = 75 }, key });
+                if (AskDialog(dialog, "Sign In", 80) == DialogResult.OK && user.Text.Trim().Length > 0)
+                {
+                    UserInfo.Instance.SetUserInfo(user.Text.Trim(), key.Text);
+                    debug("Signed in as " + user.Text.Trim());
+                }
+            }
+        }
+
+        private void SetUnits(Temperature.Units units)
+        {
+            Temperature.Instance.Setting = units;
+            celsiusMenuItem.Checked = units == Temperature.Units.CELSIUS;
+            fahrenheitMenuItem.Checked = units == Temperature.Units.FAHRENHEIGHT;
+        }
+
+        /// <summary>
+        /// The chart's context menu: the limits of each kind of axis on the chart, and removing a
+        /// curve.
+        /// </summary>
+        private void chart_GraphContextMenu(ChartData sender, ContextMenuStrip menuStrip)
+        {
+            menuStrip.Items.Add(new ToolStripSeparator());
+            foreach (DeviceChannelType type in chart.Curves.Select(c => c.SensorInfo.Channels[c.Channel].ChannelType).Distinct())
+            {
+                DeviceChannelType axis = type;
+                menuStrip.Items.Add(DeviceChannelTypeConvert.Name(axis) + " Axis Limits...", null, delegate { AxisLimits(axis); });
+            }
+            ToolStripMenuItem remove = new ToolStripMenuItem("Remove Curve");
+            foreach (Curve curve in chart.Curves)
+            {
+                Curve c = curve;
+                remove.DropDownItems.Add(c.Name, null, delegate { chart.RemoveCurve(c); });
+            }
+            remove.Enabled = chart.CurveCount > 0;
+            menuStrip.Items.Add(remove);
+        }
+
+        /// <summary>
+        /// Fixes an axis's minimum and maximum, or leaves either automatic.
+        /// </summary>
+        private void AxisLimits(DeviceChannelType type)
+        {
+            using (Form dialog = new Form())
+            {
+                TextBox min = new TextBox { Text = chart.GetMin(type).ToString(), Location = new Point(90, 12), Width = 90 };
+                TextBox max = new TextBox { Text = chart.GetMax(type).ToString(), Location = new Point(90, 42), Width = 90 };
+                CheckBox min_auto = new CheckBox { Text = "Automatic", Checked = !chart.IsMinLocked(type), Location = new Point(190, 12) };
+                CheckBox max_auto = new CheckBox { Text = "Automatic", Checked = !chart.IsMaxLocked(type), Location = new Point(190, 42) };
+                dialog.Controls.AddRange(new Control[] {
+                    new Label { Text = "Minimum:", Location = new Point(12, 15), Width = 75 }, min, min_auto,
+                    new Label { Text = "Maximum:", Location = new Point(12, 45), Width = 75 }, max, max_auto });
+                if (AskDialog(dialog, DeviceChannelTypeConvert.Name(type) + " Axis", 80) != DialogResult.OK)
+                    return;
+                double value;
+                if (min_auto.Checked) { chart.UnlockMin(type); chart.SetMinAuto(type, true); }
+                else if (double.TryParse(min.Text, out value)) chart.LockMin(type, value);
+                if (max_auto.Checked) { chart.UnlockMax(type); chart.SetMaxAuto(type, true); }
+                else if (double.TryParse(max.Text, out value)) chart.LockMax(type, value);
+            }
         }
 
         private void PlotWindow_FormClosed(object sender, FormClosedEventArgs e)
@@ -273,6 +444,10 @@ namespace BranoRa
             this.fileMenu = new System.Windows.Forms.ToolStripMenuItem();
             this.exitMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.devicesMenu = new System.Windows.Forms.ToolStripMenuItem();
+            this.viewMenu = new System.Windows.Forms.ToolStripMenuItem();
+            this.celsiusMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.fahrenheitMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.legendMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.toolsMenu = new System.Windows.Forms.ToolStripMenuItem();
             this.diagnosticsMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.statusStrip = new System.Windows.Forms.StatusStrip();
@@ -283,18 +458,40 @@ namespace BranoRa
             //
             // menuStrip
             //
-            this.menuStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { this.fileMenu, this.devicesMenu, this.toolsMenu });
+            this.menuStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { this.fileMenu, this.viewMenu, this.devicesMenu, this.toolsMenu });
             this.menuStrip.Name = "menuStrip";
             this.menuStrip.Text = "menuStrip";
             //
             // fileMenu
             //
-            this.fileMenu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { this.exitMenuItem });
+            this.fileMenu.DropDownItems.Add("&Open...", null, new System.EventHandler(this.openMenuItem_Click));
+            this.fileMenu.DropDownItems.Add("&Save", null, delegate { Save(chart.Filename); });
+            this.fileMenu.DropDownItems.Add("Save &As...", null, delegate { Save(null); });
+            this.fileMenu.DropDownItems.Add("&Print...", null, delegate { chart.Print(); });
+            this.fileMenu.DropDownItems.Add(new System.Windows.Forms.ToolStripSeparator());
+            this.fileMenu.DropDownItems.Add("Sign &In...", null, new System.EventHandler(this.signInMenuItem_Click));
+            this.fileMenu.DropDownItems.Add("Sign O&ut", null, delegate { UserInfo.Instance.SetUserInfo("", ""); debug("Signed out"); });
+            this.fileMenu.DropDownItems.Add(new System.Windows.Forms.ToolStripSeparator());
+            this.fileMenu.DropDownItems.Add(this.exitMenuItem);
             this.fileMenu.Name = "fileMenu";
             this.fileMenu.Text = "&File";
             this.exitMenuItem.Name = "exitMenuItem";
             this.exitMenuItem.Text = "E&xit";
             this.exitMenuItem.Click += new System.EventHandler(this.exitMenuItem_Click);
+            //
+            // viewMenu
+            //
+            this.celsiusMenuItem.Text = "&Celsius";
+            this.celsiusMenuItem.Checked = true;
+            this.celsiusMenuItem.Click += delegate { SetUnits(Temperature.Units.CELSIUS); };
+            this.fahrenheitMenuItem.Text = "&Fahrenheit";
+            this.fahrenheitMenuItem.Click += delegate { SetUnits(Temperature.Units.FAHRENHEIGHT); };
+            this.legendMenuItem.Text = "&Legend";
+            this.legendMenuItem.Checked = true;
+            this.legendMenuItem.Click += delegate { legendMenuItem.Checked = !legendMenuItem.Checked; chart.UpdateLegend(legendMenuItem.Checked, LegendPos.Bottom); };
+            this.viewMenu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { this.celsiusMenuItem, this.fahrenheitMenuItem, new System.Windows.Forms.ToolStripSeparator(), this.legendMenuItem });
+            this.viewMenu.Name = "viewMenu";
+            this.viewMenu.Text = "&View";
             //
             // devicesMenu: filled each time it opens
             //
@@ -330,6 +527,7 @@ namespace BranoRa
             this.Text = "BranoRa Reader";
             this.Shown += new System.EventHandler(this.PlotWindow_Shown);
             this.Resize += new System.EventHandler(this.PlotWindow_Resize);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.PlotWindow_FormClosing);
             this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.PlotWindow_FormClosed);
             this.menuStrip.ResumeLayout(false);
             this.menuStrip.PerformLayout();
