@@ -686,7 +686,7 @@ namespace BranoRa
 		}
 		public void AddBatteryLow(StatusFusion status_fusion, StatusFusion.CommonEvent battery_low)
 		{
-			AddEvent(status_fusion, battery_low, StatusItem.EventType.BATTERY_LOW);
+			AddEvent(status_fusion, battery_low, StatusItem.EventType.NEW_BATTERY_LOW);
 		}
 		public void RemoveBatteryLow(StatusFusion status_fusion, StatusFusion.CommonEvent battery_low)
 		{

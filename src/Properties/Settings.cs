@@ -12,7 +12,7 @@ namespace BranoRa.Properties
         public static Settings Default { get { return defaultInstance; } }
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("1000")]
+        [global::System.Configuration.DefaultSettingValueAttribute("200")]
         public int DiagnosticsLineHistory { get { return (int)this["DiagnosticsLineHistory"]; } }
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]

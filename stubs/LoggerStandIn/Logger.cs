@@ -141,6 +141,7 @@ namespace LoggerStandIn
         public int Reboots;
         public int CorruptNextChecksums;      // the next blocks sent carry a wrong checksum
         public int Requests;
+        public int DataRequests;
         public readonly object Sync = new object();
 
         public DateTime Clock { get { return DateTime.Now.Add(ClockOffset); } }
@@ -350,6 +351,7 @@ namespace LoggerStandIn
         /// </summary>
         byte[] SampleData(string request)
         {
+            DataRequests++;
             int number = int.Parse(request.Substring(1, 2));
             LoggerPort port = Ports[number - 1];
             DateTime start = DateTime.ParseExact(request.Substring(3, 12), "MMddyyHHmmss", CultureInfo.InvariantCulture);
