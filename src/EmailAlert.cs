@@ -1023,11 +1023,11 @@ namespace BranoRa
                     config_section.SectionInformation.AllowExeDefinition = ConfigurationAllowExeDefinition.MachineToLocalUser;
                     config_section.SectionInformation.AllowOverride = true;
                     config_section.SectionInformation.Type = "BranoRa.EmailAlertConfigurationSection, BranoRa_Reader";
-                    config_section.EmailAlertConfiguration = instance;
+                    config_section.EmailAlertConfiguration = new EmailAlertConfiguration(instance);
                     config.Sections.Add(section, config_section);
                 }
                 else {
-                    config_section.EmailAlertConfiguration = instance;
+                    config_section.EmailAlertConfiguration = new EmailAlertConfiguration(instance);
                 }
 
                 config.Save(ConfigurationSaveMode.Modified);

@@ -40,6 +40,7 @@ namespace BranoRa
             chart.GraphContextMenu += new ChartData.GraphContextMenuHandler(chart_GraphContextMenu);
 
             Debug.SetHandles(this);
+            EmailAlertSingleton.Instance.StoreX509CertificateException += new EmailAlert.StoreX509CertificateExceptionDelegate(TrustCertificate);
 
             // The title shows the file and whether the chart has unsaved changes.
             titleTimer = new Timer { Interval = 500 };
@@ -90,6 +91,18 @@ namespace BranoRa
             if (chart != null)
                 chart.SetSize(0, menuStrip.Height, ClientSize.Width,
                     Math.Max(0, ClientSize.Height - menuStrip.Height - statusStrip.Height));
+        }
+
+        /// <summary>
+        /// Asks whether to trust an SMTP server's certificate that could not be verified; on a
+        /// yes it is kept in the user's certificate store.
+        /// </summary>
+        private bool TrustCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain)
+        {
+            Func<bool> ask = () => MessageBox.Show(this, "The SMTP server's certificate could not be verified:" + Environment.NewLine + certificate.Subject
+                + Environment.NewLine + "Issued by " + certificate.Issuer + Environment.NewLine + Environment.NewLine + "Trust it from now on?",
+                "E-mail Alerts", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes;
+            return InvokeRequired ? (bool)Invoke(ask) : ask();
         }
 
         private void UpdateTitle()
@@ -504,6 +517,8 @@ namespace BranoRa
             // toolsMenu
             //
             this.toolsMenu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { this.diagnosticsMenuItem });
+            this.toolsMenu.DropDownItems.Add("&E-mail Alert Settings...", null, delegate { new EmailAlertSettingsDialog().ShowDialog(this); });
+            this.toolsMenu.DropDownItems.Add("E-mail Alert &History", null, delegate { EmailAlertHistoryWindow.ShowWindow(); });
             this.toolsMenu.Name = "toolsMenu";
             this.toolsMenu.Text = "&Tools";
             this.diagnosticsMenuItem.Name = "diagnosticsMenuItem";
