@@ -29,6 +29,7 @@ namespace BranoRa
         private ToolStripMenuItem diagnosticsMenuItem;
         private StatusStrip statusStrip;
         private ToolStripStatusLabel statusLabel;
+        private ToolStripStatusLabel deviceStatusLabel;
 
         public PlotWindow(string[] args)
         {
@@ -41,6 +42,10 @@ namespace BranoRa
 
             Debug.SetHandles(this);
             EmailAlertSingleton.Instance.StoreX509CertificateException += new EmailAlert.StoreX509CertificateExceptionDelegate(TrustCertificate);
+
+            // Automatic downloads, and the overall device status beside the status line.
+            ScheduledDownload.StartAll();
+            DeviceStatusWindow.Instance.StatusUpdate += new DeviceStatusWindow.StatusUpdateDelegate(DeviceStatusUpdated);
 
             // The title shows the file and whether the chart has unsaved changes.
             titleTimer = new Timer { Interval = 500 };
@@ -103,6 +108,82 @@ namespace BranoRa
                 + Environment.NewLine + "Issued by " + certificate.Issuer + Environment.NewLine + Environment.NewLine + "Trust it from now on?",
                 "E-mail Alerts", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes;
             return InvokeRequired ? (bool)Invoke(ask) : ask();
+        }
+
+        private delegate void DeviceStatusUpdatedDelegate(DeviceStatusWindow window, DeviceStatusWindow.StatusAllEnum status);
+
+        private void DeviceStatusUpdated(DeviceStatusWindow window, DeviceStatusWindow.StatusAllEnum status)
+        {
+            if (IsDisposed)
+                return;
+            if (InvokeRequired)
+            {
+                BeginInvoke(new DeviceStatusUpdatedDelegate(DeviceStatusUpdated), window, status);
+                return;
+            }
+            deviceStatusLabel.Text = "Devices: " + status;
+            deviceStatusLabel.BackColor = status == DeviceStatusWindow.StatusAllEnum.OK ? SystemColors.Control
+                : status == DeviceStatusWindow.StatusAllEnum.LOW_BATTERY ? Color.Yellow : Color.Red;
+        }
+
+        /// <summary>
+        /// Lists a device's download schedules, adds one (file name base, how often a new file
+        /// starts, the sensors) and removes the chosen one.
+        /// </summary>
+        private void EditSchedules(int id)
+        {
+            using (Form dialog = new Form())
+            {
+                ListBox list = new ListBox { Location = new Point(12, 12), Size = new Size(265, 80) };
+                Action fill = () =>
+                {
+                    list.Items.Clear();
+                    foreach (DownloadSchedule s in DownloadDatabase.Instance.Schedules)
+                        if (s.DeviceDataID == id)
+                            list.Items.Add(s.ID + ": " + s.FilenameBase + " " + s.NewFileFrequency);
+                };
+                fill();
+                TextBox filename = new TextBox { Location = new Point(90, 100), Width = 150, Text = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), DeviceDatabase.Instance.DeviceName(id)) };
+                Button browse = new Button { Text = "...", Location = new Point(245, 99), Width = 32 };
+                browse.Click += delegate
+                {
+                    using (SaveFileDialog save = new SaveFileDialog { FileName = filename.Text })
+                        if (save.ShowDialog(dialog) == DialogResult.OK)
+                            filename.Text = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(save.FileName), System.IO.Path.GetFileNameWithoutExtension(save.FileName));
+                };
+                ComboBox frequency = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(90, 130), Width = 187 };
+                frequency.Items.AddRange(Enum.GetNames(typeof(DownloadSchedule.NewFileFrequencyEnum)));
+                frequency.SelectedIndex = 0;
+                TextBox sensors = new TextBox { Location = new Point(90, 160), Width = 187, Text = "1, 2" };
+                Button add = new Button { Text = "Add", Location = new Point(12, 190) };
+                Button remove = new Button { Text = "Remove", Location = new Point(95, 190) };
+                add.Click += delegate
+                {
+                    DownloadSchedule schedule = new DownloadSchedule();
+                    schedule.DeviceDataID = id;
+                    schedule.FilenameBase = filename.Text.Trim();
+                    schedule.NewFileFrequency = (DownloadSchedule.NewFileFrequencyEnum)frequency.SelectedIndex;
+                    foreach (string number in sensors.Text.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                    {
+                        int sensor;
+                        if (int.TryParse(number, out sensor) && sensor > 0)
+                            schedule.Ports.Add(new PortConfigurationElement(sensor - 1));
+                    }
+                    DownloadDatabase.Instance.Add(schedule);
+                    fill();
+                };
+                remove.Click += delegate
+                {
+                    if (list.SelectedItem != null)
+                        DownloadDatabase.Instance.Remove(int.Parse(list.SelectedItem.ToString().Split(':')[0]));
+                    fill();
+                };
+                dialog.Controls.AddRange(new Control[] { list,
+                    new Label { Text = "File name:", Location = new Point(12, 103), Width = 75 }, filename, browse,
+                    new Label { Text = "New file:", Location = new Point(12, 133), Width = 75 }, frequency,
+                    new Label { Text = "Sensors:", Location = new Point(12, 163), Width = 75 }, sensors, add, remove });
+                AskDialog(dialog, "Download Schedules - " + DeviceDatabase.Instance.DeviceName(id), 225);
+            }
         }
 
         private void UpdateTitle()
@@ -298,6 +379,7 @@ namespace BranoRa
                 item.DropDownItems.Add("Download &All Data", null, delegate { DownloadAll(id); });
                 item.DropDownItems.Add("Download &Time Range...", null, delegate { DownloadRange(id); });
                 item.DropDownItems.Add("A&bort Downloads", null, delegate { BranoRaDownloadActionList.Instance.AbortDownloads(id, chart, false); });
+                item.DropDownItems.Add("Download Sc&hedules...", null, delegate { EditSchedules(id); });
                 item.DropDownItems.Add(new ToolStripSeparator());
                 item.DropDownItems.Add("Device &Information", null, delegate { ShowDeviceInformation(id); });
                 item.DropDownItems.Add("Alarm &Settings", null, delegate { new AlarmSettings(id).Show(this); });
@@ -465,6 +547,7 @@ namespace BranoRa
             this.diagnosticsMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.statusStrip = new System.Windows.Forms.StatusStrip();
             this.statusLabel = new System.Windows.Forms.ToolStripStatusLabel();
+            this.deviceStatusLabel = new System.Windows.Forms.ToolStripStatusLabel();
             this.menuStrip.SuspendLayout();
             this.statusStrip.SuspendLayout();
             this.SuspendLayout();
@@ -503,6 +586,7 @@ namespace BranoRa
             this.legendMenuItem.Checked = true;
             this.legendMenuItem.Click += delegate { legendMenuItem.Checked = !legendMenuItem.Checked; chart.UpdateLegend(legendMenuItem.Checked, LegendPos.Bottom); };
             this.viewMenu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { this.celsiusMenuItem, this.fahrenheitMenuItem, new System.Windows.Forms.ToolStripSeparator(), this.legendMenuItem });
+            this.viewMenu.DropDownItems.Add("&Device Status", null, delegate { DeviceStatusWindow.Instance.Visible = true; });
             this.viewMenu.Name = "viewMenu";
             this.viewMenu.Text = "&View";
             //
@@ -527,7 +611,12 @@ namespace BranoRa
             //
             // statusStrip
             //
-            this.statusStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { this.statusLabel });
+            this.statusStrip.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { this.statusLabel, this.deviceStatusLabel });
+            this.statusLabel.Spring = true;
+            this.statusLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            this.deviceStatusLabel.Name = "deviceStatusLabel";
+            this.deviceStatusLabel.Text = "Devices: OK";
+            this.deviceStatusLabel.Click += delegate { DeviceStatusWindow.Instance.Visible = true; };
             this.statusStrip.Name = "statusStrip";
             this.statusLabel.Name = "statusLabel";
             this.statusLabel.Text = "Ready";

@@ -74,5 +74,9 @@ namespace BranoRa.Properties
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("True")]
         public bool ChartPrintDrawTimestamp { get { return (bool)this["ChartPrintDrawTimestamp"]; } }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("300")]
+        public int DownloadScheduleInterval { get { return (int)this["DownloadScheduleInterval"]; } }
     }
 }

@@ -145,6 +145,12 @@ namespace BranoRa.Tests
             Assert.Equal(logger.Ports[0].Channels[0].LowLimit, limits.MinLimit, 3);
             Assert.Equal(logger.Ports[0].Channels[0].HighLimit, limits.MaxLimit, 3);
 
+            lock (logger.Sync)
+            {
+                logger.Ports[0].Channels[0].Current = 21.5;
+                logger.Ports[1].Channels[1].Current = 45;
+            }
+
             int reboots = logger.Reboots;
             BranoRaDownloadAction reboot = new BranoRaDownloadAction(id, null);
             reboot.RebootToBootloader = true;
