@@ -141,7 +141,7 @@ namespace LoggerStandIn
         public int Reboots;
         public int CorruptNextChecksums;      // the next blocks sent carry a wrong checksum
         public int Requests;
-        public int DataRequests;
+        public readonly int[] Asked = new int[128];   // requests by command letter
         public readonly object Sync = new object();
 
         public DateTime Clock { get { return DateTime.Now.Add(ClockOffset); } }
@@ -224,6 +224,7 @@ namespace LoggerStandIn
                 Requests++;
                 CatchUp();
                 if (request.Length == 0) return null;
+                if (request[0] < 128) Asked[request[0]]++;
                 switch (request[0])
                 {
                     case 'I': return Text(DeviceInfo());
@@ -351,7 +352,6 @@ namespace LoggerStandIn
         /// </summary>
         byte[] SampleData(string request)
         {
-            DataRequests++;
             int number = int.Parse(request.Substring(1, 2));
             LoggerPort port = Ports[number - 1];
             DateTime start = DateTime.ParseExact(request.Substring(3, 12), "MMddyyHHmmss", CultureInfo.InvariantCulture);

@@ -187,12 +187,12 @@ namespace BranoRa.Tests
             DeviceCom com = Connect();
             DeviceInfo info = com.DownloadDeviceInfo();
             DeviceSensorInfoList sensors = com.DownloadSensorInfo();
-            int requests = logger.DataRequests;
+            int requests = logger.Asked['d'];
 
             // Two corrupt replies: the block is asked for again and arrives whole.
             logger.CorruptNextChecksums = 2;
             DeviceSensorData data = com.DownloadData(null, 0, port.Start.AddSeconds(60 * 10), 20, info, sensors);
-            Assert.Equal(3, logger.DataRequests - requests);
+            Assert.Equal(3, logger.Asked['d'] - requests);
             Assert.Equal(20, data.Items.OfType<BranoRaSample>().Count());
             Assert.DoesNotContain(data.Items, item => item is BranoRaChecksumMismatch);
             Assert.Equal(Samples(port)[10].Item2[0], data.Items.OfType<BranoRaSample>().First()[0].Value, 2);

@@ -48,10 +48,10 @@ namespace BranoRa.Tests
                     Assert.Equal(data.ID, Link("127.0.0.1").DeviceData.ID);
 
                     // Another pass of the scanner leaves the linked port alone.
-                    int requests = logger.Requests;
+                    int requests = logger.Asked['I'];
                     DevicePortRangesToScanDatabase.Instance.Add(new DeviceIPPortRange("127.0.0.2"));
                     System.Threading.Thread.Sleep(5000);
-                    Assert.Equal(requests, logger.Requests);
+                    Assert.Equal(requests, logger.Asked['I']);
                 }
                 finally
                 {
