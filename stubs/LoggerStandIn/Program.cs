@@ -51,6 +51,7 @@ Commands on standard input:
                         case "--period": period = int.Parse(args[++i]); break;
                         case "--serial": serial = args[++i]; break;
                         case "--battery-low": battery_low = true; break;
+                        case "--help": Console.WriteLine(Usage); return 0;
                         default: throw new ArgumentException("Unknown option " + args[i]);
                     }
                 }
