@@ -14,7 +14,7 @@ namespace BranoRa
         private RadioButton direct = new RadioButton { Text = "Deliver to the recipients' mail servers", AutoSize = true };
         private RadioButton useServer = new RadioButton { Text = "Send through an SMTP server:", AutoSize = true };
         private TextBox server = new TextBox();
-        private NumericUpDown port = new NumericUpDown { Minimum = 1, Maximum = 65535 };
+        private NumericUpDown port = new NumericUpDown { Minimum = 0, Maximum = 65535 };
         private CheckBox defaultCredentials = new CheckBox { Text = "Use default credentials", AutoSize = true };
         private TextBox username = new TextBox();
         private TextBox password = new TextBox { UseSystemPasswordChar = true };
