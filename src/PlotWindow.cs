@@ -53,11 +53,6 @@ namespace BranoRa
             titleTimer.Start();
         }
 
-        /// <summary>
-        /// The chart the window shows.
-        /// </summary>
-        public ChartData Chart { get { return chart; } }
-
         private delegate void debugDelegate(string text);
 
         /// <summary>
