@@ -89,18 +89,29 @@ namespace BranoRa.Tests
             }
         }
 
-        /// <summary>Runs probe in a new application domain, which reads the saved files anew.</summary>
+        /// <summary>
+        /// Runs probe in a new application domain, which reads the saved files anew. It tries again
+        /// when a file it reads is being rewritten by the running program at that moment (the
+        /// config files are not written atomically).
+        /// </summary>
         public static TResult InFreshDomain<TProbe, TResult>(Func<TProbe, TResult> run) where TProbe : MarshalByRefObject
         {
-            AppDomain domain = AppDomain.CreateDomain("fresh", null, AppDomain.CurrentDomain.SetupInformation);
-            try
+            for (int attempt = 1; ; attempt++)
             {
-                TProbe probe = (TProbe)domain.CreateInstanceAndUnwrap(typeof(TProbe).Assembly.FullName, typeof(TProbe).FullName);
-                return run(probe);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
+                AppDomain domain = AppDomain.CreateDomain("fresh", null, AppDomain.CurrentDomain.SetupInformation);
+                try
+                {
+                    TProbe probe = (TProbe)domain.CreateInstanceAndUnwrap(typeof(TProbe).Assembly.FullName, typeof(TProbe).FullName);
+                    return run(probe);
+                }
+                catch (System.Configuration.ConfigurationErrorsException) when (attempt < 5)
+                {
+                    Thread.Sleep(500);
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                }
             }
         }
     }
