@@ -18,7 +18,6 @@ namespace BranoRa
         private static readonly Dictionary<int, ScheduledDownload> running = new Dictionary<int, ScheduledDownload>();
 
         private readonly int _schedule_id;
-        private Thread _thread;
         private volatile bool _stop;
         private readonly AutoResetEvent _wake = new AutoResetEvent(false);
         private string _filename;
@@ -35,7 +34,7 @@ namespace BranoRa
                 Start(schedule.ID);
             DownloadDatabase.Instance.ScheduleAdded += (sender, dsid) => Start(dsid);
             DownloadDatabase.Instance.ScheduleRemoving += (sender, dsid) => Stop(dsid);
-            BranoRaExit.AddCallback(delegate { foreach (int dsid in running.Keys.ToList()) Stop(dsid); });
+            BranoRaExit.AddCallback(delegate { List<int> ids; lock (running) ids = running.Keys.ToList(); foreach (int dsid in ids) Stop(dsid); });
         }
 
         private static void Start(int dsid)
@@ -44,8 +43,7 @@ namespace BranoRa
             if (schedule == null) return;
             ScheduledDownload runner = new ScheduledDownload(schedule);
             lock (running) running[dsid] = runner;
-            runner._thread = new Thread(runner.Run) { Name = "Download Schedule " + dsid, IsBackground = true };
-            runner._thread.Start();
+            new Thread(runner.Run) { Name = "Download Schedule " + dsid, IsBackground = true }.Start();
         }
 
         private static void Stop(int dsid)

@@ -74,8 +74,9 @@ namespace BranoRa.Tests
                     Assert.Equal(samples[i].Item2[0], values[i], 2);
                 Assert.Equal(port.Start, curve.Start);
 
-                // Alarm starts and ends of the temperature channel, and the test, as vertical lines.
-                var expected = Events(port).Where(e => e.Item1 != LoggerPort.AlarmStart[1] && e.Item1 != LoggerPort.AlarmEnd[1] && e.Item2 <= samples[values.Length - 1].Item1)
+                // Alarm starts and ends of the temperature channel, and the test, as vertical lines
+                // (events after the newest sample come with the next block the logger sends).
+                var expected = Events(port).Where(e => e.Item1 != LoggerPort.AlarmStart[1] && e.Item1 != LoggerPort.AlarmEnd[1] && e.Item2 < samples[values.Length - 1].Item1)
                     .Select(e => (e.Item1 == LoggerPort.TestStart ? VerticalLine.test_start_label : e.Item1 == LoggerPort.TestEnd ? VerticalLine.test_end_label
                                  : e.Item1 == LoggerPort.AlarmStart[0] ? VerticalLine.alarm_start_label : VerticalLine.alarm_end_label) + " " + e.Item2.Ticks).ToArray();
                 Assert.Contains(expected, e => e.StartsWith(VerticalLine.alarm_start_label));

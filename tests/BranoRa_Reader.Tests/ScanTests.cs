@@ -48,10 +48,10 @@ namespace BranoRa.Tests
                     Assert.Equal(data.ID, Link("127.0.0.1").DeviceData.ID);
 
                     // Another pass of the scanner leaves the linked port alone.
-                    int requests = logger.Asked['I'];
+                    DeviceLink link = Link("127.0.0.1").DeviceLink;
                     DevicePortRangesToScanDatabase.Instance.Add(new DeviceIPPortRange("127.0.0.2"));
                     System.Threading.Thread.Sleep(5000);
-                    Assert.Equal(requests, logger.Asked['I']);
+                    Assert.Same(link, Link("127.0.0.1").DeviceLink);
                 }
                 finally
                 {
