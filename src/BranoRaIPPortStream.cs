@@ -41,6 +41,8 @@ namespace BranoRa
                 _socket = socket;
                 _always_open = true;
                 StartThread();
+                // Only shutdown closes such a socket, which ends the receive thread.
+                BranoRaExit.AddCallback(delegate { _abort = true; socket.Close(); });
             }
             else
             {

@@ -36,7 +36,9 @@ namespace BranoRa
                 _mutex.WaitOne();
                 try
                 {
-                    DeviceLinks.Remove(device_link);
+                    // By reference: DeviceLink is a ConfigurationElement, whose Equals takes any
+                    // two links as equal, so List.Remove would drop the first link in the list.
+                    DeviceLinks.RemoveAll(link => link == device_link);
                     // Closes while the registry mutex is held, so this waits for any operation
                     // holding that device's lock.
                     device_link.CloseDevice();

@@ -484,7 +484,7 @@ namespace BranoRa
 			for (int n = 0; n < events.Count; n++)
 			{
 				StatusItem item = events[n];
-				string s = item.ToString();
+				item.Label.Text = item.ToString();
 				item.Label.Location = new System.Drawing.Point(0, y);
 				y = y + item.Label.Height;
 				eventPanel.Controls.Add(item.Label);

@@ -563,7 +563,8 @@ namespace BranoRa
                     ddcs.DownloadDatabaseElement.Clear();
                     for (int i = 0; i < Schedules.Count; i++) ddcs.DownloadDatabaseElement.Add(Schedules[i]);
                 }
-                config.Save(ConfigurationSaveMode.Modified);
+                // Full: in Modified mode a reloaded port 0, equal to the default, is left out.
+                config.Save(ConfigurationSaveMode.Full);
                 ConfigurationManager.RefreshSection(keyname);
                 Debug.log("Configuration file is: " + config.FilePath);
             }

@@ -215,24 +215,36 @@ namespace BranoRa
             {
                 if (dialog.ShowDialog(this) != DialogResult.OK)
                     return;
-                string user, key;
-                UserInfo.Instance.GetUserInfo(out user, out key);
-                while (chart.CurveCount > 0)
-                    chart.RemoveCurve(0);
-                List<string> warnings;
-                try
-                {
-                    warnings = txv.read(chart, dialog.FileName, user, key);
-                }
-                catch (Exception ex)
-                {
-                    warnings = new List<string> { "The file could not be read: " + ex.Message };
-                }
+                List<string> warnings = Open(dialog.FileName);
                 if (warnings.Count > 0)
                     MessageBox.Show(this, string.Join(Environment.NewLine, warnings), "Opening " + System.IO.Path.GetFileName(dialog.FileName), MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                chart.Modified = false;
-                UpdateTitle();
             }
+        }
+
+        /// <summary>
+        /// Reads a chart file into the chart, which clears itself once the file is found readable.
+        /// A file that fails after that leaves no file name that Save would write over. Returns
+        /// the warnings.
+        /// </summary>
+        private List<string> Open(string filename)
+        {
+            string user, key;
+            UserInfo.Instance.GetUserInfo(out user, out key);
+            List<Curve> before = chart.Curves.ToList();
+            List<string> warnings;
+            try
+            {
+                warnings = txv.read(chart, filename, user, key);
+            }
+            catch (Exception ex)
+            {
+                warnings = new List<string> { "The file could not be read: " + ex.Message };
+                if (!chart.Curves.SequenceEqual(before))
+                    chart.Filename = null;
+            }
+            chart.Modified = false;
+            UpdateTitle();
+            return warnings;
         }
 
         /// <summary>
@@ -319,10 +331,12 @@ namespace BranoRa
         /// </summary>
         private void AxisLimits(DeviceChannelType type)
         {
+            // The chart keeps temperatures in Celsius; the dialog shows the axis's unit.
+            bool fahrenheit = type == DeviceChannelType.DEVICE_CHANNEL_TYPE_TEMPERATURE && Temperature.Instance.Setting == Temperature.Units.FAHRENHEIGHT;
             using (Form dialog = new Form())
             {
-                TextBox min = new TextBox { Text = chart.GetMin(type).ToString(), Location = new Point(90, 12), Width = 90 };
-                TextBox max = new TextBox { Text = chart.GetMax(type).ToString(), Location = new Point(90, 42), Width = 90 };
+                TextBox min = new TextBox { Text = (fahrenheit ? Temperature.CelsiusToFahrenheit(chart.GetMin(type)) : chart.GetMin(type)).ToString(), Location = new Point(90, 12), Width = 90 };
+                TextBox max = new TextBox { Text = (fahrenheit ? Temperature.CelsiusToFahrenheit(chart.GetMax(type)) : chart.GetMax(type)).ToString(), Location = new Point(90, 42), Width = 90 };
                 CheckBox min_auto = new CheckBox { Text = "Automatic", Checked = !chart.IsMinLocked(type), Location = new Point(190, 12) };
                 CheckBox max_auto = new CheckBox { Text = "Automatic", Checked = !chart.IsMaxLocked(type), Location = new Point(190, 42) };
                 dialog.Controls.AddRange(new Control[] {
@@ -332,9 +346,9 @@ namespace BranoRa
                     return;
                 double value;
                 if (min_auto.Checked) { chart.UnlockMin(type); chart.SetMinAuto(type, true); }
-                else if (double.TryParse(min.Text, out value)) chart.LockMin(type, value);
+                else if (double.TryParse(min.Text, out value)) chart.LockMin(type, fahrenheit ? Temperature.FahrenheitToCelsius(value) : value);
                 if (max_auto.Checked) { chart.UnlockMax(type); chart.SetMaxAuto(type, true); }
-                else if (double.TryParse(max.Text, out value)) chart.LockMax(type, value);
+                else if (double.TryParse(max.Text, out value)) chart.LockMax(type, fahrenheit ? Temperature.FahrenheitToCelsius(value) : value);
             }
         }
 
@@ -373,7 +387,7 @@ namespace BranoRa
                 item.DropDownItems.Add(new ToolStripSeparator());
                 item.DropDownItems.Add("Download &All Data", null, delegate { DownloadAll(id); });
                 item.DropDownItems.Add("Download &Time Range...", null, delegate { DownloadRange(id); });
-                item.DropDownItems.Add("A&bort Downloads", null, delegate { BranoRaDownloadActionList.Instance.AbortDownloads(id, chart, false); });
+                item.DropDownItems.Add("A&bort Downloads", null, delegate { BranoRaDownloadActionList.Instance.AbortDownloads(id, chart, true); });
                 item.DropDownItems.Add("Download Sc&hedules...", null, delegate { EditSchedules(id); });
                 item.DropDownItems.Add(new ToolStripSeparator());
                 item.DropDownItems.Add("Device &Information", null, delegate { ShowDeviceInformation(id); });
@@ -475,14 +489,16 @@ namespace BranoRa
                 return;
             }
             string name = action.DeviceName;
-            if (e != null)
+            if (e != null && action.Aborted)
+                debug("Download from " + name + " aborted.");
+            else if (e != null)
             {
                 debug("Error with " + name + ": " + e.Message);
                 MessageBox.Show(this, e.Message, "Error with " + name, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             else if (action.DownloadDebugInfo)
             {
-                string text = action.DeviceInfo + Environment.NewLine + action.SensorInfoList + Environment.NewLine
+                string text = action.DeviceInfo + Environment.NewLine + string.Join(Environment.NewLine, action.SensorInfoList.Cast<object>()) + Environment.NewLine
                     + action.Current + Environment.NewLine + action.DebugInfo;
                 Form window = new Form { Text = "Device Information - " + name, ClientSize = new Size(600, 500) };
                 window.Controls.Add(new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill,

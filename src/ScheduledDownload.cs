@@ -22,7 +22,8 @@ namespace BranoRa
         private readonly AutoResetEvent _wake = new AutoResetEvent(false);
         private string _filename;
         private List<List<Curve>> _curves;
-        private DateTime _events_fed_until = DateTime.MinValue;
+        private readonly HashSet<string> _events_fed = new HashSet<string>();
+        private bool _communicating = true;     // as last told to the status fusion
 
         /// <summary>
         /// Starts a runner for each schedule, and for each schedule added later; stops them as
@@ -120,7 +121,7 @@ namespace BranoRa
             string name = DeviceDatabase.Instance.DeviceName(DeviceDataID);
             if (DeviceLinkDatabase.Instance.Get(DeviceDataID) == null)
             {
-                AddCommunicationStatus(false);
+                ReportCommunication(false);
                 EventLog.WriteEntry(DateTime.Now + ": " + name + " is not connected.");
                 return null;
             }
@@ -154,10 +155,11 @@ namespace BranoRa
                 if (last != null && last.StartSet)
                     action.SelectedStart = last.End.AddSeconds(-last.SensorInfo.StorePeriod);
                 action.SelectedLast = now;
-                action.Execute();
+                try { action.Execute(); }
+                catch (Exception) { }   // a synchronous Execute rethrows what it keeps in Exception
                 if (action.Exception != null)
                 {
-                    AddCommunicationStatus(false);
+                    ReportCommunication(false);
                     EventLog.WriteEntry(DateTime.Now + ": Download from " + name + " failed: " + action.Exception.Message);
                     return null;
                 }
@@ -168,7 +170,7 @@ namespace BranoRa
                     current_done = true;
                 }
             }
-            AddCommunicationStatus(true);
+            ReportCommunication(true);
             FeedEvents();
 
             string user, key;
@@ -182,21 +184,29 @@ namespace BranoRa
         }
 
         /// <summary>
-        /// Feeds the alarm and test records of the chart that came since the last pass.
+        /// Tells the status fusion when the link is lost and when it comes back.
+        /// </summary>
+        private void ReportCommunication(bool okay)
+        {
+            if (okay != _communicating)
+                AddCommunicationStatus(_communicating = okay);
+        }
+
+        /// <summary>
+        /// Feeds each alarm and test record of the chart once; each curve of a sensor holds the
+        /// same tests.
         /// </summary>
         private void FeedEvents()
         {
-            DateTime latest = _events_fed_until;
-            HashSet<string> fed = new HashSet<string>();    // each curve of a sensor holds the same tests
             foreach (ChartDataSensorEnumerator device in Chart.TVs)
                 foreach (ChartDataCurveEnumerator sensor in device)
                     foreach (ChartDataCurveSetEnumerator curve_set in sensor)
                         foreach (BranoRaItem item in curve_set)
                         {
                             BranoRaAsynchronousEvent record = item as BranoRaAsynchronousEvent;
-                            if (record == null || record.Time <= _events_fed_until) continue;
+                            if (record == null) continue;
                             int channel = record is BranoRaAlarmStart ? ((BranoRaAlarmStart)record).Channel : record is BranoRaAlarmEnd ? ((BranoRaAlarmEnd)record).Channel : -1;
-                            if (!fed.Add(record.GetType().Name + sensor.Port + " " + channel + " " + record.Time.Ticks)) continue;
+                            if (!_events_fed.Add(record.GetType().Name + sensor.Port + " " + channel + " " + record.Time.Ticks)) continue;
                             if (record is BranoRaAlarmStart)
                                 AddDownloadAlarm(record.Time, record.Time, sensor.Port, channel, AlarmLimit.NEITHER, true);
                             else if (record is BranoRaAlarmEnd)
@@ -205,9 +215,7 @@ namespace BranoRa
                                 AddDownloadTest(record.Time, record.Time, sensor.Port, true);
                             else if (record is BranoRaTestEnd)
                                 AddDownloadTest(record.Time, record.Time, sensor.Port, false);
-                            if (record.Time > latest) latest = record.Time;
                         }
-            _events_fed_until = latest;
         }
     }
 }

@@ -398,6 +398,9 @@ namespace LoggerStandIn
 
         public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
 
+        /// <summary>The connections it is serving.</summary>
+        public int Connections { get { lock (_sockets) return _sockets.Count; } }
+
         /// <summary>Listens on the address and port (0 picks a free port).</summary>
         public void Listen(IPAddress address, int port)
         {

@@ -62,6 +62,35 @@ namespace BranoRa.Tests
             }
         }
 
+        /// <summary>
+        /// A logger that calls in is linked; removing it takes its link alone (DeviceLink is a
+        /// ConfigurationElement, which equals any other link).
+        /// </summary>
+        [Fact]
+        public void LoggerThatCallsInIsLinkedAndRemovingItLeavesTheOtherLinks()
+        {
+            Logger other;
+            int other_id = TestProgram.LinkedLogger(out other);
+            Logger logger = Logger.Create(new[] { "TH", "" }, 1, 60);
+            logger.SerialNumber = "0000009876";
+            // Left connected: the program keeps the socket of a logger that called in until it
+            // shuts down.
+            new LoggerServer(logger).CallIn(TestProgram.CallInAddress, Properties.Settings.Default.DeviceIPv4ServerPort);
+            System.Func<DeviceLink> called = () => DeviceLinkDatabase.Instance.DeviceLinks.ToArray().FirstOrDefault(l => l.DeviceData != null && l.DeviceData.SerialNumber == "0000009876");
+            Assert.True(TestProgram.WaitFor(() => called() != null, 30));
+            DeviceLink link = called();
+            Assert.True(link.Unsolicited);
+            DeviceLink other_link = DeviceLinkDatabase.Instance.Get(other_id).DeviceLink;
+            DeviceLink[] others = DeviceLinkDatabase.Instance.DeviceLinks.ToArray().Where(l => l != link).ToArray();
+
+            DeviceDatabase.Instance.Remove(link.DeviceData.ID);
+            System.Threading.Thread.Sleep(4000);    // a pass of the scanner's poll thread
+            DeviceLink[] now = DeviceLinkDatabase.Instance.DeviceLinks.ToArray();
+            Assert.DoesNotContain(now, l => l == link);
+            Assert.All(others, l => Assert.Contains(now, n => n == l));
+            Assert.Same(other_link, DeviceLinkDatabase.Instance.Get(other_id).DeviceLink);
+        }
+
         [Fact]
         public void RangeWithNoLoggerLeavesNoLink()
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -14,6 +15,153 @@ namespace BranoRa.Tests
     /// </summary>
     public class ScheduleTests
     {
+        public class ReloadProbe : MarshalByRefObject
+        {
+            public string Ports(int dsid)
+            {
+                DownloadDatabase.Instantiate();
+                return string.Join(" ", DownloadDatabase.Instance.Get(dsid).Ports.Cast<PortConfigurationElement>().Select(p => p.Port));
+            }
+        }
+
+        private static Logger schedule_logger;
+        private static LoggerServer schedule_server;
+        private static int schedule_logger_id;
+
+        /// <summary>
+        /// A logger of its own at 127.0.0.7, named "Schedule Logger", whose clock runs behind its
+        /// samples, so that it logs no sample by itself: each test stores the samples it needs. Its
+        /// link keeps sensor info for a second, so that each pass sees what was stored before it.
+        /// </summary>
+        static int ScheduleLogger(out Logger logger)
+        {
+            TestProgram.Start();
+            if (schedule_logger == null)
+            {
+                Logger created = Logger.Create(new[] { "TH", "TH" }, 2, 60);
+                created.SerialNumber = "0000007003";
+                created.ClockOffset = TimeSpan.FromMinutes(-10);
+                foreach (LoggerPort port in created.Ports)
+                    port.Start = port.Start.AddMinutes(-2);
+                schedule_server = TestProgram.StartLogger(created, "127.0.0.7");
+                object cache = Properties.Settings.Default["InfoCacheTimeout"];
+                Properties.Settings.Default["InfoCacheTimeout"] = 1.0;
+                DevicePortRangesToScanDatabase.Instance.Add(new DeviceIPPortRange("127.0.0.7"));
+                Assert.True(TestProgram.WaitFor(() => DeviceLinkDatabase.Instance.Get(new DeviceIPv4Port("127.0.0.7")) != null, 30));
+                Properties.Settings.Default["InfoCacheTimeout"] = cache;
+                DeviceData data = DeviceLinkDatabase.Instance.Get(new DeviceIPv4Port("127.0.0.7")).DeviceData;
+                data.Name = "Schedule Logger";
+                schedule_logger_id = data.ID;
+                schedule_logger = created;
+            }
+            logger = schedule_logger;
+            return schedule_logger_id;
+        }
+
+        static int AddSchedule(int id, string folder, params int[] ports)
+        {
+            DownloadSchedule schedule = new DownloadSchedule();
+            schedule.DeviceDataID = id;
+            schedule.FilenameBase = Path.Combine(folder, "logger" + ports.Length);
+            schedule.NewFileFrequency = DownloadSchedule.NewFileFrequencyEnum.DAILY;
+            foreach (int port in ports)
+                schedule.Ports.Add(new PortConfigurationElement(port));
+            return DownloadDatabase.Instance.Add(schedule);
+        }
+
+        static void StoreSample(LoggerPort port)
+        {
+            port.Store(port.Channels.Select(c => c.Current).ToArray());
+        }
+
+        static int[] TestsBySensor(StatusFusion fusion)
+        {
+            string[] tests = fusion.GetEvents(new List<StatusFusion.EventType> { StatusFusion.EventType.TEST }).Select(e => e.EventString()).ToArray();
+            return new[] { tests.Count(t => t.StartsWith("Test on sensor 1,")), tests.Count(t => t.StartsWith("Test on sensor 2,")) };
+        }
+
+        [Fact]
+        public void ScheduleOfBothSensorsKeepsThemAndFeedsTheTestsOfEach()
+        {
+            Logger logger;
+            int id = ScheduleLogger(out logger);
+            string folder = Path.Combine(Path.GetTempPath(), "branora-schedule-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            int dsid = AddSchedule(id, folder, 0, 1);
+            int other = AddSchedule(id, folder, 1);
+            try
+            {
+                // Saved again with the second schedule, the first keeps sensor 1 (port 0).
+                Assert.Equal("0 1", TestProgram.InFreshDomain<ReloadProbe, string>(p => p.Ports(dsid)));
+
+                ScheduledDownload runner = new ScheduledDownload(DownloadDatabase.Instance.Get(dsid));
+                Assert.NotNull(runner.Pass());
+                int[] before = TestsBySensor(runner);
+                // A test on both sensors; the records after a sensor's newest sample come with its
+                // next sample, which sensor 1 logs a pass before sensor 2.
+                lock (logger.Sync)
+                {
+                    logger.RunTest();
+                    StoreSample(logger.Ports[0]);
+                }
+                runner.Pass();
+                lock (logger.Sync) StoreSample(logger.Ports[1]);
+                runner.Pass();
+                Assert.Equal(new[] { before[0] + 1, before[1] + 1 }, TestsBySensor(runner));
+            }
+            finally
+            {
+                DownloadDatabase.Instance.Remove(other);
+                DownloadDatabase.Instance.Remove(dsid);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        static string[] Labels(Control control)
+        {
+            return control.Controls.OfType<Label>().Select(l => l.Text).Concat(control.Controls.Cast<Control>().SelectMany(Labels)).ToArray();
+        }
+
+        [Fact]
+        public void LostCommunicationIsReportedOnceAndEndsWhenAPassSucceedsAgain()
+        {
+            Logger logger;
+            int id = ScheduleLogger(out logger);
+            string folder = Path.Combine(Path.GetTempPath(), "branora-schedule-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            int dsid = AddSchedule(id, folder, 0);
+            List<StatusFusion.EventType> lost = new List<StatusFusion.EventType> { StatusFusion.EventType.COMMUNICATION_LOST };
+            DeviceStatusWindow window = DeviceStatusWindow.Instance;
+            StatusEvents();
+            try
+            {
+                ScheduledDownload runner = new ScheduledDownload(DownloadDatabase.Instance.Get(dsid));
+                Assert.NotNull(runner.Pass());
+                Assert.NotNull(runner.Pass());
+                Assert.Empty(runner.GetEvents(lost));
+
+                // Lost while the status window shows only new alarms, then back.
+                window.SetFilter(DeviceStatusWindow.Filter.NEW_ALARMS);
+                schedule_server.Dispose();
+                Assert.Null(runner.Pass());
+                Assert.Null(runner.Pass());
+                Assert.False(runner.GetEvents(lost).Single().IsEnded);
+                schedule_server = TestProgram.StartLogger(logger, "127.0.0.7");
+                Assert.True(TestProgram.WaitFor(() => runner.Pass() != null, 30));
+                Assert.True(runner.GetEvents(lost).Single().IsEnded);
+
+                // Shown again, the entry reads as ended.
+                window.SetFilter(DeviceStatusWindow.Filter.ALL);
+                string[] entries = ((string[])window.Invoke(new Func<string[]>(() => Labels(window)))).Where(l => l.StartsWith("Schedule Logger: Communication lost")).ToArray();
+                Assert.Contains("ended", Assert.Single(entries));
+            }
+            finally
+            {
+                window.SetFilter(DeviceStatusWindow.Filter.ALL);
+                DownloadDatabase.Instance.Remove(dsid);
+                Directory.Delete(folder, true);
+            }
+        }
         [Fact]
         public void EachPeriodHasAFileOfItsOwn()
         {

@@ -1,14 +1,18 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
+using LoggerStandIn;
 using Xunit;
 
 namespace BranoRa.Tests
 {
     /// <summary>
-    /// The start as Program.Main joins it. Main runs in its own application domain, because closing
-    /// the main window shuts the program's singletons down for good.
+    /// The start as Program.Main joins it, with a logger that calls in. Main runs in its own
+    /// application domain, because closing the main window shuts the program's singletons down for
+    /// good; its listener for loggers that call in has a port of its own.
     /// </summary>
     public class StartTests
     {
@@ -16,6 +20,12 @@ namespace BranoRa.Tests
         {
             public string[] Run()
             {
+                TcpListener free = new TcpListener(IPAddress.Parse(TestProgram.CallInAddress), 0);
+                free.Start();
+                int server_port = ((IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
+                Properties.Settings.Default["DeviceIPv4ServerPort"] = server_port;
+
                 Thread main = new Thread(() => typeof(PlotWindow).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] }));
                 main.SetApartmentState(ApartmentState.STA);
                 main.Start();
@@ -28,6 +38,12 @@ namespace BranoRa.Tests
                 }
                 Thread.Sleep(500);
 
+                Logger logger = Logger.Create(new[] { "TH", "" }, 1, 60);
+                logger.SerialNumber = "0000009875";
+                LoggerServer server = new LoggerServer(logger);
+                TestProgram.WaitFor(() => { try { server.CallIn(TestProgram.CallInAddress, server_port); return true; } catch (SocketException) { return false; } }, 10);
+                bool linked = TestProgram.WaitFor(() => DeviceLinkDatabase.Instance.DeviceLinks.ToArray().Any(l => l.Unsolicited && l.DeviceData != null), 30);
+
                 Debug.status("status from the start test");
                 string status = (string)window.Invoke(new Func<string>(() =>
                     ((StatusStrip)window.Controls.Find("statusStrip", true)[0]).Items["statusLabel"].Text));
@@ -35,7 +51,9 @@ namespace BranoRa.Tests
 
                 window.Invoke(new MethodInvoker(window.Close));
                 bool ended = main.Join(30000);
-                return new string[] { status, has_chart.ToString(), ended.ToString(), BranoRaExit.ShuttingDown.ToString() };
+                // The program closes the connection of the logger that called in.
+                bool disconnected = TestProgram.WaitFor(() => server.Connections == 0, 10);
+                return new string[] { status, has_chart.ToString(), ended.ToString(), BranoRaExit.ShuttingDown.ToString(), linked.ToString(), disconnected.ToString() };
             }
         }
 
@@ -51,6 +69,8 @@ namespace BranoRa.Tests
                 Assert.Equal("True", result[1]);
                 Assert.Equal("True", result[2]);
                 Assert.Equal("True", result[3]);
+                Assert.Equal("True", result[4]);
+                Assert.Equal("True", result[5]);
             }
             finally
             {

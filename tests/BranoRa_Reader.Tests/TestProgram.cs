@@ -42,6 +42,14 @@ namespace BranoRa.Tests
             return condition();
         }
 
+        /// <summary>
+        /// The address that the program's listener for loggers that call in binds: this machine's
+        /// own, as the host name resolves.
+        /// </summary>
+#pragma warning disable 618
+        public static string CallInAddress { get { return Dns.Resolve(Dns.GetHostName()).AddressList[0].ToString(); } }
+#pragma warning restore 618
+
         private static int logger_port;
         private static LoggerServer linked_server;
         private static int linked_id;
