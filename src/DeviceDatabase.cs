@@ -255,12 +255,14 @@ namespace BranoRa
         }
 
         /// <summary>
-        /// DeviceRemoving fires while the entry is still present. The debug form is closed, the
-        /// entry removed and saved, then DeviceRemoved fires. All of this runs inside the mutex, so
-        /// handlers run under the lock. An unknown ID does nothing.
+        /// DeviceRemoving fires while the entry is still present, inside the mutex. The debug form
+        /// is closed, the entry removed and saved, then DeviceRemoved fires outside the mutex, as
+        /// DeviceAdded does: its handlers close the device's link, which waits for a download that
+        /// may itself ask the database for the device's name. An unknown ID does nothing.
         /// </summary>
         public void Remove(int device_data_id)
         {
+            bool removed = false;
             _mutex.WaitOne();
             try
             {
@@ -273,7 +275,7 @@ namespace BranoRa
                         device.KillDebugForm();
                         Devices.RemoveAt(i);
                         SaveConfiguration();
-                        if (DeviceRemoved != null) DeviceRemoved(this, device_data_id);
+                        removed = true;
                         break;
                     }
                 }
@@ -282,6 +284,7 @@ namespace BranoRa
             {
                 _mutex.ReleaseMutex();
             }
+            if (removed && DeviceRemoved != null) DeviceRemoved(this, device_data_id);
         }
 
         /// <summary>

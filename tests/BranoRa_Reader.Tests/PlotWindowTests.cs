@@ -57,12 +57,13 @@ namespace BranoRa.Tests
             id = data.ID;
         }
 
-        public void Stop()
+        /// <summary>Closes the window; false when the program did not end.</summary>
+        public bool Stop()
         {
             DevicePortRangesToScanDatabase.Instance.Remove(new DeviceIPPortRange("127.0.0.6"));
-            OnWindow(new Action(window.Close));
-            main.Join(30000);
+            bool ended = OnWindow(new Action(window.Close)) && main.Join(30000);
             server.Dispose();
+            return ended;
         }
 
         public override object InitializeLifetimeService()
@@ -190,8 +191,9 @@ namespace BranoRa.Tests
 
         public void Dispose()
         {
-            try { Probe.Stop(); }
-            finally { AppDomain.Unload(domain); }
+            // A program whose window hangs stays loaded: its threads could not be unloaded.
+            if (Probe.Stop())
+                AppDomain.Unload(domain);
         }
     }
 
