@@ -40,6 +40,7 @@ namespace BranoRa.Tests
             server = new LoggerServer(logger);
             server.Listen(IPAddress.Parse("127.0.0.6"), 0);
             Properties.Settings.Default["DeviceIPv4ClientPort"] = server.Port;
+            TestProgram.UseShortDiagnostics();
 
             main = new Thread(() => typeof(PlotWindow).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] }));
             main.SetApartmentState(ApartmentState.STA);

@@ -89,6 +89,7 @@ namespace BranoRa.Tests
             Directory.CreateDirectory(folder);
             int dsid = AddSchedule(id, folder, 0, 1);
             int other = AddSchedule(id, folder, 1);
+            StatusEvents();
             try
             {
                 // Saved again with the second schedule, the first keeps sensor 1 (port 0).

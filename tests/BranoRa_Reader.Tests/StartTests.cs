@@ -25,6 +25,7 @@ namespace BranoRa.Tests
                 int server_port = ((IPEndPoint)free.LocalEndpoint).Port;
                 free.Stop();
                 Properties.Settings.Default["DeviceIPv4ServerPort"] = server_port;
+                TestProgram.UseShortDiagnostics();
 
                 Thread main = new Thread(() => typeof(PlotWindow).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] }));
                 main.SetApartmentState(ApartmentState.STA);

@@ -21,6 +21,7 @@ namespace BranoRa.Tests
             lock (sync)
             {
                 if (started) return;
+                UseShortDiagnostics();
                 DeviceDatabase.Instantiate();
                 DeviceLinkDatabase.Instantiate();
                 DownloadDatabase.Instantiate();
@@ -29,6 +30,16 @@ namespace BranoRa.Tests
                 EmailAlertThread.Instantiate();
                 started = true;
             }
+        }
+
+        /// <summary>
+        /// Under Mono the diagnostics window sets its whole text again for each line, on its own
+        /// thread, while every caller of Debug.log waits for it; a short history keeps the program
+        /// from crawling for the whole run.
+        /// </summary>
+        public static void UseShortDiagnostics()
+        {
+            Properties.Settings.Default["DiagnosticsLineHistory"] = 20;
         }
 
         public static bool WaitFor(Func<bool> condition, int seconds)
