@@ -35,7 +35,7 @@ namespace BranoRa.Tests
             free.Start();
             Properties.Settings.Default["DeviceIPv4ServerPort"] = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            Logger logger = Logger.Create(new[] { "TH", "TH" }, 24, 60);
+            Logger logger = Logger.Create(new[] { "TH", "TH" }, 6, 60);
             logger.SerialNumber = "0000006001";
             server = new LoggerServer(logger);
             server.Listen(IPAddress.Parse("127.0.0.6"), 0);
