@@ -14,10 +14,9 @@ using Xunit;
 namespace BranoRa.Tests
 {
     /// <summary>
-    /// The program as Program.Main starts it, in an application domain of its own (closing its
-    /// window shuts its singletons down), with a logger of its own at 127.0.0.6 named "Window
-    /// Logger", and a port of its own for loggers that call in. The tests use its menus and
-    /// dialogs on the window's thread.
+    /// The program, in an application domain of its own (closing its window shuts its singletons
+    /// down), with a logger of its own at 127.0.0.6 named "Window Logger", and a port of its own
+    /// for loggers that call in. The tests use its menus and dialogs on the window's thread.
     /// </summary>
     public class WindowProbe : MarshalByRefObject
     {
@@ -42,7 +41,17 @@ namespace BranoRa.Tests
             Properties.Settings.Default["DeviceIPv4ClientPort"] = server.Port;
             TestProgram.UseShortDiagnostics();
 
-            main = new Thread(() => typeof(PlotWindow).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] }));
+            // The program as Main joins it, but for the e-mail alert thread, whose polling these
+            // tests do not need: under Mono each poll redraws several windows' text.
+            main = new Thread(() =>
+            {
+                DeviceDatabase.Instantiate();
+                DeviceLinkDatabase.Instantiate();
+                DownloadDatabase.Instantiate();
+                DevicePortRangesToScanDatabase.Instantiate();
+                DevicePortScan.Instantiate();
+                Application.Run(new PlotWindow(new string[0]));
+            });
             main.SetApartmentState(ApartmentState.STA);
             main.Start();
             if (!TestProgram.WaitFor(() => (window = Application.OpenForms.OfType<PlotWindow>().FirstOrDefault()) != null && window.IsHandleCreated, 30))
