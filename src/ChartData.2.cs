@@ -192,18 +192,23 @@ namespace BranoRa
                         case XmlNodeType.Element:
                             if (reader.Name == "Title")
                             {
-                                bool quit2 = false;
-                                while (!quit2 && reader.Read())
+                                // An empty <Title/>, as an untitled chart is saved, has no Text or
+                                // EndElement child either.
+                                if (!reader.IsEmptyElement)
                                 {
-                                    switch (reader.NodeType)
+                                    bool quit2 = false;
+                                    while (!quit2 && reader.Read())
                                     {
-                                        case XmlNodeType.Text:
-                                            Title = reader.ReadContentAsString();
-                                            quit2 = true;
-                                            break;
-                                        case XmlNodeType.EndElement:
-                                            quit2 = true;
-                                            break;
+                                        switch (reader.NodeType)
+                                        {
+                                            case XmlNodeType.Text:
+                                                Title = reader.ReadContentAsString();
+                                                quit2 = true;
+                                                break;
+                                            case XmlNodeType.EndElement:
+                                                quit2 = true;
+                                                break;
+                                        }
                                     }
                                 }
                             }

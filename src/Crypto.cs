@@ -71,8 +71,10 @@ namespace BranoRa
                 while ((local_size_read = decryptStream.Read(buffer, 0, buffer.Length)) > 0)
                     plain.Write(buffer, 0, local_size_read);
 
-                // Finish decryption process and close stream.
-                decryptStream.FlushFinalBlock();
+                // Finish decryption process and close stream. Reading to the end has already
+                // transformed the final block.
+                if (!decryptStream.HasFlushedFinalBlock)
+                    decryptStream.FlushFinalBlock();
                 decryptStream.Close();
                 symmetricKey.Clear();
             }

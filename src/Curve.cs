@@ -532,7 +532,7 @@ namespace BranoRa
 
             // ZedGraph controls must be touched on the UI thread, so calls from other threads are
             // marshalled back through Invoke with the same index.
-            if (Chart.InvokeRequired)
+            if (Chart != null && Chart.InvokeRequired)
             {
                 FixupMissingSegmentDelegate d = new FixupMissingSegmentDelegate(FixupMissingSegment);
                 Chart.Invoke(d, new object[] { segment_index});
@@ -1190,7 +1190,9 @@ namespace BranoRa
 
                 if (remove_length >= segment_length)
                 {
-                    // when the last sample is removed from the current segment, we always remove the entire segment
+                    // when the last sample is removed from the current segment, we always remove the entire segment,
+                    // and the rest of the length comes from the segments after it
+                    remove_length = segment_length;
                     try
                     {
                         // Segment indices in the table are positional, so after the first segment

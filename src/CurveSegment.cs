@@ -277,7 +277,9 @@ namespace BranoRa
                 {
                     length -= Points.Count;
                     Points.Clear();
+                    NewPointsMutex.WaitOne();
                     NewPoints.RemoveRange(0, length);
+                    NewPointsMutex.ReleaseMutex();
                 }
                 else
                     Points.RemoveRange(0, length);

@@ -78,6 +78,11 @@ namespace BranoRa {
       // Add the key to the SignedXml document.
       signedXml.SigningKey = Key;
 
+      // The public key goes with the signature, so that the file verifies on other machines.
+      KeyInfo keyInfo = new KeyInfo();
+      keyInfo.AddClause(new RSAKeyValue(Key));
+      signedXml.KeyInfo = keyInfo;
+
       // Create a reference to be signed.
       Reference reference = new Reference();
       reference.Uri = "";
@@ -139,7 +144,9 @@ namespace BranoRa {
 
       // Load the first <signature> element and verify the signature.
       signedXml.LoadXml((XmlElement)nodeList[0]);
-      bool returnValue = signedXml.CheckSignature(Key);
+      // A file that carries its signer's public key is checked with it; an older file with this
+      // machine's key.
+      bool returnValue = signedXml.KeyInfo != null && signedXml.KeyInfo.Count > 0 ? signedXml.CheckSignature() : signedXml.CheckSignature(Key);
 
       // remove that node.
       Doc.DocumentElement.RemoveChild(newNode);
@@ -285,7 +292,7 @@ namespace BranoRa {
       try {
         filename = Path.GetFullPath(filename);
         #region read and decompress and/or decrypt file
-        FileStream fin = new FileStream(filename, FileMode.Open);
+        FileStream fin = new FileStream(filename, FileMode.Open, FileAccess.Read);
         {
           byte ch;
           ch = (byte)fin.ReadByte();

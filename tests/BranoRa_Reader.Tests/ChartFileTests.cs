@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using LoggerStandIn;
 using Xunit;
 
@@ -42,12 +43,22 @@ namespace BranoRa.Tests
             string file = Path.Combine(Path.GetTempPath(), "branora-test-" + System.Guid.NewGuid() + ".txv");
             try
             {
+                chart.Title = "";
                 txv.write(chart, file, "alice", "alice's key");
-
+                // Another machine holds another signing key, and the file stays open for reading
+                // elsewhere.
+                using (RSACryptoServiceProvider key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = "XML_DSIG_RSA_KEY" }))
+                {
+                    key.PersistKeyInCsp = false;
+                    key.Clear();
+                }
                 ChartData opened = NewChart();
-                Assert.Empty(txv.read(opened, file, "alice", "alice's key"));
+                using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    Assert.Empty(txv.read(opened, file, "alice", "alice's key"));
                 Assert.True(opened.IsFileSigned);
                 Assert.True(opened.IsSignatureValid);
+                // An untitled chart is saved with an empty title, which stays empty.
+                Assert.Equal("", opened.Title);
                 Assert.Equal(chart.Curves.Select(c => c.Name), opened.Curves.Select(c => c.Name));
                 Assert.Equal(chart.Curves.Select(c => c.ActiveColor), opened.Curves.Select(c => c.ActiveColor));
                 Assert.Equal(chart.Curves.Select(c => c.MissingColor), opened.Curves.Select(c => c.MissingColor));
