@@ -284,9 +284,6 @@ namespace BranoRa
             return Time.ToString() + ": Door Closed";
         }
 
-        /// <summary>
-        /// This value equals BranoRaDoorOpen.Alarm.
-        /// </summary>
-        public static readonly short Alarm = -32758;
+        public static readonly short Alarm = -32757;
     }
 }

@@ -150,7 +150,7 @@ namespace BranoRa
 												// For the version ranges checked here the Fahrenheit
 												// reading is corrected by adding 32 before
 												// conversion.
-												if (majorVersion == 2 && minorVersion == 2 && commitVersion <= 17 || minorVersion == 3 && commitVersion <= 0)
+												if (majorVersion == 2 && (minorVersion == 2 && commitVersion <= 17 || minorVersion == 3 && commitVersion <= 0))
 												{
 													val.Value += 32;
 												}

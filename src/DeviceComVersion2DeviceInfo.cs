@@ -120,8 +120,8 @@ namespace BranoRa
 				}
 				AddError(error);
 				lineno++;
-				// Throws if any line failed; the outer catch swallows that parse exception, so the
-				// partly filled info is returned but never cached.
+				// Throws if any line failed; the outer catch passes that parse exception on, so a
+				// partly filled info is neither cached nor returned.
 				CheckErrors();
 
 				info.DeviceType = type;
@@ -130,8 +130,7 @@ namespace BranoRa
 			}
 			catch (Exception e)
 			{
-				// Only parse failures are absorbed here; any other exception is logged and
-				// rethrown.
+				// Any exception but a parse failure is logged; every one is rethrown.
 				if (e.GetType() != typeof(DeviceComParseException))
 				{
 					Debug.log("Unexpected exception caught while downloading from "
@@ -140,8 +139,8 @@ namespace BranoRa
 							+ e.Message
 							+ Environment.NewLine
 							+ e.StackTrace);
-					throw;
 				}
+				throw;
 			}
 			finally
 			{

@@ -347,7 +347,8 @@ namespace BranoRa
 							}
 							else
 							{
-								for (i_name = 0; i_name <= num_name_tokens; i_name++)
+								// The last token is the word "name" itself.
+								for (i_name = 0; i_name < num_name_tokens; i_name++)
 								{
 									if (i_name > 0)
 									{
@@ -361,8 +362,9 @@ namespace BranoRa
 							}
 						}
 						AddError(error);
-						lineno++;
 					}
+					// Moves past the last line of this port, the name line or the last units line.
+					lineno++;
 				}
 				CheckErrors();
 

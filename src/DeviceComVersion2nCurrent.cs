@@ -53,7 +53,7 @@ namespace BranoRa
                 
                 // Make sure we receive all data for all channels and ports.  Format is 
                 // T<timestamp>,<port1><range1><value1>,<port1><range2><value2>,...,<port2><range1><value1>,...,<port1>,...<port2>.../n
-                while (num_commas < 1 + (2 * info.NumPorts * info.NumChannels))
+                while (true)
                 {
                     WaitForLine(current_line, timeout);
                     // Lines are trimmed and joined without a separator, so a reply split across
@@ -124,7 +124,7 @@ namespace BranoRa
                                 current_value.ChannelType = DeviceChannelType.DEVICE_CHANNEL_TYPE_HUMIDITY;
                                 token = token.Substring(0, token.Length - 1).Trim();
                             }
-                            if (token.Substring(token.Length - 1) == "\"")
+                            if (token.EndsWith("\""))
                             {
                                 current_value.ChannelType = DeviceChannelType.DEVICE_CHANNEL_TYPE_PRESSURE;
                                 token = token.Substring(0, token.Length - 1).Trim();
@@ -132,7 +132,7 @@ namespace BranoRa
                             // The 'h' check is independent of the two above, and its else branch
                             // holds all the temperature checks, so a value ending in '%' or '"'
                             // still goes through those checks on what remains.
-                            if (token.Substring(token.Length - 1) == "h")
+                            if (token.EndsWith("h"))
                             {
                                 current_value.ChannelType = DeviceChannelType.DEVICE_CHANNEL_TYPE_PRESSURE;
                                 token = token.Substring(0, token.Length - 1).Trim();

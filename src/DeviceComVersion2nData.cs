@@ -187,10 +187,13 @@ namespace BranoRa {
         /// Show received data and pass it to the decoder.
         /// </summary>
         protected void DataReceivedComplete(object sender, byte[] data, int offset, int size) {
+            HTTPDecoder received_decoder;
             lock (Stream) {
                 Stream.MoveReceivedToAscii(size);
+                // Read under the lock: End may release the decoder once the lock is free.
+                received_decoder = decoder;
             }
-            decoder.Received(data, offset, size);
+            if (received_decoder != null) received_decoder.Received(data, offset, size);
         }
 
         /// <summary>
@@ -444,11 +447,10 @@ namespace BranoRa {
                 cache.Add(typeof(DeviceInfo), di);
 
             } catch (Exception e) {
-                // After a parse error di is not cached, but it is still returned below.
-                if (e.GetType() != typeof(DeviceComParseException)) {
+                // A parse error reaches the caller too, so a partly filled di is never returned.
+                if (e.GetType() != typeof(DeviceComParseException))
                     Debug.log("Unexpected exception caught while downloading from " + Stream.DevicePort.Address + ": " + e.Message + Environment.NewLine + e.StackTrace);
-                    throw;
-                }
+                throw;
             } finally {
                 try {
                     End();

@@ -372,7 +372,8 @@ namespace BranoRa
 
                     try
                     {
-                        if (BlockCallback != null) BlockCallback(Device, block_data, null);
+                        // Only a good block is handed on; a block to be asked for again is empty.
+                        if (BlockCallback != null && restart == 0) BlockCallback(Device, block_data, null);
                     }
                     catch (Exception e)
                     {
@@ -554,14 +555,17 @@ namespace BranoRa
 
         private void DataReceivedComplete(Object sender, byte[] data, int offset, int size)
         {
+            HTTPDecoder received_decoder;
             lock (Stream)
             {
                 Stream.MoveReceivedToBinary(size);
                 Stream.Consume(size);
+                // Read under the lock: End may release the decoder once the lock is free.
+                received_decoder = this.decoder;
             }
             // The decoder is called outside the Stream lock; its Decoded event fills bytes and
             // wakes the waiting download thread.
-            this.decoder.Received(data, offset, size);
+            if (received_decoder != null) received_decoder.Received(data, offset, size);
         }
 
         // Takes the decoded HTTP payload and puts the data into a list

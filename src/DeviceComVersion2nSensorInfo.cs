@@ -170,8 +170,8 @@
 					{
 						if (Tokens.GetToken(lineIndex, 0).CompareTo("Calibrated") == 0)
 						{	// This line is correct and has been parsed - it contains tokens for calibrated date and time
-							// Unlike the last-sample and start dates below, the calibration year
-							// is used as sent, with no 2000 added.
+							// Like the last-sample and start dates below, the two-digit year is
+							// taken as 20YY once the all-zero date is ruled out.
 							string[] date = Tokens.GetToken(lineIndex, 1).Split('/');		// Split the 'MM/DD/YY' into tokens for MM DD and YY 
 							string[] time = Tokens.GetToken(lineIndex, 2).Split(':');		// Split the 'HH:MM:SS' tokens for HH MM and SS
 							
@@ -191,7 +191,7 @@
 								{
 								    try
 								    {
-								        list[port].Calibrated = new DateTime(year, month, day, hour, min, second);			// Store the calibration date/time of this port
+								        list[port].Calibrated = new DateTime(2000 + year, month, day, hour, min, second);			// Store the calibration date/time of this port
 								    }catch
 								    {
 								        // A year-1111 DateTime marks a date the device sent that

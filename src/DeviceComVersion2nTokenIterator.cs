@@ -47,8 +47,9 @@ namespace BranoRa {
             while (true) {
                 token--;
                 if (token < 0) {
+                    // One past the earlier line's last token; the next pass steps onto it.
                     line--;
-                    token = info.Tokens.NumTokens(line) - 1;
+                    token = info.Tokens.NumTokens(line);
                 } else break;
             }
         }

@@ -130,9 +130,9 @@ namespace BranoRa
 
                 int eol = last_eol;
                 eol++;
-                // The size field is read as at most 3 hex digits, so a chunk size is never above
-                // 0xFFF.
-                for (; eol < bytes_in_buffer - 1 && eol - last_eol <= 3; eol++)
+                // The size field is read as at most 7 hex digits, so a chunk size is never above
+                // 0xFFFFFFF.
+                for (; eol < bytes_in_buffer - 1 && eol - last_eol <= 7; eol++)
                     if (buffer[eol] == '\r' && buffer[eol + 1] == '\n')
                         break;
 

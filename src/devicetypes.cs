@@ -202,15 +202,15 @@ namespace BranoRa
     }
 
     /// <summary>
-    /// Throws if FirmwareVersion or SerialNumber is still null, as it is after the default
-    /// constructor. Equal objects give the same hash, because all three fields also take part in
-    /// Equals.
+    /// A FirmwareVersion or SerialNumber that is still null, as after the default constructor,
+    /// hashes as an empty one. Equal objects give the same hash, because all three fields also
+    /// take part in Equals.
     /// </summary>
     public override int GetHashCode()
     {
       return this.DeviceType.GetHashCode() +
-              FirmwareVersion.GetHashCode() +
-              SerialNumber.GetHashCode();
+              (FirmwareVersion ?? "").GetHashCode() +
+              (SerialNumber ?? "").GetHashCode();
     }
   }
 
@@ -770,8 +770,8 @@ namespace BranoRa
           "MinMeasurement: " + MinMeasurement.ToString() + Environment.NewLine +
           "MaxCode: " + MaxCode.ToString() + Environment.NewLine +
           "MaxMeasurement: " + MaxMeasurement.ToString() + Environment.NewLine +
-          "Units: " + Units.ToString() + Environment.NewLine +
-          "Filter: " + Filter.ToString() + Environment.NewLine;
+          "Units: " + Units + Environment.NewLine +
+          "Filter: " + Filter + Environment.NewLine;
 
           return info;
     }
@@ -1188,8 +1188,8 @@ namespace BranoRa
 
     public override string ToString()
     {
-      // Throws if Model is null, which it is until a Model element is loaded.
-      if (Model.ToString() == "")
+      // Model is null until a Model element is loaded.
+      if (string.IsNullOrEmpty(Model))
         return "No data available" + Environment.NewLine;
 
       string info =
@@ -1216,8 +1216,8 @@ namespace BranoRa
     {
       get 
       { 
-        // A null Model counts as connected here, because only an empty string is tested.
-        if(Model == "")
+        // A null Model, as an empty Model element loads, counts as not connected too.
+        if(string.IsNullOrEmpty(Model))
           return false;
  
         return true;

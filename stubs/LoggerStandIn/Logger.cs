@@ -67,7 +67,7 @@ namespace LoggerStandIn
     /// </summary>
     public class LoggerPort
     {
-        public const short TestStart = -32768, TestEnd = -32767, SensorChange = -32762, NoSample = -32757;
+        public const short TestStart = -32768, TestEnd = -32767, SensorChange = -32762, NoSample = -32756;
         public static readonly short[] AlarmStart = { -32766, -32765 };
         public static readonly short[] AlarmEnd = { -32764, -32763 };
 
@@ -258,7 +258,7 @@ namespace LoggerStandIn
                 if (port == null) { s.Append("No data\n"); continue; }
                 s.Append("Model ").Append(port.Model).Append("\nSerial ").Append(port.SerialNumber).Append('\n');
                 s.Append(port.Channels.Count).Append(" channels\n");
-                s.Append("Calibrated ").Append(port.Calibrated.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture)).Append('\n');
+                s.Append("Calibrated ").Append(port.Calibrated.ToString("MM/dd/yy HH:mm:ss", CultureInfo.InvariantCulture)).Append('\n');
                 foreach (LoggerChannel c in port.Channels)
                     s.Append("2 points\nMeasured ").Append(Num(c.MinMeasurement)).Append("\nActual ").Append(Num(c.MinMeasurement))
                      .Append("\nMeasured ").Append(Num(c.MaxMeasurement)).Append("\nActual ").Append(Num(c.MaxMeasurement)).Append('\n');

@@ -132,6 +132,7 @@ namespace BranoRa.Tests
             Assert.Equal(60, action.SensorInfoList[1].StorePeriod);
             Assert.Equal(DeviceChannelType.DEVICE_CHANNEL_TYPE_HUMIDITY, action.SensorInfoList[1].Channels[1].ChannelType);
             Assert.Equal(logger.Ports[1].Start, action.SensorInfoList[1].StartTime);
+            Assert.Equal(logger.Ports[1].Calibrated, action.SensorInfoList[1].Calibrated);
 
             Assert.Equal(31.5, action.Current.GetValue(0, 0).Value, 3);
             Assert.Equal(AlarmLimit.HIGH, action.Current.GetValue(0, 0).Alarm);
@@ -190,10 +191,13 @@ namespace BranoRa.Tests
             DeviceSensorInfoList sensors = com.DownloadSensorInfo();
             int requests = logger.Asked['d'];
 
-            // Two corrupt replies: the block is asked for again and arrives whole.
+            // Two corrupt replies: the block is asked for again and arrives whole, and only it is
+            // handed on.
             logger.CorruptNextChecksums = 2;
-            DeviceSensorData data = com.DownloadData(null, 0, port.Start.AddSeconds(60 * 10), 20, info, sensors);
+            List<int> handed_on = new List<int>();
+            DeviceSensorData data = com.DownloadData((device, block, error) => handed_on.Add(block.Items.OfType<BranoRaSample>().Count()), 0, port.Start.AddSeconds(60 * 10), 20, info, sensors);
             Assert.Equal(3, logger.Asked['d'] - requests);
+            Assert.Equal(new[] { 20 }, handed_on);
             Assert.Equal(20, data.Items.OfType<BranoRaSample>().Count());
             Assert.DoesNotContain(data.Items, item => item is BranoRaChecksumMismatch);
             Assert.Equal(Samples(port)[10].Item2[0], data.Items.OfType<BranoRaSample>().First()[0].Value, 2);
@@ -208,6 +212,18 @@ namespace BranoRa.Tests
             data = com.DownloadData(null, 0, port.Start, 10, info, sensors);
             logger.CorruptNextChecksums = 0;
             Assert.Contains(data.Items, item => item is BranoRaChecksumMismatch);
+        }
+
+        [Fact]
+        public void ChunkOfSixtyFourKilobytesIsDecoded()
+        {
+            HTTPDecoder decoder = new HTTPDecoder();
+            int decoded = 0;
+            decoder.Decoded += (data, offset, size) => decoded += size;
+            string header = "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n";
+            byte[] reply = System.Text.Encoding.ASCII.GetBytes(header + "10000\r\n" + new string('x', 0x10000) + "\r\n0\r\n\r\n");
+            decoder.Received(reply, 0, reply.Length);
+            Assert.Equal(0x10000, decoded);
         }
     }
 }

@@ -23,6 +23,8 @@ namespace BranoRa.Tests
         {
             private readonly List<byte> received = new List<byte>();
             public short[][] Records;
+            public string Firmware = "5.0.12", SensorInfo = "";
+            public int Ports = 1;
 
             public V2LoggerStream() : base(new DevicePort(DevicePort.ConnectionType.Serial, "COM9")) { }
 
@@ -34,7 +36,9 @@ namespace BranoRa.Tests
                 string command = Encoding.ASCII.GetString(data, 0, size);
                 byte[] reply;
                 if (command == "I\n")
-                    reply = Encoding.ASCII.GetBytes("ThermaViewer2 5.0.12\r\nSerial 0000004242\r\n1 ports\r\n2 channels\r\n65536 bytes memory\r\n");
+                    reply = Encoding.ASCII.GetBytes("ThermaViewer2 " + Firmware + "\r\nSerial 0000004242\r\n" + Ports + " ports\r\n2 channels\r\n65536 bytes memory\r\n");
+                else if (command == "?\n")
+                    reply = Encoding.ASCII.GetBytes(SensorInfo.Replace("\n", "\r\n"));
                 else
                 {
                     MemoryStream block = new MemoryStream();
@@ -92,15 +96,45 @@ namespace BranoRa.Tests
                 new[] { Code(31), Code(32) },
                 new[] { (short)0, BranoRaAlarmEnd.channel0 },
                 new[] { (short)0, BranoRaTestEnd.Alarm },
+                new[] { (short)0, BranoRaDoorOpen.Alarm },
+                new[] { (short)0, BranoRaDoorClosed.Alarm },
                 new[] { Code(22), Code(23) },
             };
-            DeviceSensorData data = com.DownloadData(null, 0, start, 3, info, sensors);
+            // A door event takes a sample's place in the count.
+            DeviceSensorData data = com.DownloadData(null, 0, start, 5, info, sensors);
 
             string[] items = data.Items.Where(i => !(i is BranoRaStartOfBlock || i is BranoRaChecksum || i is BranoRaEndOfBlock))
                 .Select(i => i is BranoRaSample ? "sample " + ((BranoRaSample)i)[0].Value.ToString("0.0")
                            : i is BranoRaAsynchronousEvent ? i.GetType().Name + " " + ((BranoRaAsynchronousEvent)i).Time.ToString("HH:mm") : i.ToString()).ToArray();
-            Assert.Equal(new[] { "sample 20.0", "BranoRaAlarmStart 08:00", "sample 31.0", "BranoRaAlarmEnd 08:01", "BranoRaTestEnd 08:01", "sample 22.0" }, items);
+            Assert.Equal(new[] { "sample 20.0", "BranoRaAlarmStart 08:00", "sample 31.0", "BranoRaAlarmEnd 08:01", "BranoRaTestEnd 08:01",
+                                 "BranoRaDoorOpen 08:02", "BranoRaDoorClosed 08:02", "sample 22.0" }, items);
             Assert.DoesNotContain(data.Items, i => i is BranoRaChecksumMismatch || i is BranoRaGarbageByte);
+        }
+
+        /// <summary>The "?" reply for one port; newer firmware ends it with the sensor's name.</summary>
+        static string PortInfo(int port, string serial, string name)
+        {
+            string info = port + "\nSerial " + serial + "\n1 channels\nSampled every 10 seconds\nStored every 60 seconds\n12/01/26\n08:00:00\n11/30/26\n08:00:00\n"
+                + "1T\nModel TH-2\n16 bits signed\n7530 85\n8AD0 -40\nC\n";
+            return name == null ? info : info + name + " name\n";
+        }
+
+        [Fact]
+        public void SensorInfoOfEachPortIsReadWithItsName()
+        {
+            // Newer firmware: each port ends with its name line.
+            V2LoggerStream stream = new V2LoggerStream { Ports = 2, SensorInfo = PortInfo(1, "S1", "Cold Room") + PortInfo(2, "S2", "Default") };
+            DeviceSensorInfoList sensors = new DeviceComVersion2(stream).DownloadSensorInfo();
+            Assert.Equal(new[] { "S1", "S2" }, sensors.SensorInfo.Select(s => s.SerialNumber));
+            Assert.Equal("Cold Room", sensors[0].SensorName);
+            Assert.Equal(new DateTime(2026, 12, 1, 8, 0, 0), sensors[1].LastTime);
+
+            // Older firmware sends no name line: the second port still starts at its own number.
+            stream = new V2LoggerStream { Ports = 2, Firmware = "5.0.11", SensorInfo = PortInfo(1, "S1", null) + PortInfo(2, "S2", null) };
+            sensors = new DeviceComVersion2(stream).DownloadSensorInfo();
+            Assert.Equal(new[] { "S1", "S2" }, sensors.SensorInfo.Select(s => s.SerialNumber));
+            Assert.Equal(60, sensors[1].StorePeriod);
+            Assert.Equal(-40, sensors[1].Channels[0].MinMeasurement);
         }
     }
 }
