@@ -42,10 +42,14 @@ namespace BranoRa
                 {
                     Debug.status("Error occurred while downloading alarm settings.");
                     Debug.log(e.Message + Environment.NewLine + e.StackTrace);
+                    alarmInfoLabel.Text = "Unknown alarm settings";
                 }
             }
             else
+            {
                 deviceNameLabel.Text = "Unknown device";
+                alarmInfoLabel.Text = "Unknown alarm settings";
+            }
         }
 
         public void DownloadComplete(BranoRaDownloadAction action, Exception e)

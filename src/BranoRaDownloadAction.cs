@@ -127,13 +127,14 @@ namespace BranoRa
             Exception = null;
             DeviceLinkHandle = null;
 
-            // Subscribe to the device removed event so this action can be properly aborted
+            // Subscribe to the device removed event so this action can be properly aborted; the
+            // handler is detached when the action completes or its device goes
             DeviceDatabase.Instance.DeviceRemoved += new DeviceDatabase.DeviceRemovedEventHandler(Instance_DeviceRemoved);
         }
 
         /// <summary>
-        /// The handler is detached only when the matching device goes; removing a delegate built
-        /// from the same target and method unsubscribes it.
+        /// The handler is detached when the matching device goes, and at completion; removing a
+        /// delegate built from the same target and method unsubscribes it.
         /// </summary>
         private void Instance_DeviceRemoved(DeviceDatabase sender, int device_data_id)
         {
@@ -461,6 +462,7 @@ namespace BranoRa
                     {
                         foreach (BranoRaDownloadActionList a in ActionLists)
                             a.RemoveAction(this);
+                        DeviceDatabase.Instance.DeviceRemoved -= new DeviceDatabase.DeviceRemovedEventHandler(Instance_DeviceRemoved);
                         // A new empty list replaces the old one after removal, so later
                         // completions have no lists to touch.
                         ActionLists = new List<BranoRaDownloadActionList>();
@@ -888,7 +890,8 @@ namespace BranoRa
                 // Result and completion are set under the sync lock that AbortActions waits on.
                 lock (_execute_sync)
                 {
-                    Exception = e;
+                    // A reason set already, such as the device's removal, is kept.
+                    if (Exception == null) Exception = e;
                     Complete = true;
                 }
                 try { Debug.log("Caught exception in download action: " + e.Message + Environment.NewLine + e.StackTrace); }
@@ -927,8 +930,9 @@ namespace BranoRa
             Aborted = true;
 
             // Only threaded runs are interrupted or waited for; for a synchronous run only the
-            // flag is set.
-            if (_execute_thread != null)
+            // flag is set. The thread is held here, as Execute clears the field when it ends.
+            Thread execute_thread = _execute_thread;
+            if (execute_thread != null)
             {
                 try
                 {
@@ -955,16 +959,16 @@ namespace BranoRa
                         }
 
                         // Join thread with 1 second timeout
-                        _execute_thread.Join(1000);
+                        execute_thread.Join(1000);
 
                         // If thread is still alive, then Abort!
-                        if (_execute_thread.IsAlive)
+                        if (execute_thread.IsAlive)
                         {
                             // A hard abort stops Execute before its own completion, so Complete is
                             // set here to still detach from lists and run the callback.
                             Debug.log("Download action background thread refused to exit after 5 seconds.  Doing hard abort.");
 
-                            _execute_thread.Abort();
+                            execute_thread.Abort();
                             Complete = true;
                         }
 

@@ -150,13 +150,15 @@ namespace BranoRa
         /// <param name="cd">Chart to search for</param>
         public void AbortDownloads(int device_data_id, ChartData cd, bool return_immediate)
         {
+            BranoRaDownloadAction[] actions;
             lock (ActionList)
-            {
-                // Look for in progress download
-                for (int i = 0; i < ActionList.Count; i++)
-                    if (ActionList[i].DeviceDataID == device_data_id && ActionList[i].ChartData == cd)
-                        ActionList[i].AbortActions(return_immediate);
-            }
+                actions = ActionList.ToArray();
+
+            // Look for in progress download. Aborted outside the list lock, because a waiting
+            // abort waits for the action, which removes itself from this list as it completes.
+            for (int i = 0; i < actions.Length; i++)
+                if (actions[i].DeviceDataID == device_data_id && actions[i].ChartData == cd)
+                    actions[i].AbortActions(return_immediate);
         }
 
         /// <summary>
@@ -191,7 +193,7 @@ namespace BranoRa
                 {
                     // If the count does not change between passes, the next pass picks the next
                     // action, so one action that will not leave the list does not stall the loop
-                    // on itself.
+                    // on itself; past the last one it starts again at the first.
                     new_count = ActionList.Count;
 
                     // If failed...
@@ -209,7 +211,7 @@ namespace BranoRa
                     if (new_count <= 0)
                         break;
                     else
-                        action = ActionList[repeat_count];
+                        action = ActionList[repeat_count % new_count];
                 }
                 // Called outside the list lock because the action removes itself from this list as
                 // it completes.

@@ -423,6 +423,7 @@ namespace BranoRa
             {
                 // To view mapped settings, use any of the overloaded
                 // method signatures of the OpenMappedExeConfiguration method.   
+                bool copied = false;
                 while (config_fn != null)
                 {
                     ExeConfigurationFileMap fileMap = new ExeConfigurationFileMap();
@@ -451,7 +452,7 @@ namespace BranoRa
 
                             string prev = GetPreviousRoamingConfigFilename(config_fn, out thisVersion, out prevVersion);
 
-                            if (prev != null)
+                            if (prev != null && !copied)
                             {
                                 // create path
                                 string cfg_path = System.IO.Path.GetDirectoryName(config_fn);
@@ -460,7 +461,9 @@ namespace BranoRa
 
                                 // lets use the previous version for these defaults settings
 
-                                System.IO.File.Copy(prev, config_fn);
+                                // Replaces the file that the save above may have created, once.
+                                System.IO.File.Copy(prev, config_fn, true);
+                                copied = true;
 
                                 // support update to older version
                                 if (prevVersion.Major == 1 && prevVersion.MajorRevision == 0 && prevVersion.Minor == 0 && prevVersion.MinorRevision == 0)

@@ -349,6 +349,7 @@ namespace BranoRa
 			Configuration config;
 
 			string filename = GetRoamingConfigFilename();
+			bool copied = false;
 
 			try
 			{
@@ -374,16 +375,16 @@ namespace BranoRa
 						{
 							Version this_version, prev_version;
 							string previous_filename = GetPreviousRoamingConfigFilename(filename, out this_version, out prev_version);
-							if(previous_filename != null)
+							if(previous_filename != null && !copied)
 							{
 								string dir = Path.GetDirectoryName(filename);
 
 								if(!Directory.Exists(dir))
 									Directory.CreateDirectory(dir);
-								// File.Copy throws if the target already exists. The catch then
-								// falls through to building the default section, so the loop
-								// cannot repeat forever.
-								File.Copy(previous_filename, filename);
+								// Replaces the file that the save above may have created. It is
+								// copied once, so the loop cannot repeat forever.
+								File.Copy(previous_filename, filename, true);
+								copied = true;
 								continue;
 							}
 						}

@@ -886,6 +886,7 @@ namespace BranoRa
 			// The menu is rebuilt on every click to fit the selection. Reviewed and not-reviewed
 			// entries depend on what is selected, details appears only for exactly one item, and
 			// delete always appears.
+			if (contextMenuStrip != null) contextMenuStrip.Dispose();
 			contextMenuStrip = new System.Windows.Forms.ContextMenuStrip(components);
 			contextMenuStrip.SuspendLayout();
 			// Mark as Reviewed
@@ -959,6 +960,9 @@ namespace BranoRa
 				}
 			eventPanel.ResumeLayout();
 			contextMenuStrip.Close();
+			// The counts changed, and an item may have left or joined the chosen filter.
+			UpdateFilters();
+			RedrawEvents();
 			StatusAllCheck();
 		}
 		private void unreviewed_Click(object sender, EventArgs e)
@@ -973,6 +977,9 @@ namespace BranoRa
 				}
 			eventPanel.ResumeLayout();
 			contextMenuStrip.Close();
+			// The counts changed, and an item may have left or joined the chosen filter.
+			UpdateFilters();
+			RedrawEvents();
 			StatusAllCheck();
 		}
 		private void details_Click(object sender, EventArgs e)

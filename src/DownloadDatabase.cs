@@ -423,10 +423,11 @@ namespace BranoRa
             ExeConfigurationFileMap fileMap;
             System.Configuration.Configuration config;
             string fn = GetRoamingConfigFilename();
+            bool copied = false;
             try
             {
-                // The loop repeats only after an older file has been copied in; every other path
-                // breaks or throws.
+                // The loop repeats only after an older file has been copied in, which happens once;
+                // every other path breaks or throws.
                 while(fn != null)
                 {
                     fileMap = new ExeConfigurationFileMap();
@@ -444,13 +445,13 @@ namespace BranoRa
                         {
                             Version thisVersion, prevVersion;
                             string prevFile = GetPreviousRoamingConfigFilename(fn, out thisVersion, out prevVersion);
-                            if (prevFile != null)
+                            if (prevFile != null && !copied)
                             {
                                 string dir = Path.GetDirectoryName(fn);
                                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                                // File.Copy throws if the target already exists, which lands in
-                                // the catch and falls back to an empty section.
-                                File.Copy(prevFile, fn);
+                                // Replaces the file that the save above may have created.
+                                File.Copy(prevFile, fn, true);
+                                copied = true;
 
                                 // the config needs to change assemblies between App 1.0.0.0 and 2022.5.1.1
                                 if (prevVersion.Major == 1 && prevVersion.MajorRevision == 0 && prevVersion.Minor == 0 && prevVersion.MinorRevision == 0)
@@ -561,7 +562,9 @@ namespace BranoRa
                     // The section is cleared and refilled so removed schedules do not linger in
                     // the file.
                     ddcs.DownloadDatabaseElement.Clear();
+                    _schedule_mutex.WaitOne();
                     for (int i = 0; i < Schedules.Count; i++) ddcs.DownloadDatabaseElement.Add(Schedules[i]);
+                    _schedule_mutex.ReleaseMutex();
                 }
                 // Full: in Modified mode a reloaded port 0, equal to the default, is left out.
                 config.Save(ConfigurationSaveMode.Full);

@@ -923,6 +923,7 @@ namespace BranoRa
 
             EmailAlertConfigurationSection config_section = null;
             string fn = GetRoamingConfigFilename();
+            bool copied = false;
 
             try {
                 while (fn != null) {
@@ -947,10 +948,12 @@ namespace BranoRa
                         try {
                             Version thisVersion, prevVersion;
                             string prevFn = GetPreviousRoamingConfigFilename(fn, out thisVersion, out prevVersion);
-                            if (prevFn != null) {
+                            if (prevFn != null && !copied) {
                                 string dir = Path.GetDirectoryName(fn);
                                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                                File.Copy(prevFn, fn);
+                                // Replaces the file that the save above may have created, once.
+                                File.Copy(prevFn, fn, true);
+                                copied = true;
                                 if (prevVersion.Major == 1 && prevVersion.MajorRevision == 0 && prevVersion.Minor == 0 && prevVersion.MinorRevision == 0)
                                     ConfigUpdate.ReplaceInFile(fn, "BranoRa.EmailAlertConfigurationSection, BranoRa_Reader, Version=2022.11.8.1, Culture=neutral, PublicKeyToken=cb0e10b7555c4b75", "BranoRa.EmailAlertConfigurationSection, BranoRa_Reader");
                                 continue;

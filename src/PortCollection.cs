@@ -82,7 +82,8 @@ namespace BranoRa
 
         public void Remove(string name)
         {
-            BaseRemove(name);
+            // The keys are the numbers themselves, so the text is read as one.
+            BaseRemove(Convert.ToInt32(name));
         }
 
         public void Clear()

@@ -340,7 +340,7 @@ namespace BranoRa {
             }
             if (download_alarm.IsEnded) {
                 if (alarm.IsEnded) {
-                    if (alarm.End < download_alarm.EarliestEnd &&
+                    if (alarm.End < download_alarm.EarliestEnd ||
                         alarm.End > download_alarm.LatestEnd) return false;
                 }
                 else {
@@ -653,11 +653,10 @@ namespace BranoRa {
             }
             else {
                
-                // The port is not compared here, so an end record can close an open test on any
-                // sensor.
+                // Only an open test on the same sensor is closed.
                 for (int i = _test.Count()-1; i >= 0 ; i--) {
                     Test t = _test[i];
-                    if (t.IsEnded) continue;
+                    if (t.IsEnded || t.Port != port) continue;
                     if (t.StartKnown) {
                         if (t.EarliestStart > earliest) continue;
                         if (t.LatestStart > latest) continue;

@@ -23,5 +23,24 @@ namespace BranoRa.Tests
             streams[a] = 1;
             Assert.True(streams.ContainsKey(b));
         }
+
+        [Fact]
+        public void StoredElementsAreRemovedByTheirNumberGivenAsText()
+        {
+            PortCollection ports = new PortCollection();
+            ports.Add(new PortConfigurationElement(2));
+            ports.Remove("2");
+            Assert.Equal(0, ports.Count);
+
+            DownloadScheduleElementCollection schedules = new DownloadScheduleElementCollection();
+            schedules.Add(new DownloadSchedule { ID = 7 });
+            schedules.Remove("7");
+            Assert.Equal(0, schedules.Count);
+
+            DeviceDataElementCollection devices = new DeviceDataElementCollection();
+            devices.Add(new DeviceData { ID = 5 });
+            devices.Remove("5");
+            Assert.Equal(0, devices.Count);
+        }
     }
 }

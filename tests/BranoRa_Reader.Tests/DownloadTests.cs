@@ -215,6 +215,22 @@ namespace BranoRa.Tests
         }
 
         [Fact]
+        public void AbortThatWaitsForTheDownloadReturnsOnceItEnds()
+        {
+            Logger logger;
+            int id = TestProgram.LinkedLogger(out logger);
+            ChartData chart = NewChart();
+            BranoRaDownloadAction action = Action(id, chart);
+            action.DownloadAllData = true;
+            action.BeginExecute(null);
+            Assert.True(TestProgram.WaitFor(() => BranoRaDownloadActionList.Instance.DownloadInProgress(id, chart), 10));
+            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+            BranoRaDownloadActionList.Instance.AbortDownloads(id, chart, false);
+            Assert.InRange(watch.Elapsed.TotalSeconds, 0, 3);
+            Assert.False(BranoRaDownloadActionList.Instance.DownloadInProgress(id, chart));
+        }
+
+        [Fact]
         public void ChunkOfSixtyFourKilobytesIsDecoded()
         {
             HTTPDecoder decoder = new HTTPDecoder();

@@ -109,6 +109,15 @@ namespace BranoRa.Tests
                 lock (logger.Sync) StoreSample(logger.Ports[1]);
                 runner.Pass();
                 Assert.Equal(new[] { before[0] + 1, before[1] + 1 }, TestsBySensor(runner));
+
+                // A test end closes the open test of its own sensor, not a newer one of the other.
+                MethodInfo feed = typeof(StatusFusion).GetMethod("AddDownloadTest", BindingFlags.NonPublic | BindingFlags.Instance);
+                DateTime at = DateTime.Now;
+                feed.Invoke(runner, new object[] { at, at, 0, true });
+                feed.Invoke(runner, new object[] { at.AddMinutes(1), at.AddMinutes(1), 1, true });
+                feed.Invoke(runner, new object[] { at.AddMinutes(2), at.AddMinutes(2), 0, false });
+                string[] open = runner.GetEvents(new List<StatusFusion.EventType> { StatusFusion.EventType.TEST }).Where(e => !e.IsEnded).Select(e => e.EventString()).ToArray();
+                Assert.StartsWith("Test on sensor 2,", Assert.Single(open));
             }
             finally
             {
