@@ -67,8 +67,11 @@ namespace BranoRa
             lock (syncRoot)
             {
                 // The Instance getter is inside Monitor.Wait, which has released syncRoot, so this
-                // lock can be taken.
-                instance = new BranoRaDiagnosticsWindow();
+                // lock can be taken. The handle is made here, on the form's thread, before the form
+                // is published, so that other threads invoke on it from the start.
+                BranoRaDiagnosticsWindow window = new BranoRaDiagnosticsWindow();
+                IntPtr handle = window.Handle;
+                instance = window;
             }
 
             // Running the form raises Load, which sends the pulse the getter waits for.
@@ -111,6 +114,14 @@ namespace BranoRa
 
         public static void AppendAllText(string filename)
         {
+            // The text box is read on the form's own thread, as Show, Hide and Exit run there.
+            if (Instance.InvokeRequired)
+            {
+                debugDelegate caller = AppendAllText;
+                Instance.Invoke(caller, filename);
+                return;
+            }
+
             // Every static member locks the form instance, which serialises access to the log
             // text.
             lock (Instance)
@@ -141,7 +152,7 @@ namespace BranoRa
                     String caption = "Save of diagnostics file " + full_name + "failed!";
                     String text = ex.Message;
 
-                    MessageBox.Show(caption, text, MessageBoxButtons.OK);
+                    MessageBox.Show(text, caption, MessageBoxButtons.OK);
 
                     Debug.status(caption);
                     Debug.log(text);

@@ -85,7 +85,8 @@ namespace BranoRa
                 JoinThread();
             }
 
-            _receive_buffer.Clear();
+            lock (this)
+                _receive_buffer.Clear();
         }
 
         public override void Send(byte[] data, int size)
@@ -252,10 +253,11 @@ namespace BranoRa
                     if (socket != null && !_abort)
                     {
                         read = socket.Receive(buffer, 0, buffer.Length, SocketFlags.None);
-                        // A read of 0 means the peer closed the connection. The loop then keeps
-                        // calling Receive on the same socket until it is replaced or _abort is
-                        // set.
-                        if (read > 0)
+                        // A read of 0 means the peer closed the connection. The socket is then
+                        // dropped, and the loop waits for OpenSocket to supply another.
+                        if (read == 0)
+                            DropSocket(socket);
+                        else
                         {
                             AddReceiveText(buffer, 0, read);
                             // Bytes are stored before DataReceived is raised, so handlers can Peek
@@ -284,14 +286,31 @@ namespace BranoRa
                         e.ErrorCode != 10058 && // WSAESHUTDOWN: Cannot send after socket shutdown.
                         e.ErrorCode != 10057)   // WSAENOTCONN: Socket is not connected.
                         Debug.log("Error while reading data from socket: " + e.Message + Environment.NewLine + e.StackTrace);
-                    _always_open = false;
+                    DropSocket(socket);
                 }
                 catch (Exception e)
                 {
                     Debug.log("Error while reading data from socket: " + e.Message + Environment.NewLine + e.StackTrace);
-                    _always_open = false;
+                    DropSocket(socket);
                 }
              }
+        }
+
+        /// <summary>
+        /// Ends the stream's hold on a socket whose connection has failed or closed, so that the
+        /// receive loop waits for a new one instead of reading the dead one again. The stream is
+        /// no longer always open: Open and OpenSocket connect anew.
+        /// </summary>
+        private void DropSocket(Socket socket)
+        {
+            lock (_sync)
+            {
+                if (_socket == socket)
+                    _socket = null;
+            }
+            try { if (socket != null) socket.Close(); }
+            catch { }
+            _always_open = false;
         }
 
         public override int NumReceivable()

@@ -556,6 +556,8 @@ namespace BranoRa
                         if (!DeviceTypeCompatible.Test(device.DeviceInfo.DeviceType, info.DeviceType) ||
                             device.DeviceInfo.SerialNumber != info.SerialNumber)
                         {
+                            // Removal closes the device, which clears the link's port.
+                            DevicePort changed_port = DevicePort;
                             try
                             {
                                 // Unlock before removing, since removal closes the device and
@@ -569,7 +571,7 @@ namespace BranoRa
                                 Debug.log("Caught exception while trying to remove device link due to changed device: " + e.Message + Environment.NewLine + e.StackTrace);
                             }
 
-                            throw new Exception("The device has changed on " + DevicePort.Address + "." + Environment.NewLine + "It was a " + device.DeviceInfo.DeviceType.ToString() + " serial " + device.DeviceInfo.SerialNumber.ToString() + ", but now it's " + info.DeviceType.ToString() + " serial " + info.SerialNumber.ToString());
+                            throw new Exception("The device has changed on " + changed_port.Address + "." + Environment.NewLine + "It was a " + device.DeviceInfo.DeviceType.ToString() + " serial " + device.DeviceInfo.SerialNumber.ToString() + ", but now it's " + info.DeviceType.ToString() + " serial " + info.SerialNumber.ToString());
                         }
 
                         lock (_info_cache_lock)

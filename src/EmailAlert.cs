@@ -67,8 +67,9 @@ namespace BranoRa
             }
 
             if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) == SslPolicyErrors.RemoteCertificateNameMismatch) {
-                // the name of the certificate doesn't match the name we specified in the URL
-                Zone z = Zone.CreateFromUrl(((HttpWebRequest)sender).RequestUri.ToString());
+                // the name of the certificate doesn't match the name of the SMTP server we send
+                // through, the only connection this callback is set for
+                Zone z = Zone.CreateFromUrl("smtp://" + SmtpServer);
                 if (z.SecurityZone == System.Security.SecurityZone.Intranet || z.SecurityZone == System.Security.SecurityZone.MyComputer) return true;
 
                 return false;
@@ -535,8 +536,10 @@ namespace BranoRa
             {
                 if (instance == null) {
                     lock (syncRoot) {
-                        instance = new EmailAlertQueue();
-                        if (instance != null) BranoRaExit.AddCallback(AbortIgnoreErrors);
+                        if (instance == null) {
+                            instance = new EmailAlertQueue();
+                            if (instance != null) BranoRaExit.AddCallback(AbortIgnoreErrors);
+                        }
                     }
                 }
 

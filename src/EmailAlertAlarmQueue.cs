@@ -151,7 +151,7 @@ namespace BranoRa
                         + _earliest_end.ToShortTimeString() + " and " + _latest_end.ToShortDateString()
                         + " " + _latest_end.ToShortTimeString();
                 else if (_end_type == EmailAlertAlarmQueue.TimeType.EXACT)
-                    body += "ended " + _earliest_end.ToShortDateString() + " "
+                    body += ", ended " + _earliest_end.ToShortDateString() + " "
                         + _earliest_end.ToShortTimeString();
                             
                 body += ".";
@@ -210,13 +210,16 @@ namespace BranoRa
                 {
                     lock (syncRoot) 
                     {
-                        // Creating the instance registers AbortIgnoreErrors, so the sender thread
-                        // is stopped at program exit.
-                        instance = new EmailAlertAlarmQueue();
-                        // The IF is here to be sure that we did not go through the logic
-                        // in the constructor of the object in the above call.
-                        if( instance != null )
-                            BranoRaExit.AddCallback( AbortIgnoreErrors );
+                        if (instance == null)
+                        {
+                            // Creating the instance registers AbortIgnoreErrors, so the sender thread
+                            // is stopped at program exit.
+                            instance = new EmailAlertAlarmQueue();
+                            // The IF is here to be sure that we did not go through the logic
+                            // in the constructor of the object in the above call.
+                            if( instance != null )
+                                BranoRaExit.AddCallback( AbortIgnoreErrors );
+                        }
                     }
                 }
 

@@ -315,8 +315,9 @@ namespace BranoRa
                                 }
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            Debug.log("Exception while checking a device: " + ex.Message + Environment.NewLine + ex.StackTrace);
                         }
                     }
                 }
@@ -517,8 +518,10 @@ namespace BranoRa
                 foreach (DictionaryEntry entry in _last_known)
                 {
                     DeviceStatus dev_status = (DeviceStatus)entry.Value;
-                    if (dev_status.Action != null)
-                        dev_status.Action.AbortActions(true);
+                    // Held once, as a finishing download clears it.
+                    BranoRaDownloadAction action = dev_status.Action;
+                    if (action != null)
+                        action.AbortActions(true);
                 }
             }
         }

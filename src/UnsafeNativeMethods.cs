@@ -65,7 +65,7 @@ namespace BranoRa {
     internal const int FILE_TYPE_UNKNOWN = 0x0000;
     internal const int OPEN_EXISTING = 0x03;
     internal const int OPEN_ALWAYS = 0x04;
-    internal const int FILE_FLAG_NOBUFFERING = 0x00500000;
+    internal const int FILE_FLAG_NOBUFFERING = 0x20000000;
     internal const int FILE_FLAG_OVERLAPPED = unchecked((int)0x40000000);
     internal const int FILE_ATTRIBUTE_NORMAL = unchecked(0x00000080);
 

@@ -73,9 +73,9 @@ namespace BranoRa.Tests
             int other_id = TestProgram.LinkedLogger(out other);
             Logger logger = Logger.Create(new[] { "TH", "" }, 1, 60);
             logger.SerialNumber = "0000009876";
-            // Left connected: the program keeps the socket of a logger that called in until it
-            // shuts down.
-            new LoggerServer(logger).CallIn(TestProgram.CallInAddress, Properties.Settings.Default.DeviceIPv4ServerPort);
+            // The program keeps the socket of a logger that called in until it shuts down.
+            LoggerServer server = new LoggerServer(logger);
+            server.CallIn(TestProgram.CallInAddress, Properties.Settings.Default.DeviceIPv4ServerPort);
             System.Func<DeviceLink> called = () => DeviceLinkDatabase.Instance.DeviceLinks.ToArray().FirstOrDefault(l => l.DeviceData != null && l.DeviceData.SerialNumber == "0000009876");
             Assert.True(TestProgram.WaitFor(() => called() != null, 30));
             DeviceLink link = called();
@@ -89,6 +89,15 @@ namespace BranoRa.Tests
             Assert.DoesNotContain(now, l => l == link);
             Assert.All(others, l => Assert.Contains(now, n => n == l));
             Assert.Same(other_link, DeviceLinkDatabase.Instance.Get(other_id).DeviceLink);
+
+            // When the logger closes its end, the program's reading of that socket ends too
+            // instead of spinning.
+            server.Dispose();
+            System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess();
+            System.TimeSpan before = process.TotalProcessorTime;
+            System.Threading.Thread.Sleep(3000);
+            process.Refresh();
+            Assert.InRange((process.TotalProcessorTime - before).TotalSeconds, 0, 1.5);
         }
 
         [Fact]
