@@ -286,7 +286,11 @@ namespace BranoRa
                         e.ErrorCode != 10058 && // WSAESHUTDOWN: Cannot send after socket shutdown.
                         e.ErrorCode != 10057)   // WSAENOTCONN: Socket is not connected.
                         Debug.log("Error while reading data from socket: " + e.Message + Environment.NewLine + e.StackTrace);
-                    DropSocket(socket);
+                    // A socket that only has no data yet is read again; any other error ends it.
+                    if (e.SocketErrorCode != SocketError.WouldBlock)
+                        DropSocket(socket);
+                    else
+                        _always_open = false;
                 }
                 catch (Exception e)
                 {
