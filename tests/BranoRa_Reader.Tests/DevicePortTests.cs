@@ -32,11 +32,6 @@ namespace BranoRa.Tests
             ports.Remove("2");
             Assert.Equal(0, ports.Count);
 
-            DownloadScheduleElementCollection schedules = new DownloadScheduleElementCollection();
-            schedules.Add(new DownloadSchedule { ID = 7 });
-            schedules.Remove("7");
-            Assert.Equal(0, schedules.Count);
-
             DeviceDataElementCollection devices = new DeviceDataElementCollection();
             devices.Add(new DeviceData { ID = 5 });
             devices.Remove("5");

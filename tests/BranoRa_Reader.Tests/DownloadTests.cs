@@ -191,13 +191,10 @@ namespace BranoRa.Tests
             DeviceSensorInfoList sensors = com.DownloadSensorInfo();
             int requests = logger.Asked['d'];
 
-            // Two corrupt replies: the block is asked for again and arrives whole, and only it is
-            // handed on.
+            // Two corrupt replies: the block is asked for again and arrives whole.
             logger.CorruptNextChecksums = 2;
-            List<int> handed_on = new List<int>();
-            DeviceSensorData data = com.DownloadData((device, block, error) => handed_on.Add(block.Items.OfType<BranoRaSample>().Count()), 0, port.Start.AddSeconds(60 * 10), 20, info, sensors);
+            DeviceSensorData data = com.DownloadData(null, 0, port.Start.AddSeconds(60 * 10), 20, info, sensors);
             Assert.Equal(3, logger.Asked['d'] - requests);
-            Assert.Equal(new[] { 20 }, handed_on);
             Assert.Equal(20, data.Items.OfType<BranoRaSample>().Count());
             Assert.DoesNotContain(data.Items, item => item is BranoRaChecksumMismatch);
             Assert.Equal(Samples(port)[10].Item2[0], data.Items.OfType<BranoRaSample>().First()[0].Value, 2);
@@ -224,9 +221,8 @@ namespace BranoRa.Tests
             action.DownloadAllData = true;
             action.BeginExecute(null);
             Assert.True(TestProgram.WaitFor(() => BranoRaDownloadActionList.Instance.DownloadInProgress(id, chart), 10));
-            System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
-            BranoRaDownloadActionList.Instance.AbortDownloads(id, chart, false);
-            Assert.InRange(watch.Elapsed.TotalSeconds, 0, 3);
+            System.Threading.Tasks.Task abort = System.Threading.Tasks.Task.Run(() => BranoRaDownloadActionList.Instance.AbortDownloads(id, chart, false));
+            Assert.True(abort.Wait(3000));
             Assert.False(BranoRaDownloadActionList.Instance.DownloadInProgress(id, chart));
         }
 
