@@ -168,7 +168,8 @@ namespace BranoRa.Tests
                 Chart().LockMin(temperature, 15);
             });
             // The dialog is modal: it runs on the window's thread until it is closed.
-            window.BeginInvoke(new MethodInvoker(() => typeof(PlotWindow).GetMethod("AxisLimits", Private).Invoke(window, new object[] { temperature })));
+            ManualResetEvent closed = new ManualResetEvent(false);
+            window.BeginInvoke(new MethodInvoker(() => { typeof(PlotWindow).GetMethod("AxisLimits", Private).Invoke(window, new object[] { temperature }); closed.Set(); }));
             Form dialog = null;
             if (!TestProgram.WaitFor(() => (dialog = OnWindow(() => Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Text == "[Temperature] Axis"))) != null, 20))
                 throw new Exception("No axis limits dialog");
@@ -180,7 +181,7 @@ namespace BranoRa.Tests
                 dialog.AcceptButton.PerformClick();
                 return text;
             });
-            TestProgram.WaitFor(() => OnWindow(() => !Application.OpenForms.OfType<Form>().Contains(dialog)), 10);
+            closed.WaitOne(10000);
             double kept = OnWindow(() => Chart().GetMin(temperature));
             OnWindow(() => { Temperature.Instance.Setting = Temperature.Units.CELSIUS; });
             return new[] { shown, kept };
