@@ -330,7 +330,7 @@ namespace BranoRa
                         // this point and before the next sample or marker. Example: reference [S0,
                         // AlarmStart, S1] and curve 1 [V, AlarmStart, V] give [S0, AlarmStart,
                         // AlarmStart, S1], with both values filled in.
-                        items.Insert(ref_index++, (BranoRaAlarmStart)item);
+                        items.Insert(ref_index++, item);
                     }
                     else if (item.GetType() == typeof(BranoRaAlarmEnd))
                     {
@@ -339,7 +339,7 @@ namespace BranoRa
                             ref_index++;
                         if (ref_index >= items.Count)
                             throw new Exception("Error while adding alarm end.  Samples ended early.  Please tell ELVORA about this problem.");
-                        items.Insert(ref_index++, (BranoRaAlarmEnd)item);
+                        items.Insert(ref_index++, item);
                     }
                     else if (item.GetType() == typeof(BranoRaTestStart))
                     {

@@ -166,8 +166,8 @@ namespace BranoRa
                                 // continues without it. A bad segment or sensor info aborts the
                                 // whole load.
                                 try {
-                                    VerticalLine branora = new VerticalLine(reader, version);
-                                    _labels.Add(branora);
+                                    VerticalLine label = new VerticalLine(reader, version);
+                                    _labels.Add(label);
                                 }
                                 catch
                                 {
@@ -1071,8 +1071,6 @@ namespace BranoRa
             // add all new items from the download...
             for(int i = start_item; i < items.Count; i++)
             {
-                String s = items[i].GetType().ToString();
-
                 if (items[i].GetType() == typeof(BranoRaAlarmEnd))
                 {
                     int channel = ((BranoRaAlarmEnd)items[i]).Channel;
@@ -1116,8 +1114,6 @@ namespace BranoRa
                 }
                 else if (items[i].GetType() == typeof(BranoRaMissingSample))
                 {
-                    BranoRaMissingSample missing = (BranoRaMissingSample)items[i];
-
                     CurveSegment segment;
                     // A missing sample after good data, or at the very start, opens a new missing
                     // segment. Otherwise it extends the current missing run.
@@ -1127,8 +1123,6 @@ namespace BranoRa
                         segment = AddSegment(true, start.Ticks, _last_good_sample);
                     else
                         segment = Segments[Segments.Count - 1];
-
-                    int e = missing.ErrorCode;
 
                     // A missing sample is plotted at the last good value until FixupMissingSegment
                     // replaces it by interpolation.
