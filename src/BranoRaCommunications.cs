@@ -51,15 +51,15 @@ namespace BranoRa
 
         public BranoRaValue this[int index]
         {
-            get { return (BranoRaValue)sample[index]; }
+            get { return sample[index]; }
             set { sample[index] = value; }
         }
 
         public IEnumerator GetEnumerator()
         {
-            foreach (BranoRaValue tvv in sample)
+            foreach (BranoRaValue value in sample)
             {
-                yield return tvv;
+                yield return value;
             }
 
         }

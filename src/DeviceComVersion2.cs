@@ -222,14 +222,10 @@ namespace BranoRa
 
         public override DeviceInfo DownloadDeviceInfo(int retries = -1)
         {
-            DeviceInfo res;
-
             lock (this)
             {
                 DeviceComVersion2DeviceInfo di = new DeviceComVersion2DeviceInfo(this);
-                res = (DeviceInfo)ExecuteDownload(di);
-
-                return res;
+                return (DeviceInfo)ExecuteDownload(di);
             }
         }
 

@@ -126,7 +126,7 @@ namespace BranoRa
 
 				info.DeviceType = type;
 
-				cache.Add(typeof(DeviceInfo), (DeviceDownloadInfo)info);
+				cache.Add(typeof(DeviceInfo), info);
 			}
 			catch (Exception e)
 			{

@@ -368,7 +368,7 @@ namespace BranoRa
 				}
 				CheckErrors();
 
-				cache.Add(typeof(DeviceSensorInfoList), (DeviceDownloadInfo)val);
+				cache.Add(typeof(DeviceSensorInfoList), val);
 			}
 			catch (Exception e)
 			{

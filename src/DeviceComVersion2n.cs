@@ -181,8 +181,7 @@ namespace BranoRa
                     // attempt.
                     if (retry_number == retries)
                     {
-                        string status=(address + ": Giving up!");
-                        Debug.log(status);
+                        Debug.log(address + ": Giving up!");
                         // to_return is non-null here only if some attempt got a result from
                         // Download and a later step then threw. Listeners get that result paired
                         // with the final error.
@@ -331,8 +330,7 @@ namespace BranoRa
                 {
                     if (retry_number == retries)
                     {
-                        string status = (address + ": Giving up!");
-                        Debug.log(status);
+                        Debug.log(address + ": Giving up!");
                         // Only the final failure reaches the caller. Earlier ones are only logged.
                         throw;
                     }
@@ -358,8 +356,7 @@ namespace BranoRa
         {
             lock (this)
             {
-                DeviceInfo to_return = (DeviceInfo)ExecuteUpdate(new DeviceComVersion2nSensorInfo(this), port, name);
-                return to_return;
+                return (DeviceInfo)ExecuteUpdate(new DeviceComVersion2nSensorInfo(this), port, name);
             }
         }
 
@@ -370,8 +367,7 @@ namespace BranoRa
         {
             lock (this)
             {
-                DeviceInfo to_return = (DeviceInfo)ExecuteDownload(new DeviceComVersion2nDeviceInfo(this, retries));
-                return to_return;
+                return (DeviceInfo)ExecuteDownload(new DeviceComVersion2nDeviceInfo(this, retries));
             }
         }
 
@@ -379,8 +375,7 @@ namespace BranoRa
         {
             lock (this)
             {
-                DeviceSensorInfoList to_return = (DeviceSensorInfoList)ExecuteDownload(new DeviceComVersion2nSensorInfo(this));
-                return to_return;
+                return (DeviceSensorInfoList)ExecuteDownload(new DeviceComVersion2nSensorInfo(this));
             }
         }
 
@@ -388,8 +383,7 @@ namespace BranoRa
         {
             lock (this)
             {
-                DeviceAlarmInfo to_return = (DeviceAlarmInfo)ExecuteDownload(new DeviceComVersion2nAlarmInfo(this));
-                return to_return;
+                return (DeviceAlarmInfo)ExecuteDownload(new DeviceComVersion2nAlarmInfo(this));
             }
         }
 

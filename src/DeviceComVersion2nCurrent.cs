@@ -180,16 +180,16 @@ namespace BranoRa
                                         {
                                             try
                                             {
-                                                int v1 = Convert.ToInt32(versions[0]);
-                                                int v2 = Convert.ToInt32(versions[1]);
+                                                int major = Convert.ToInt32(versions[0]);
+                                                int minor = Convert.ToInt32(versions[1]);
                                                 if (versions[2][versions[2].Length - 1] == 'G') versions[2] = versions[2].Substring(0, versions[2].Length - 1);
-                                                int v3 = Convert.ToInt32(versions[2]);
+                                                int build = Convert.ToInt32(versions[2]);
                                                 // For the firmware versions listed here 32 is added
                                                 // to the Fahrenheit reading before conversion; a
                                                 // version that does not parse skips this and is
                                                 // converted as is.
-                                                if ((v1 == 2) && (v2 == 2) && (v3 <= 17)) current_value.Value += 32.0;
-                                                else if ((v2 == 3) && (v3 <= 0)) current_value.Value += 32.0;
+                                                if ((major == 2) && (minor == 2) && (build <= 17)) current_value.Value += 32.0;
+                                                else if ((minor == 3) && (build <= 0)) current_value.Value += 32.0;
                                             }
                                             catch
                                             {

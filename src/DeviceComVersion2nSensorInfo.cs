@@ -83,7 +83,7 @@
         		while (port < deviceInfo.NumPorts)
         		{	// Until we've parsed the sensor information for every port 
         			// Regex: "Port: ([0-9]+)[ ]*"
-        			int pn = port;
+        			int reported_port = port;
         			int nchannels = 0;
         			
 					list[port] = new DeviceSensorInfo();		// Add new port information space to the list
@@ -97,9 +97,9 @@
 					// reported together at CheckErrors.
 					if (Tokens.NumTokens(lineIndex) == 1)
 					{	// Port number is on a new line
-						// pn is the number the device reports and is used only in messages; the
+						// reported_port is the number the device reports and is used only in messages; the
 						// slot written is still the loop counter port.
-						pn = Convert.ToInt32(Tokens.GetToken(lineIndex, 0));
+						reported_port = Convert.ToInt32(Tokens.GetToken(lineIndex, 0));
 						s = "";
 					}
 					AddError(s);
@@ -108,7 +108,7 @@
 					// Regex: "Port [1-4]:No data[ ]*"
 					WaitForLine(lineIndex, timeout);
 					s = "Expected line " + lineIndex.ToString() + " to contain \"No data\" or \"Model <string>\" for port "
-						+ pn.ToString() + "\n";
+						+ reported_port.ToString() + "\n";
 					if (Tokens.NumTokens(lineIndex) >= 2)
 					{
 						// A "No data" port has just two lines (number and status), so the rest of
@@ -134,7 +134,7 @@
 					// Regex: "Port [1-4]:Serial ([a-Z-0-9])+[ ]*"
 					WaitForLine(lineIndex, timeout);
 					s = "Expected line " + lineIndex.ToString() + " to contain \"Model <string>\" for port "
-						+ pn.ToString() + "\n";
+						+ reported_port.ToString() + "\n";
 					if (Tokens.NumTokens(lineIndex) == 2)
 					{
 						if (Tokens.GetToken(lineIndex, 0).CompareTo("Serial") == 0)
@@ -148,7 +148,7 @@
 					// Regex: "Port [1-4]:[ ]+[1-9] channels[#]*"
 					WaitForLine(lineIndex, timeout);
 					s = "Expected line " + lineIndex.ToString() + " to contain \"<num> channels\" for port "
-						+ pn.ToString() + "\n";
+						+ reported_port.ToString() + "\n";
 					if (Tokens.NumTokens(lineIndex) == 2)
 					{
 						if (Tokens.GetToken(lineIndex, 1).CompareTo("channels") == 0)
@@ -165,7 +165,7 @@
 					// Regex: "Port [1-4]:Calibrated MM/DD/YY HH:MM:SS[ ]*"
 					WaitForLine(lineIndex, timeout);
 					s = "Expected line " + lineIndex.ToString() + " to contain \"Calibrated MM/DD/YY HH:MM:SS\" for port "
-						+ pn.ToString() + "\n";
+						+ reported_port.ToString() + "\n";
 					if (Tokens.NumTokens(lineIndex) == 3)
 					{
 						if (Tokens.GetToken(lineIndex, 0).CompareTo("Calibrated") == 0)
@@ -218,7 +218,7 @@
 						lineIndex ++;
 						WaitForLine(lineIndex, timeout);
 						s = "Expected line " + lineIndex.ToString() + " to contain \"<num> points\" for port "
-						+ pn.ToString() + " channel " + channel.ToString() + "\n";
+						+ reported_port.ToString() + " channel " + channel.ToString() + "\n";
 						if (Tokens.NumTokens(lineIndex) == 2)
 						{
 							if (Tokens.GetToken(lineIndex, 1).CompareTo("points") == 0)
@@ -241,7 +241,7 @@
 							lineIndex ++;
 							WaitForLine(lineIndex, timeout);
 							s = "Expected line " + lineIndex.ToString() + " to contain \"Measured <float>\" for port "
-								+ pn.ToString() + " channel " + channel.ToString() + " point " + point.ToString() + "\n";
+								+ reported_port.ToString() + " channel " + channel.ToString() + " point " + point.ToString() + "\n";
 							if (Tokens.NumTokens(lineIndex) == 2)
 							{
 								if (Tokens.GetToken(lineIndex, 0).CompareTo("Measured") == 0)
@@ -256,7 +256,7 @@
 							lineIndex ++;
 							WaitForLine(lineIndex, timeout);
 							s = "Expected line " + lineIndex.ToString() + " to contain \"Actual <float>\" for port "
-								+ pn.ToString() + " channel " + channel.ToString() + " point " + point.ToString() + "\n";
+								+ reported_port.ToString() + " channel " + channel.ToString() + " point " + point.ToString() + "\n";
 							if (Tokens.NumTokens(lineIndex) == 2)
 							{
 								if (Tokens.GetToken(lineIndex, 0).CompareTo("Actual") == 0)
@@ -281,7 +281,7 @@
 					lineIndex ++;
 					WaitForLine(lineIndex, timeout);
 					s = "Expected line " + lineIndex.ToString() + " to contain \"Sampled every <num> seconds\" for port "
-						+ pn.ToString() + "\n";
+						+ reported_port.ToString() + "\n";
 					if (Tokens.NumTokens(lineIndex) == 4)
 					{
 						if (Tokens.GetToken(lineIndex, 0).CompareTo("Sampled") == 0 && Tokens.GetToken(lineIndex, 1).CompareTo("every") == 0
@@ -297,7 +297,7 @@
 					lineIndex ++;
 					WaitForLine(lineIndex, timeout);
 					s = "Expected line " + lineIndex.ToString() + " to contain \"Stored every <num> seconds\" for port "
-						+ pn.ToString() + "\n";
+						+ reported_port.ToString() + "\n";
 					if (Tokens.NumTokens(lineIndex) == 4)
 					{
 						if (Tokens.GetToken(lineIndex, 0).CompareTo("Stored") == 0 && Tokens.GetToken(lineIndex, 1).CompareTo("every") == 0
@@ -313,7 +313,7 @@
 					lineIndex ++;
 					WaitForLine(lineIndex, timeout);
 					s = "Expected line " + lineIndex.ToString() + " to contain \"MM/DD/YY\" for port "
-						+ pn.ToString() + "\n";
+						+ reported_port.ToString() + "\n";
 					if (Tokens.NumTokens(lineIndex) == 1)
 					{
 						string[] tokens = Tokens.GetToken(lineIndex, 0).Split('/');
@@ -328,7 +328,7 @@
 							lineIndex ++;
 							WaitForLine(lineIndex, timeout);
 							s = "Expected line " + lineIndex.ToString() + " to contain \"HH:MM:SS\" for port "
-								+ pn.ToString() + "\n";
+								+ reported_port.ToString() + "\n";
 							if (Tokens.NumTokens(lineIndex) == 1)
 							{
 								tokens = Tokens.GetToken(lineIndex, 0).Split(':');
@@ -361,7 +361,7 @@
 					// This block reads the start time, although the message repeats the date
 					// wording.
 					s = "Expected line " + lineIndex.ToString() + " to contain \"MM/DD/YY\" for port "
-						+ pn.ToString() + "\n";
+						+ reported_port.ToString() + "\n";
 					if (Tokens.NumTokens(lineIndex) == 1)
 					{
 						string[] tokens = Tokens.GetToken(lineIndex, 0).Split('/');
@@ -375,7 +375,7 @@
 							lineIndex ++;
 							WaitForLine(lineIndex, timeout);
 							s = "Expected line " + lineIndex.ToString() + " to contain \"HH:MM:SS\" for port "
-								+ pn.ToString() + "\n";
+								+ reported_port.ToString() + "\n";
 							if (Tokens.NumTokens(lineIndex) == 1)
 							{
 								tokens = Tokens.GetToken(lineIndex, 0).Split(':');
@@ -402,7 +402,7 @@
 					AddError(s);
 					
 					// Parse the information for each channel - regex "Port [0-9]:[ ]*[a-zA-Z0-9]:[#]*" etc.
-					for (int jp = 0; jp < nchannels; jp ++)
+					for (int channel = 0; channel < nchannels; channel ++)
 					{
 						int n = 0;			// Channel number
 						// Port [0-9]:[ ]*[0-9]:[a-z-A-Z0-9(),+%-.!]*.[bits,hex,units,iirfilter,name]*
@@ -410,7 +410,7 @@
 						lineIndex ++;
 						WaitForLine(lineIndex, timeout);
 						s = "Expected line " + lineIndex.ToString() + " to contain \"<num><type>\" for port "
-							+ pn.ToString() + " channel " + jp.ToString() + "\n";
+							+ reported_port.ToString() + " channel " + channel.ToString() + "\n";
 						if (Tokens.NumTokens(lineIndex) == 1)
 						{
 							string str = Tokens.GetToken(lineIndex, 0);
@@ -453,7 +453,7 @@
 						lineIndex ++;
 						WaitForLine(lineIndex, timeout);
 						s = "Expected line " + lineIndex.ToString() + " to contain \"<num> bits [un]signed\" for port "
-							+ pn.ToString() + " channel " + jp.ToString() + "\n";
+							+ reported_port.ToString() + " channel " + channel.ToString() + "\n";
 						if (Tokens.NumTokens(lineIndex) == 3)
 						{
 							if (Tokens.GetToken(lineIndex, 1).CompareTo("bits") == 0
@@ -473,7 +473,7 @@
 						lineIndex ++;
 						WaitForLine(lineIndex, timeout);
 						s = "Expected line " + lineIndex.ToString() + " to contain \"<hex> <float>\" for port "
-							+ pn.ToString() + " channel " + jp.ToString() + "\n";
+							+ reported_port.ToString() + " channel " + channel.ToString() + "\n";
 						if (Tokens.NumTokens(lineIndex) == 2)
 						{	// This line is correct and has been parsed
 							// The code is sent in hex. For a signed channel whose top bit is set,
@@ -494,7 +494,7 @@
 						lineIndex ++;
 						WaitForLine(lineIndex, timeout);
 						s = "Expected line " + lineIndex.ToString() + " to contain \"<hex> <float>\" for port "
-							+ pn.ToString() + " channel " + jp.ToString() + "\n";
+							+ reported_port.ToString() + " channel " + channel.ToString() + "\n";
 						if (Tokens.NumTokens(lineIndex) == 2)
 						{	// This line is correct and has been parsed
 							list[port].Channels[n].MinCode = Convert.ToInt32(Tokens.GetToken(lineIndex, 0), 16);
@@ -510,7 +510,7 @@
 						lineIndex ++;
 						WaitForLine(lineIndex, timeout);
 						s = "Expected line " + lineIndex.ToString() + " to contain \"<units>\" for port "
-							+ pn.ToString() + " channel " + jp.ToString() + "\n";
+							+ reported_port.ToString() + " channel " + channel.ToString() + "\n";
 						if (Tokens.NumTokens(lineIndex) == 1)
 						{
 							list[port].Channels[n].Units = Tokens.GetToken(lineIndex, 0);
@@ -522,7 +522,7 @@
 						lineIndex ++;
 						WaitForLine(lineIndex, timeout);
 						s = "Expected line " + lineIndex.ToString() + " to contain \"IIR filter <num>% last output\" for port "
-							+ pn.ToString() + " channel " + jp.ToString() + "\n";
+							+ reported_port.ToString() + " channel " + channel.ToString() + "\n";
 						if (Tokens.NumTokens(lineIndex) == 5)
 						{
 							if (Tokens.GetToken(lineIndex, 0).CompareTo("IIR") == 0 && Tokens.GetToken(lineIndex, 1).CompareTo("filter") == 0
@@ -542,7 +542,7 @@
 							lineIndex ++;
 							WaitForLine(lineIndex, timeout);
 							s = "Expected line " + lineIndex.ToString() + " to contain \"<name> name\" for port "
-								+ pn.ToString() + " channel " + jp.ToString() + "\n";
+								+ reported_port.ToString() + " channel " + channel.ToString() + "\n";
 	
                             if (Tokens.NumTokens(lineIndex) >= 1)			// Sensor names might be made of several words, for example "long sensor name"
 							{

@@ -173,8 +173,8 @@ namespace BranoRa
                 // until a blank line.
                 if (buffer[last_eol + charcount + 2 + chunksize] != '\r' || buffer[last_eol + charcount + 2 + chunksize + 1] != '\n')
                 {
-                    string deb = Encoding.ASCII.GetString(buffer, last_eol, charcount + 2 + chunksize + 2);
-                    Debug.log("Invalid chunk: " + deb);
+                    string chunk = Encoding.ASCII.GetString(buffer, last_eol, charcount + 2 + chunksize + 2);
+                    Debug.log("Invalid chunk: " + chunk);
                     state = State.BAD;
                     break;
                 }
@@ -207,8 +207,6 @@ namespace BranoRa
         /// </summary>
         private bool ProcessBad()
         {
-            // received is assigned but never read in this method.
-            string received = Encoding.ASCII.GetString(buffer, 0, bytes_in_buffer);
             for (int b = last_eol; b < bytes_in_buffer - 1; b++)
             {
                 if (buffer[b] == '\r' && buffer[b + 1] == '\n')

@@ -1183,7 +1183,7 @@ namespace BranoRa
         data_interval = data_interval - (data_interval % StorePeriod);
       }
 
-      return ((int)(data_interval / StorePeriod)) + 1;
+      return (data_interval / StorePeriod) + 1;
     }
 
     public override string ToString()
