@@ -386,8 +386,8 @@ namespace BranoRa
         {
             if (this.ZedGraph.Parent != null && this.ZedGraph.Parent.InvokeRequired)
             {
-                InvalidateGraphDelegate tvd = new InvalidateGraphDelegate(InvalidateGraph);
-                this.ZedGraph.Parent.Invoke(tvd);
+                InvalidateGraphDelegate d = new InvalidateGraphDelegate(InvalidateGraph);
+                this.ZedGraph.Parent.Invoke(d);
             }
             else
             {
@@ -414,8 +414,8 @@ namespace BranoRa
         {
             if (this.ZedGraph.Parent != null && this.ZedGraph.Parent.InvokeRequired)
             {
-                SetGraphTitleDelegate tvd = new SetGraphTitleDelegate(SetGraphTitle);
-                this.ZedGraph.Parent.Invoke(tvd);
+                SetGraphTitleDelegate d = new SetGraphTitleDelegate(SetGraphTitle);
+                this.ZedGraph.Parent.Invoke(d);
             }
             else
             {
@@ -495,8 +495,8 @@ namespace BranoRa
             // If a parent container exists, it may be in different thread, so use Invoke
             if (this.ZedGraph.Parent.InvokeRequired)
             {
-                RedrawDelegate tvd = new RedrawDelegate(Redraw);
-                this.ZedGraph.Parent.Invoke(tvd, new object[] { rescale_axis });
+                RedrawDelegate d = new RedrawDelegate(Redraw);
+                this.ZedGraph.Parent.Invoke(d, new object[] { rescale_axis });
                 return;
             }
             if (Curves.Count == 0)
@@ -657,8 +657,8 @@ namespace BranoRa
             // If a parent container exists, it may be in different thread, so use Invoke
             if (this.ZedGraph.Parent != null && this.ZedGraph.Parent.InvokeRequired)
             {
-                AddCurveDelegate tvd = new AddCurveDelegate(AddCurve);
-                this.ZedGraph.Parent.Invoke(tvd, new object[] { curve });
+                AddCurveDelegate d = new AddCurveDelegate(AddCurve);
+                this.ZedGraph.Parent.Invoke(d, new object[] { curve });
                 return;
             }
 
@@ -766,8 +766,8 @@ namespace BranoRa
             // If a parent container exists, it may be in different thread, so use Invoke
             if (this.ZedGraph.Parent != null && this.ZedGraph.Parent.InvokeRequired)
             {
-                AddVerticalLineDelegate tvd = new AddVerticalLineDelegate(AddVerticalLine);
-                return (CurveItem)this.ZedGraph.Parent.Invoke(tvd, new object[] { name, x, color });
+                AddVerticalLineDelegate d = new AddVerticalLineDelegate(AddVerticalLine);
+                return (CurveItem)this.ZedGraph.Parent.Invoke(d, new object[] { name, x, color });
             }
 
             // Not sure how ZedGraph works under the hood and there may be some caching of values. The result is if two vertical lines with the 
@@ -828,8 +828,8 @@ namespace BranoRa
             // If a parent container exists, it may be in different thread, so use Invoke
             if (this.ZedGraph.Parent != null && this.ZedGraph.Parent.InvokeRequired)
             {
-                AddCurveSegmentDelegate tvd = new AddCurveSegmentDelegate(AddCurveSegment);
-                return (LineItem)this.ZedGraph.Parent.Invoke(tvd, new object[] { name, points, color, symbol_type, IsY2Axis, YAxisIndex });
+                AddCurveSegmentDelegate d = new AddCurveSegmentDelegate(AddCurveSegment);
+                return (LineItem)this.ZedGraph.Parent.Invoke(d, new object[] { name, points, color, symbol_type, IsY2Axis, YAxisIndex });
             }
 
             LineItem li = null;
@@ -856,8 +856,8 @@ namespace BranoRa
             // If a parent container exists, it may be in different thread, so use Invoke
             if (this.ZedGraph.Parent != null && this.ZedGraph.Parent.InvokeRequired)
             {
-                RemoveCurveSegmentDelegate tvd = new RemoveCurveSegmentDelegate(RemoveCurveSegment);
-                this.ZedGraph.Parent.Invoke(tvd, new object[] { curve });
+                RemoveCurveSegmentDelegate d = new RemoveCurveSegmentDelegate(RemoveCurveSegment);
+                this.ZedGraph.Parent.Invoke(d, new object[] { curve });
                 return;
             }
             _zgc_mutex.WaitOne();
@@ -913,8 +913,8 @@ namespace BranoRa
             // If a parent container exists, it may be in different thread, so use Invoke
             if (this.ZedGraph.Parent != null && this.ZedGraph.Parent.InvokeRequired)
             {
-                RemoveCurveDelegate tvd = new RemoveCurveDelegate(RemoveCurve);
-                this.ZedGraph.Parent.Invoke(tvd, new object[] { curve });
+                RemoveCurveDelegate d = new RemoveCurveDelegate(RemoveCurve);
+                this.ZedGraph.Parent.Invoke(d, new object[] { curve });
                 return;
             }
 
@@ -1213,8 +1213,8 @@ namespace BranoRa
         {
             if (this.ZedGraph.InvokeRequired)
             {
-                SetSizeDelegate tvd = new SetSizeDelegate(SetSize);
-                this.ZedGraph.Invoke(tvd, new object[] { x, y, width, height });
+                SetSizeDelegate d = new SetSizeDelegate(SetSize);
+                this.ZedGraph.Invoke(d, new object[] { x, y, width, height });
             }
             else
             {
