@@ -559,7 +559,6 @@ namespace BranoRa
         {
             if (ChartData != null && Curves[port] != null)
             {
-                bool success = true;
                 // The loop bound also guards against a missing or shorter sensor list, so the
                 // method may run before sensor info exists.
                 for (int chan = 0; SensorInfoList != null && SensorInfoList.Count() > port && SensorInfoList[port].Channels != null && chan < SensorInfoList[port].Channels.Count(); chan++)
@@ -574,8 +573,6 @@ namespace BranoRa
                             // the channel.
                             Curves[port][chan] = null;
                         }
-                        else
-                            success = false;
                     }
                 }
             }

@@ -310,8 +310,8 @@ namespace BranoRa
 			// thread may return the old value.
 			if (this.InvokeRequired)
 			{
-				SetVisibleDelegate ins = new SetVisibleDelegate(SetVisible);
-				this.BeginInvoke(ins, new object[] { value });
+				SetVisibleDelegate d = new SetVisibleDelegate(SetVisible);
+				this.BeginInvoke(d, new object[] { value });
 			}
 			else
 			{
@@ -349,8 +349,8 @@ namespace BranoRa
 		{
 			if (this.InvokeRequired)
 			{
-				CloseDelegate ins = new CloseDelegate(Close);
-				this.BeginInvoke(ins);
+				CloseDelegate d = new CloseDelegate(Close);
+				this.BeginInvoke(d);
 			}
 			else
 			{
@@ -418,8 +418,8 @@ namespace BranoRa
 		{
 			if (filterComboBox.InvokeRequired)
 			{
-				SetFilterDelegate ins = new SetFilterDelegate(SetFilter);
-				filterComboBox.BeginInvoke(ins, new object[] { filter });
+				SetFilterDelegate d = new SetFilterDelegate(SetFilter);
+				filterComboBox.BeginInvoke(d, new object[] { filter });
 			}
 			else
 				filterComboBox.SelectedIndex = FilterToIndex(filter);
@@ -525,8 +525,8 @@ namespace BranoRa
 			// after lists, counts and status are updated.
 			if(this.InvokeRequired)
 			{
-				EventAddDelegate dele = new EventAddDelegate(AddEvent);
-				this.Invoke(dele, new object[] { status_fusion, e, type });
+				EventAddDelegate d = new EventAddDelegate(AddEvent);
+				this.Invoke(d, new object[] { status_fusion, e, type });
 				return;
 			}
 
@@ -574,8 +574,8 @@ namespace BranoRa
 			// No one forgot that we are in a threaded application, right?
 			if (this.InvokeRequired)
 			{
-				EventUpdateDelegate dele = new EventUpdateDelegate(RemoveEvent);
-				this.Invoke(dele, new object[] { status_fusion, e });
+				EventUpdateDelegate d = new EventUpdateDelegate(RemoveEvent);
+				this.Invoke(d, new object[] { status_fusion, e });
 				return;
 			}
 			StatusItem rem_item = null;
@@ -613,8 +613,8 @@ namespace BranoRa
 		{
 			if (this.InvokeRequired)
 			{
-				EventUpdateDelegate dele = new EventUpdateDelegate(UpdateEvent);
-				this.Invoke(dele, new object[] { status_fusion, e });
+				EventUpdateDelegate d = new EventUpdateDelegate(UpdateEvent);
+				this.Invoke(d, new object[] { status_fusion, e });
 				return;
 			}
 			for (int i = 0; i < events.Count; i++)
@@ -744,8 +744,8 @@ namespace BranoRa
 		{
 			if (eventPanel.InvokeRequired)
 			{
-				ClearAllDelegate dele = new ClearAllDelegate(ClearAll);
-				eventPanel.Invoke(dele);
+				ClearAllDelegate d = new ClearAllDelegate(ClearAll);
+				eventPanel.Invoke(d);
 				return;
 			}
 			eventPanel.Controls.Clear();

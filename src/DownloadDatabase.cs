@@ -247,7 +247,6 @@ namespace BranoRa
                 {
                     schedule_list.Clear();
                 }
-                schedule_list = value;
                 base["schedules"] = value;
                 _schedule_mutex.ReleaseMutex();
                 SaveConfiguration();

@@ -443,8 +443,6 @@ namespace BranoRa {
         /// </summary>
         private void AddCommunicationLost(CommunicationLost communication_lost) { 
             int insertion_index = _communication_lost.Count - 1;
-
-            insertion_index = _communication_lost.Count - 1;
             while (insertion_index >= 0) {
                 if (_communication_lost[insertion_index].Start <= communication_lost.Start) {
                     break;
@@ -562,21 +560,21 @@ namespace BranoRa {
         /// creates an alarm with an unknown start.
         /// </summary>
         protected void AddDownloadAlarm(DateTime earliest, DateTime latest, int port, int channel, AlarmLimit limit, bool is_start) {
-            DownloadAlarm finish_nm = null;
+            DownloadAlarm download_alarm = null;
             if (is_start) {
-                finish_nm = new DownloadAlarm(port, channel, limit);
-                finish_nm.StartKnown = true;
-                finish_nm.EarliestStart = earliest;
-                finish_nm.LatestStart = latest;
+                download_alarm = new DownloadAlarm(port, channel, limit);
+                download_alarm.StartKnown = true;
+                download_alarm.EarliestStart = earliest;
+                download_alarm.LatestStart = latest;
                 // Checks bounds first, since no live alarms may exist yet for this port or
                 // channel.
                 if (_alarm.Count() > port && _alarm[port].Count() > channel) {
                     foreach (Alarm it in _alarm[port][channel]) {
                         if (it.MatchingDownloadAlarm != null) continue;
-                        if (PossibleMatch(finish_nm, it)) AddPossibleMatch(finish_nm, it);
+                        if (PossibleMatch(download_alarm, it)) AddPossibleMatch(download_alarm, it);
                     }
                 }
-                AddDownloadAlarm(finish_nm); 
+                AddDownloadAlarm(download_alarm); 
             }
             else {
                 if (_download_alarm.Count() > port && _download_alarm[port].Count() > channel) {
@@ -601,13 +599,13 @@ namespace BranoRa {
                         // the live alarm, not the download alarm.
                         if (it.MatchingAlarm != null) UpdateAlarm(it.MatchingAlarm);
                         else UpdateAlarm(it);
-                        finish_nm = it;
+                        download_alarm = it;
                         // Closing the download alarm narrows its time window, so candidates are
                         // checked again. j is decremented after a removal because the list shifts
                         // left by one.
-                        for (int j = 0; j < finish_nm.PossibleMatchingAlarms.Count(); j++) {
-                            if (PossibleMatch(finish_nm, finish_nm.PossibleMatchingAlarms[j])) continue;
-                            RemovePossibleMatch(finish_nm, finish_nm.PossibleMatchingAlarms[j]);
+                        for (int j = 0; j < download_alarm.PossibleMatchingAlarms.Count(); j++) {
+                            if (PossibleMatch(download_alarm, download_alarm.PossibleMatchingAlarms[j])) continue;
+                            RemovePossibleMatch(download_alarm, download_alarm.PossibleMatchingAlarms[j]);
                             j--;
                         }
                         break;
@@ -615,26 +613,26 @@ namespace BranoRa {
                 }
                 // No open start was found, so this is a download alarm whose start is unknown. Its
                 // ending is recorded on its own.
-                if (finish_nm == null) {
-                    finish_nm = new DownloadAlarm(port, channel, limit);
-                    finish_nm.IsEnded = true;
-                    finish_nm.EarliestEnd = earliest;
-                    finish_nm.LatestEnd = latest;
+                if (download_alarm == null) {
+                    download_alarm = new DownloadAlarm(port, channel, limit);
+                    download_alarm.IsEnded = true;
+                    download_alarm.EarliestEnd = earliest;
+                    download_alarm.LatestEnd = latest;
                     if (_alarm.Count() > port && _alarm[port].Count() > channel) {
                         foreach (Alarm it in _alarm[port][channel]) {
                             if (it.MatchingDownloadAlarm != null) continue;
-                            if (PossibleMatch(finish_nm, it)) AddPossibleMatch(finish_nm, it);
+                            if (PossibleMatch(download_alarm, it)) AddPossibleMatch(download_alarm, it);
                         }
                     }
-                    AddDownloadAlarm(finish_nm);
+                    AddDownloadAlarm(download_alarm);
                 }
 
                 // If we haven't seen any current updates after this record, but there is a 
                 // possibly matching alarm, it is sensible to presume now that the alarms 
                 // are a match, instead of waiting for a current update.  
-                if (finish_nm.PossibleMatchingAlarms.Count() > 0 && _last_current_update >= finish_nm.LatestEnd) {
-                    Alarm match = finish_nm.PossibleMatchingAlarms[finish_nm.PossibleMatchingAlarms.Count()-1];
-                    MakeMatch(match, finish_nm);
+                if (download_alarm.PossibleMatchingAlarms.Count() > 0 && _last_current_update >= download_alarm.LatestEnd) {
+                    Alarm match = download_alarm.PossibleMatchingAlarms[download_alarm.PossibleMatchingAlarms.Count()-1];
+                    MakeMatch(match, download_alarm);
                 }
             }
         }
@@ -778,7 +776,7 @@ namespace BranoRa {
             // longer LOW, and a new one is opened only when none is open.
             if (_battery_low.Count() > 0) {
                 batt = _battery_low[_battery_low.Count() - 1];
-                if (!batt.IsEnded && (uint)DeviceCurrent.BatteryState.LOW != (uint)current.Battery) {
+                if (!batt.IsEnded && DeviceCurrent.BatteryState.LOW != current.Battery) {
                     batt.IsEnded = true;
                     batt.End = _last_current_update;
                     UpdateBatteryLow(batt);
