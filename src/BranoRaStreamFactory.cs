@@ -433,7 +433,7 @@ namespace BranoRa
         public static bool operator !=(BranoRaStream stream_1, BranoRaStream stream_2)
         {
             if (((object)stream_1) == null)
-                return !object.Equals((object)stream_1, (object)stream_2);
+                return !object.Equals(stream_1, stream_2);
             else
                 return !stream_1.Equals(stream_2);
         }

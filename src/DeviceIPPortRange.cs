@@ -63,10 +63,10 @@ namespace BranoRa
                 return false;
             if (device_port.Address == StartAddress)
                 return true;
-            DeviceIPv4Port range1, range2;
-            if (is_ipv4(StartAddress, out range1) && is_ipv4(device_port.Address, out range2))
+            DeviceIPv4Port range, port;
+            if (is_ipv4(StartAddress, out range) && is_ipv4(device_port.Address, out port))
             {
-                return (range1.contains(range2));
+                return (range.contains(port));
             }
             return (device_port.Address.ToString() == StartAddress.ToString());
         }

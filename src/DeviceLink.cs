@@ -210,7 +210,7 @@ namespace BranoRa
         public void AbortDownload(DeviceLinkHandle handle, bool return_immediate)
         {
             int hang_count = 0;
-            int last_tms = 0;
+            int last_logged_ms = 0;
             int check_interval = global::BranoRa.Properties.Settings.Default.DeviceLinkLockWaitMilliseconds / 10;
             handle.Abort = true;
 
@@ -236,10 +236,10 @@ namespace BranoRa
                     return;
                 }
 
-                if ((hang_count * check_interval - last_tms) > 1000)
+                if ((hang_count * check_interval - last_logged_ms) > 1000)
                 {
                     Debug.log("Waited for 1 second for download on " + Device.Stream.DevicePort.Address + " to abort");
-                    last_tms = hang_count * check_interval;
+                    last_logged_ms = hang_count * check_interval;
                 }
             }
         }

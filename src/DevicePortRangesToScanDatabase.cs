@@ -174,7 +174,6 @@ namespace BranoRa
 				{
 					orig.Clear();
 				}
-				orig = value;
 				this["device_port_ranges_to_scan"] = value;
 				_device_port_ranges_mutex.ReleaseMutex();
 				SaveConfiguration();
