@@ -897,14 +897,14 @@ namespace BranoRa
             foreach (var di in Directory.GetParent(configDir).GetDirectories()) {
                 if (di.FullName == configDir) continue;
 
-                Version thisVersion2;
-                try { thisVersion2 = new Version(di.Name); }
+                Version dirVersion;
+                try { dirVersion = new Version(di.Name); }
                 catch { continue; }
 
-                if (thisVersion2 >= thisVersion) continue;
+                if (dirVersion >= thisVersion) continue;
 
-                if (prevVersion == null || prevVersion < thisVersion2) {
-                    prevVersion = thisVersion2;
+                if (prevVersion == null || prevVersion < dirVersion) {
+                    prevVersion = dirVersion;
                     prevName = di.FullName;
                 }
             }
