@@ -127,6 +127,56 @@ namespace BranoRa.Tests
             }
         }
 
+        [Fact]
+        public void AlarmSeenLiveBesideItsLoggedStartIsListedOnce()
+        {
+            Logger logger;
+            int id = ScheduleLogger(out logger);
+            string folder = Path.Combine(Path.GetTempPath(), "branora-schedule-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            int dsid = AddSchedule(id, folder, 0);
+            LoggerPort port = logger.Ports[0];
+            TimeSpan offset = logger.ClockOffset;
+            double normal = port.Channels[0].Current;
+            try
+            {
+                // Four store periods earlier, so that the samples this test stores are all in the
+                // past and leave the newest where it was.
+                lock (logger.Sync)
+                {
+                    port.Start = port.Start.AddSeconds(-4 * port.StorePeriod);
+                    StoreSample(port);
+                }
+                ScheduledDownload runner = new ScheduledDownload(DownloadDatabase.Instance.Get(dsid));
+                Assert.NotNull(runner.Pass());      // the first readings, which give no alarm a start
+                int events = StatusEvents();
+
+                // The alarm's start record comes with the sample after the one that starts it; the
+                // reading that first shows it live is 20 seconds after that sample.
+                lock (logger.Sync)
+                {
+                    port.Channels[0].Current = 40;
+                    StoreSample(port);
+                    logger.ClockOffset = port.Last.AddSeconds(20) - DateTime.Now;
+                    StoreSample(port);
+                }
+                System.Threading.Thread.Sleep(11000);     // past the link's cache of current readings
+                Assert.NotNull(runner.Pass());
+                Assert.Equal(events + 1, StatusEvents());
+            }
+            finally
+            {
+                lock (logger.Sync)
+                {
+                    port.Channels[0].Current = normal;
+                    StoreSample(port);
+                    logger.ClockOffset = offset;
+                }
+                DownloadDatabase.Instance.Remove(dsid);
+                Directory.Delete(folder, true);
+            }
+        }
+
         static string[] Labels(Control control)
         {
             return control.Controls.OfType<Label>().Select(l => l.Text).Concat(control.Controls.Cast<Control>().SelectMany(Labels)).ToArray();
