@@ -194,7 +194,10 @@ namespace BranoRa
 
         /// <summary>
         /// Feeds each alarm and test record of the chart once; each curve of a sensor holds the
-        /// same tests. A record's time is known to within a stored sample either side of it.
+        /// same tests. A record's time is known to within a stored sample either side of it. The
+        /// live alarm beside an alarm record is timed by the first reading that shows it, which a
+        /// pass takes up to one schedule interval later, so an alarm record's window ends that much
+        /// later.
         /// </summary>
         private void FeedEvents()
         {
@@ -208,9 +211,9 @@ namespace BranoRa
                             int channel = record is BranoRaAlarmStart ? ((BranoRaAlarmStart)record).Channel : record is BranoRaAlarmEnd ? ((BranoRaAlarmEnd)record).Channel : -1;
                             if (!_events_fed.Add(record.GetType().Name + sensor.Port + " " + channel + " " + record.Time.Ticks)) continue;
                             if (record is BranoRaAlarmStart)
-                                AddDownloadAlarm(record.Time.AddSeconds(-curve_set.StorePeriod), record.Time.AddSeconds(curve_set.StorePeriod), sensor.Port, channel, AlarmLimit.NEITHER, true);
+                                AddDownloadAlarm(record.Time.AddSeconds(-curve_set.StorePeriod), record.Time.AddSeconds(curve_set.StorePeriod + Properties.Settings.Default.DownloadScheduleInterval), sensor.Port, channel, AlarmLimit.NEITHER, true);
                             else if (record is BranoRaAlarmEnd)
-                                AddDownloadAlarm(record.Time.AddSeconds(-curve_set.StorePeriod), record.Time.AddSeconds(curve_set.StorePeriod), sensor.Port, channel, AlarmLimit.NEITHER, false);
+                                AddDownloadAlarm(record.Time.AddSeconds(-curve_set.StorePeriod), record.Time.AddSeconds(curve_set.StorePeriod + Properties.Settings.Default.DownloadScheduleInterval), sensor.Port, channel, AlarmLimit.NEITHER, false);
                             else if (record is BranoRaTestStart)
                                 AddDownloadTest(record.Time.AddSeconds(-curve_set.StorePeriod), record.Time.AddSeconds(curve_set.StorePeriod), sensor.Port, true);
                             else if (record is BranoRaTestEnd)

@@ -140,29 +140,34 @@ namespace BranoRa.Tests
             double normal = port.Channels[0].Current;
             try
             {
-                // Four store periods earlier, so that the samples this test stores are all in the
+                // Six store periods earlier, so that the samples this test stores are all in the
                 // past and leave the newest where it was.
                 lock (logger.Sync)
                 {
-                    port.Start = port.Start.AddSeconds(-4 * port.StorePeriod);
+                    port.Start = port.Start.AddSeconds(-6 * port.StorePeriod);
                     StoreSample(port);
                 }
+                StatusEvents();
                 ScheduledDownload runner = new ScheduledDownload(DownloadDatabase.Instance.Get(dsid));
                 Assert.NotNull(runner.Pass());      // the first readings, which give no alarm a start
                 int events = StatusEvents();
 
-                // The alarm's start record comes with the sample after the one that starts it; the
-                // reading that first shows it live is 20 seconds after that sample.
-                lock (logger.Sync)
+                // The alarm's start record, and then its end record, comes with the sample after
+                // the one that starts or ends it; the reading that first shows the change live is
+                // a pass later, more than a store period after that sample.
+                foreach (double value in new[] { 40, normal })
                 {
-                    port.Channels[0].Current = 40;
-                    StoreSample(port);
-                    logger.ClockOffset = port.Last.AddSeconds(20) - DateTime.Now;
-                    StoreSample(port);
+                    lock (logger.Sync)
+                    {
+                        port.Channels[0].Current = value;
+                        StoreSample(port);
+                        logger.ClockOffset = port.Last.AddSeconds(1.5 * port.StorePeriod) - DateTime.Now;
+                        StoreSample(port);
+                    }
+                    System.Threading.Thread.Sleep(11000);     // past the link's cache of current readings
+                    Assert.NotNull(runner.Pass());
+                    Assert.Equal(events + 1, StatusEvents());
                 }
-                System.Threading.Thread.Sleep(11000);     // past the link's cache of current readings
-                Assert.NotNull(runner.Pass());
-                Assert.Equal(events + 1, StatusEvents());
             }
             finally
             {
